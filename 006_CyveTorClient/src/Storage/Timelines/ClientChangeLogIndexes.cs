@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Indexes;
+using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
+
+namespace CyveTor.Client.Storage.Timelines
+{
+	public static class ClientChangeLogIndexes
+	{
+		/// <summary>
+		/// Client logs keep only the entity key index in real time, while snapshot and skeleton
+		/// logs keep none.
+		/// </summary>
+		private static readonly Dictionary<ChangeLogType, string[]> AllRealTime = new Dictionary<ChangeLogType, string[]>
+		{
+			[ChangeLogType.Server] = ChangeLogIndexes.GetAllValid(ChangeLogType.Server),
+			[ChangeLogType.Client] = new[] { ChangeLogEntityKeyIndex.Name },
+			[ChangeLogType.Snapshot] = new string[0],
+			[ChangeLogType.Skeleton] = new string[0],
+		};
+
+		/// <summary>
+		/// Throws KeyNotFoundException for any ChangeLogType not listed in the dictionary.
+		/// </summary>
+		public static string[] GetAllRealTime(ChangeLogType changeLogType)
+		{
+			return AllRealTime[changeLogType];
+		}
+	}
+}

@@ -1,0 +1,5 @@
+namespace Shared.Storage.Reporting.ReportQueries {
+	public interface IHourOfDayQuery {
+		[NotNull]int[] HoursOfDay { get; }
+	}
+}
