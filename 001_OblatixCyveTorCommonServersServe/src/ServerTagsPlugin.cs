@@ -18,6 +18,8 @@ namespace Oblatix.CyveTor.Common.Servers.ServerTags
         public ServerTagsPlugin(IServiceRegistry serviceRegistry, IEventHub eventHub, IServiceLocator serviceLocator)
         {
             serviceRegistry.RegisterInstance<ServerTagSourceInstanceUpdater>();
+            serviceRegistry.RegisterInstance<ServerTagSource>();
+            serviceLocator.GetInstance<TagSourceService>().AddTagSource("CyveTor.TagSource.ServerTags", serviceLocator.GetInstance<ServerTagSource>());
 
             _serverTagSourceInstanceUpdater = serviceLocator.GetInstance<ServerTagSourceInstanceUpdater>();
 

@@ -306,7 +306,7 @@ namespace CyveTor.Client.Tracker.Storage.LocalStoreWriting
             var timelineType = timeline.Schema.Type.Name;
 
             var deletedActivityKeys = timelineState.Changes
-                .Where(c => c.EntityType == EntityTypes.Activity && c.ChangeType == ChangeType.Removed)
+                .Where(c => c.EntityType == EntityTypes.Activity && c.ChangeType == ChangeType.Delete)
                 .Select(c => new LocalStoreActivityKey(timelineType, c.EntityId));
 
             // Only the last change per activity counts, so an activity added then removed in the
@@ -315,7 +315,7 @@ namespace CyveTor.Client.Tracker.Storage.LocalStoreWriting
             var createdAndModifiedActivities = timelineState.Changes
                 .Where(c => c.EntityType == EntityTypes.Activity)
                 .GroupBy(c => c.EntityId).Select(g => g.Last())
-                .Where(c => c.ChangeType != ChangeType.Removed)
+                .Where(c => c.ChangeType != ChangeType.Delete)
                 .Select(c => new
                 {
                     ActivityId = c.EntityId,
@@ -392,7 +392,7 @@ namespace CyveTor.Client.Tracker.Storage.LocalStoreWriting
             var prevEntityId = timeline.EntityId;
             foreach (var change in changeGeneratorState.Changes)
             {
-                if (change.ChangeType == ChangeType.Added)
+                if (change.ChangeType == ChangeType.Create)
                 {
                     if (change.EntityId <= prevEntityId)
                     {

@@ -3,7 +3,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
-	using Oblatix.CyveTor.Client.Interaction;
 	using Oblatix.CyveTor.Plugins.Activities;
 	using Oblatix.CyveTor.Plugins.Groups;
 	using Oblatix.CyveTor.Shared.Activities.Helpers;

@@ -48,7 +48,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             timelineTypeRegistry.RegisterTimelineType(timelineType);
             // Each call builds a new timeline, but all of them share the one timelineType created
             // above.
-            timelineTypeRegistry.RegisterTimelineFactory(SourceTypeName, () => new GoogleCalendarTimeline(timelineType, SourceTypeName, "Clock"));
+            timelineTypeRegistry.RegisterTimelineFactory(SourceTypeName, () => new GoogleCalendarTimeline(timelineType, SourceTypeName, "Clock", t => t.TimelineType.GetDefaultDisplayName()));
             timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(SourceTypeName, () => new SingleGroupActivity());
 
             sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, googleCalendarDayViewLoader);

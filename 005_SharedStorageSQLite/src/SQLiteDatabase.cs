@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AsyncHelpers;
+using System.Reactive.Disposables;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
 using Shared.Storage.SQLite.Windows;

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Database;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Profiling;
 using Shared.Storage.Databases;

@@ -82,7 +82,7 @@ namespace CyveTor.Client
                 {
                     // A Replica server takes local changes, so the direction is LocalToRemote. Any
                     // other server type pulls from remote to local.
-                    var synchronizationDirection = server.ServerType == SettingsServerType.Replica
+                    var synchronizationDirection = server.ServerType == SettingsServerType.Replication
                         ? TimelineSynchronizationDirection.LocalToRemote
                         : TimelineSynchronizationDirection.RemoteToLocal;
 

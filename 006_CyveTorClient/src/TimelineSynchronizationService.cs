@@ -85,7 +85,7 @@ namespace CyveTor.Client
                         return;
 
                     if (states.Local == null)
-                        throw new LocalTimelineNotFoundException();
+                        throw new LocalTimelineNotFoundException(states.Remote?.TimelineKey);
 
                     // A local master can only push. Pulling into it throws
                     // LocalTimelineNotReplicaException, which the caller retries after a delay.
@@ -93,9 +93,9 @@ namespace CyveTor.Client
                         throw new LocalTimelineNotReplicaException("Local timeline must be replica.", states.Local.TimelineKey);
 
                     if (states.Remote == null)
-                        throw new RemoteTimelineNotFoundException();
+                        throw new RemoteTimelineNotFoundException(states.Local.TimelineKey);
 
-                    if (states.Remote.UpdateProtocol == TimelineUpdateProtocol.DatesAndLogs)
+                    if (states.Remote.UpdateProtocol == TimelineUpdateProtocol.Activities)
                         throw new InvalidOperationException("Remote timeline protocol must be Changes.");
 
                     if (states.Remote.HomeEnvironment.EnvironmentId != states.Local.HomeEnvironment.EnvironmentId)

@@ -82,6 +82,18 @@ namespace Shared.Storage.SQLite.DatabaseInitialization
 		}
 
 		/// <summary>
+		/// Null when SQLite's integrity check finds nothing wrong, else what it reported.
+		/// </summary>
+		public virtual string CheckDatabaseForErrors()
+		{
+			using (var connection = OpenConnection())
+			{
+				var result = connection.ExecuteScalarAsync("pragma integrity_check", System.Threading.CancellationToken.None).Result?.ToString();
+				return result == "ok" ? null : result;
+			}
+		}
+
+		/// <summary>
 		/// Refuses to overwrite; the caller must check DatabaseExists first or handle the
 		/// exception.
 		/// </summary>

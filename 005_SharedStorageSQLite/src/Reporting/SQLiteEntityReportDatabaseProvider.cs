@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.CyveTor.Shared.TimelineStructure.Structure;
 using Shared.Storage.Databases;
 using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Reporting.Sql;

@@ -68,10 +68,10 @@ namespace Shared.Storage.SQLite.Windows
 			if (sqliteEx == null)
 				return null;
 
-			// Every constraint error maps to the unique constraint type, including NOT NULL and
+			// Every constraint error maps to the constraint type, including NOT NULL and
 			// foreign key failures.
 			if (sqliteEx.ErrorCode == (int)SQLiteErrorCode.Constraint)
-				return SqlDatabaseExceptionType.UniqueConstraintVoilation;
+				return SqlDatabaseExceptionType.Constraint;
 
 			if (sqliteEx.ErrorCode == (int)SQLiteErrorCode.ReadOnly)
 				return SqlDatabaseExceptionType.ReadOnly;

@@ -15,7 +15,7 @@ namespace CyveTor.Client.Storage
 		protected override void Load(ContainerBuilder builder)
 		{
 			builder.RegisterType<TagCombinationListDatabase>().As<ITagCombinationListDatabase>().SingleInstance();
-			builder.RegisterType<ServerTagCombinationListService>().SingleInstance();
+			builder.RegisterType<ServerTagCombinationListService>().AsSelf().AsImplementedInterfaces().SingleInstance();
 			builder.RegisterType<SslCertificateExceptionDatabase>().As<ISslCertificateExceptionDatabase>().SingleInstance();
 			builder.RegisterType<ServerTagCombinationListSynchronizationService>().SingleInstance();
 			builder.RegisterType<ServerTagCombinationListSynchronizationScheduler>().SingleInstance();
@@ -24,6 +24,9 @@ namespace CyveTor.Client.Storage
 			// Same instance that ClientTimelineIndexUpdateStartupService receives, so its Start
 			// and StopAsync act on a single service.
 			builder.RegisterType<ClientTimelineIndexUpdateService>().SingleInstance();
+			builder.RegisterType<ClientTimelineIndexUpdateStartupService>();
+			builder.RegisterType<DayStartShiftStartupService>();
+			builder.RegisterType<ReplicationServerStartupService>();
 		}
 	}
 }

@@ -15,6 +15,7 @@ namespace CyveTor.Client.Synchronization
             builder.RegisterType<TimelineSynchronizationService>();
             builder.RegisterType<ServerSynchronizationService>().SingleInstance();
             builder.RegisterType<ServerSynchronizationScheduler>().SingleInstance();
+            builder.RegisterInstance(Licensing.License.Changes);
 
             // The local database is registered both as itself and as its interface. Each resolve
             // gets a new instance.
@@ -24,6 +25,8 @@ namespace CyveTor.Client.Synchronization
             builder.RegisterType<WebRemoteTimelineSynchronizationDatabase>().As<IRemoteTimelineSynchronizationDatabase>();
 
             builder.RegisterType<TimelineMasterAndReplicaChanger>().SingleInstance();
+            builder.RegisterType<ServerSynchronizationStartupService>();
+            builder.RegisterType<TimelineMasterAndReplicaChangeService>();
 
             builder.RegisterType<ScreenshotSynchronizationFactory>().SingleInstance();
             builder.RegisterType<ScreenshotSynchronizationService>();

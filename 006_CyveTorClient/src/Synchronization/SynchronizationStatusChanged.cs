@@ -12,8 +12,8 @@ namespace CyveTor.Client.Synchronization
             SynchronizationEntityType entityType,
             string entityKey,
             SynchronizationStatusChangeType changeType,
-            int? progress,
-            Exception exception)
+            int? progress = null,
+            Exception exception = null)
         {
             ServerId = serverId;
             EntityType = entityType;

@@ -31,9 +31,9 @@ namespace CyveTor.Client.Synchronization
 
         public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
         {
-            // Subscribing to the settings source may deliver the current settings right away,
-            // which triggers an immediate check.
+            // Checks once for the current settings, then on every settings change.
             _settingsSubscription = _appSettings.Subscribe(_ => CheckTimelines());
+            CheckTimelines();
 
             _checkTimer.Start();
 

@@ -116,13 +116,13 @@ namespace Shared.Storage.Categories
 
             foreach (var group in groupsToUpdate)
             {
-                await _documentDatabase.UpdateAsync(group.CreateCategoryGroupDto(), cancellationToken).ConfigureAwait(false);
+                await _documentDatabase.UpdateAsync(CategoryGroupDto.CreateFromCategoryGroup(group), cancellationToken).ConfigureAwait(false);
                 NotifyCategoryGroupSaved(group);
             }
 
             foreach (var group in groupsToInsert)
             {
-                await _documentDatabase.CreateAsync(group.CreateCategoryGroupDto(), cancellationToken).ConfigureAwait(false);
+                await _documentDatabase.CreateAsync(CategoryGroupDto.CreateFromCategoryGroup(group), cancellationToken).ConfigureAwait(false);
                 NotifyCategoryGroupSaved(group);
             }
         }
@@ -134,26 +134,24 @@ namespace Shared.Storage.Categories
 
             var existingGroups = await GetCategoryGroupsAsync(groupKeys, cancellationToken).ConfigureAwait(false);
 
-            // Sends the ids in chunks of 1000. For example, 2500 groups take three updates of
-            // 1000, 1000 and 500.
-            foreach (var keyBatch in existingGroups.Select(g => g.CategoryGroupKey.Format()).InBatchesOf(1000))
+            // Each group is updated with its stored timestamp, so a group changed meanwhile fails
+            // the update instead of being overwritten.
+            foreach (var group in existingGroups)
             {
-                var changed = await _documentDatabase.UpdateAsync
-                (
-                    new UpdateParameters<CategoryGroupDto>(DocumentQuery.All.WithIds(keyBatch.ToArray()), u => new CategoryGroupDto
-                    {
-                        CategoryId = 0
-                    })
-                , cancellationToken).ConfigureAwait(false);
+                await _documentDatabase.UpdateAsync(CategoryGroupDto.CreateFromCategoryGroup(group.SetCategory(0)), cancellationToken).ConfigureAwait(false);
             }
         }
 
         public async Task<CategoryGroup[]> GetCategoryGroupsAsync(CategoryGroupKey[] groupKeys, CancellationToken cancellationToken)
         {
+            // No keys give an empty array, since the query takes no empty id list.
+            if (groupKeys.Length == 0)
+                return new CategoryGroup[] { };
+
             var results = new List<CategoryGroup>();
             var configuredCategoryGroups = _documentDatabase.GetAsync<CategoryGroupDto>(DocumentQuery.All.WithIds(groupKeys.Select(x => x.Format()).ToArray()), cancellationToken).ConfigureAwait(false);
             var configured = await configuredCategoryGroups;
-            results.AddRange(configured.Select(g => g.CreateCategoryGroup()));
+            results.AddRange(configured.Select(CategoryGroup.CreateFromDto));
             return results.ToArray();
         }
 
@@ -169,13 +167,13 @@ namespace Shared.Storage.Categories
             }
 
             var configuredCategoryGroups = _documentDatabase.GetAsync<CategoryGroupDto>(DocumentQuery.All.WithIndex(category.CategoryId.ToString()), cancellationToken).ConfigureAwait(false);
-            return (await configuredCategoryGroups).Select(cgd => cgd.CreateCategoryGroup()).ToArray();
+            return (await configuredCategoryGroups).Select(CategoryGroup.CreateFromDto).ToArray();
         }
 
         public async Task<CategoryGroup[]> GetAllCategoryGroupsAsync(CancellationToken cancellationToken)
         {
             var configuredCategoryGroups = _documentDatabase.GetAsync<CategoryGroupDto>(DocumentQuery.All, cancellationToken).ConfigureAwait(false);
-            return (await configuredCategoryGroups).Select(c => c.CreateCategoryGroup()).ToArray();
+            return (await configuredCategoryGroups).Select(CategoryGroup.CreateFromDto).ToArray();
         }
 
         public async Task<Category[]> GetAllCategoriesAsync(CancellationToken cancellationToken)
@@ -196,7 +194,7 @@ namespace Shared.Storage.Categories
             // Only the name is copied from the argument. The stored id and metadata are kept.
             existingCategory = existingCategory.SetName(category.Name);
 
-            var categoryDto = await _documentDatabase.UpdateAsync(existingCategory.CreateCategoryDto(), cancellationToken).ConfigureAwait(false);
+            var categoryDto = await _documentDatabase.UpdateAsync(CategoryDto.CreateFromCategory(existingCategory), cancellationToken).ConfigureAwait(false);
 
             existingCategory = categoryDto.CreateCategory();
 
@@ -223,7 +221,7 @@ namespace Shared.Storage.Categories
             using (await _documentDatabase.Lock<CategoryDto>().ConfigureAwait(false))
             {
                 await ClearCategoryAsync(categoryGroups.Select(cg => cg.CategoryGroupKey).ToArray(), cancellationToken).ConfigureAwait(false);
-                await _documentDatabase.DeleteAsync<CategoryDto>(DocumentQuery.All.WithId(categoryId.ToString()), cancellationToken).ConfigureAwait(false);
+                await _documentDatabase.DeleteAsync<CategoryDto>(DocumentQuery.All.WithIds(categoryId.ToString()), cancellationToken).ConfigureAwait(false);
                 // A null new value tells observers that the category was removed.
                 _categorySavedObserver.OnNext(new CategorySaved(category, null));
             }
@@ -231,20 +229,17 @@ namespace Shared.Storage.Categories
 
         public async Task<int?> GetCurrentCategoryIdAsync(CancellationToken cancellationToken)
         {
-            // Index values are strings, so they are left-padded to 10 digits before sorting so
-            // that they compare as numbers. For example, "9" becomes "0000000009" and sorts below
-            // "0000000010". When nothing is found this returns null.
-            var categoryId = await _documentDatabase.GetAsync
-            (
-                i => new
+            // Ids are strings, so they are left-padded to 10 digits before sorting so that they
+            // compare as numbers. For example, "9" becomes "0000000009" and sorts below
+            // "0000000010". The highest id is the current one; when nothing is found this returns
+            // null.
+            var categoryId = (await _documentDatabase.GetMetadataAsync<CategoryDto>(DocumentQuery.All, cancellationToken).ConfigureAwait(false))
+                .Select(i => new
                 {
                     Id = i.Id
-                },
-                DocumentQuery.First
-                    .SetOrderComparer(x => x.Index, new Func<string, string>(x => x == null ? x : x.PadLeft(10, '0')))
-                    .SortDescending(),
-                cancellationToken
-            ).ConfigureAwait(false);
+                })
+                .OrderByDescending(x => x.Id.PadLeft(10, '0'))
+                .FirstOrDefault();
 
             // The id comes back as a string and is turned into an int.
             return categoryId != null ? Convert.ToInt32(categoryId.Id) : (int?)null;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using Oblatix.CyveTor.Shared;
@@ -59,6 +60,8 @@ namespace Shared.Storage.DocumentDb
         public PropertyInfo UpdatedUtcTime { get; private set; }
         public Func<T, DocumentMetadata, T> UpdateDocumentMetadata { get; private set; }
 
+        public PropertyInfo Content { get; private set; }
+
         public string SequenceName
         {
             // Falls back to the document type, so by default each type has its own sequence.
@@ -111,6 +114,7 @@ namespace Shared.Storage.DocumentDb
                 CreateNewTimestamp=CreateNewTimestamp,
                 UpdatedUtcTime=UpdatedUtcTime,
                 UpdateDocumentMetadata=UpdateDocumentMetadata,
+                Content=Content,
                 
                 _sequenceName=_sequenceName,
                 SequenceEnabled=SequenceEnabled,
@@ -335,6 +339,23 @@ namespace Shared.Storage.DocumentDb
             {
                 configuration._doNotSerializePropertyNames.Add(property.Name);
             }
+            return configuration;
+        }
+
+        /// <summary>
+        /// Stores the string property as the document's content as it is, instead of the
+        /// document serialized.
+        /// </summary>
+        public DocumentConfiguration<T> SetContent(Expression<Func<T, object>> content)
+        {
+            var property = GetPropertyOfTypeOrNull<string>(content);
+            if (content != null && property == null)
+            {
+                throw new ArgumentException(string.Format("Content is not property of type {0}", typeof(string)));
+            }
+
+            var configuration = Clone();
+            configuration.Content = property;
             return configuration;
         }
 

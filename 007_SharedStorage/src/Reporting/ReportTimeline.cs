@@ -1,7 +1,6 @@
 using System;
 using System.Dynamic;
 using Newtonsoft.Json.Linq;
-using Shared.Storage.Extensions;
 
 namespace Shared.Storage.Reporting
 {

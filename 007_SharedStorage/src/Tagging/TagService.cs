@@ -6,11 +6,8 @@ namespace Shared.Storage.Tagging {
     using System.Threading.Tasks;
     using Autofac;
     using Oblatix.CyveTor.Shared;
-    using Oblatix.CyveTor.Shared.BulkProcessing;
-    using Oblatix.CyveTor.Shared.Data.Extensions;
     using Oblatix.CyveTor.Shared.DeviceInformation;
     using Oblatix.CyveTor.Shared.Helpers;
-    using Oblatix.CyveTor.Shared.LifetimeManagement;
     using Oblatix.CyveTor.Shared.SystemInformation;
     using Oblatix.CyveTor.Shared.Tags;
     using CyveTor.Storage;
@@ -19,7 +16,6 @@ namespace Shared.Storage.Tagging {
     using Shared.Storage.Tagging.Extensions;
     using Shared.Storage.Timelines;
     using Shared.Storage.Timelines.ChangeLogs;
-    using Shared.Storage.Timelines.ChangeLogs.GroupLists;
     using Shared.Storage.Timelines.ChangeLogs.Schema;
 
     /// <summary>
@@ -28,7 +24,7 @@ namespace Shared.Storage.Tagging {
     public class TagService {
         private readonly ITimelineService _timelineService;
 
-        private readonly DeviceInformation.IDeviceInfoReader _deviceInfoReader;
+        private readonly IDeviceInfoReader _deviceInfoReader;
 
         private readonly IActivityReportDatabase _activityReportDatabase;
 
@@ -38,7 +34,7 @@ namespace Shared.Storage.Tagging {
         /// <param name="timelineService">The timeline service.</param>
         /// <param name="deviceInfoReader">The device information reader.</param>
         /// <param name="activityReportDatabase">The activity report database.</param>
-        public TagService(ITimelineService timelineService, DeviceInformation.IDeviceInfoReader deviceInfoReader, IActivityReportDatabase activityReportDatabase) {
+        public TagService(ITimelineService timelineService, IDeviceInfoReader deviceInfoReader, IActivityReportDatabase activityReportDatabase) {
             _timelineService = timelineService;
             _deviceInfoReader = deviceInfoReader;
             _activityReportDatabase = activityReportDatabase;
@@ -123,7 +119,7 @@ namespace Shared.Storage.Tagging {
             TagActivity[] savedActivities = await this.SaveOrMergeWithOtherActivitiesAsync(timeline, existingActivityChange, existingActivities, tagGroupList, timeIntervals, notes, changes, currentChangeId.Invoke(), currentEntityId.Invoke(), cancellationToken).ConfigureAwait(false);
             // Only group or group-list changes without any activity change means nothing
             // observable was saved. They are discarded rather than written alone.
-            if (changes.All((c) => c.EntityType != Schema.EntityTypes.Activity)) {
+            if (changes.All((c) => c.EntityType != EntityTypes.Activity)) {
                 return new SaveTagActivityResult(timeline, new Change[0], savedActivities);
             }
 
@@ -215,7 +211,7 @@ namespace Shared.Storage.Tagging {
                     // The color is derived from the lower-cased tag, so the same tag in any casing
                     // maps to the same input for the color generator.
                     var color = ColorHelper.ToRgbString(RandomColorGenerator.GetRandomColor(tag.ToLowerInvariant()));
-                    var change = Change.CreateNew(currentChangeId, Schema.EntityTypes.Group, currentEntityId, EntityValues.CreateNonNullValues(new KeyValuePair<string, object>("name", tag), new KeyValuePair<string, object>("key", tag), new KeyValuePair<string, object>("color", color)));
+                    var change = Change.CreateNew(currentChangeId, EntityTypes.Group, currentEntityId, EntityValues.CreateNonNullValues(new KeyValuePair<string, object>("name", tag), new KeyValuePair<string, object>("key", tag), new KeyValuePair<string, object>("color", color)));
                     changes.Add(change);
                     tagGroups.Add(new TagGroup(currentEntityId, tag, color, false));
                 }
@@ -234,7 +230,7 @@ namespace Shared.Storage.Tagging {
                 return new TagGroupList(existingTagListAtEnd.GroupListId, existingTagListAtEnd.Color, tags);
             }
 
-            Change change = Change.CreateNew(currentChangeId.Next(), Schema.EntityTypes.GroupList, currentEntityId + 1, EntityValues.CreateNonNullValues(new KeyValuePair<string, object>("groupIds", tags.Select(t => t.TagGroupId).ToArray())));
+            Change change = Change.CreateNew(currentChangeId.Next(), EntityTypes.GroupList, currentEntityId + 1, EntityValues.CreateNonNullValues(new KeyValuePair<string, object>("groupIds", tags.Select(t => t.TagGroupId).ToArray())));
             changes.Add(change);
             return new TagGroupList(change.EntityId, null, tags);
         }
@@ -291,7 +287,7 @@ namespace Shared.Storage.Tagging {
                 // Each created or updated activity takes the next change id. A new activity also
                 // takes the next entity id, and this id advances across intervals so several new
                 // activities never share an id.
-                var change = existingActivityChangeToUse == null ? Change.CreateNew(newChangeId = newChangeId.Next(), Schema.EntityTypes.Activity, currentEntityId = currentEntityId + 1, activityValues) : existingActivityChangeToUse.CreateUpdate(newChangeId = newChangeId.Next(), activityValues);
+                var change = existingActivityChangeToUse == null ? Change.CreateNew(newChangeId = newChangeId.Next(), EntityTypes.Activity, currentEntityId = currentEntityId + 1, activityValues) : existingActivityChangeToUse.CreateUpdate(newChangeId = newChangeId.Next(), activityValues);
                 // An update may produce null when nothing would change, so it is skipped.
                 if (change != null) {
                     newChangesForInterval.Add(change);

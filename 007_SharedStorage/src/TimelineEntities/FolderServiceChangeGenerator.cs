@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Helpers;
+using DocumentTracking = Oblatix.CyveTor.Shared.DocumentTracking;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;

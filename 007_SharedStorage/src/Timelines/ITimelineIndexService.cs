@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 
@@ -27,5 +28,10 @@ namespace Shared.Storage.Timelines
 
         Task CollectIndexGarbageAsync(
             CancellationToken cancellationToken);
+
+        bool ShouldUpdateIndex(
+            ChangeLogIndex index,
+            ChangeLog changeLog,
+            int? maxSequence);
     }
 }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared.SystemInformation;
 using CyveTor.Storage;
 using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.Diagnostics;
 
 namespace Shared.Storage.Timelines
 {
@@ -221,6 +222,26 @@ namespace Shared.Storage.Timelines
         Task CollectGarbageAsync(
             TimeSpan maxTimelineEnvironmentAge,
             int maxTimelineHistoryKeepCount,
+            CancellationToken cancellationToken);
+
+        /// <summary>
+        /// True when the private change log was started on a public state that new public
+        /// changes have since moved past.
+        /// </summary>
+        Task<bool> IsPrivateChangeLogRebaseRecommendedAsync(
+            Timeline timeline,
+            CancellationToken cancellationToken);
+
+        /// <summary>
+        /// Replays the private changes on top of the public change log's end.
+        /// </summary>
+        Task<Timeline> RebasePrivateChangeLogAsync(
+            Timeline timeline,
+            CancellationToken cancellationToken);
+
+        Task<Timeline> SetPropertyUpdatesAsync(
+            Timeline timeline,
+            TimelinePropertyUpdates propertyUpdates,
             CancellationToken cancellationToken);
     }
 }

@@ -12,18 +12,12 @@ using System.Data;
 using System.Collections.Concurrent;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Helpers;
-using Shared.Common;
-using Shared.Server.JSON;
-using Shared.Server.Timelines;
 using Shared.Storage.Timelines;
-using Shared.Server.Timelines.Diagnostics;
-using Shared.Storage.Connection;
 using Shared.Storage.Timelines.ChangeLogs;
-using Shared.Storage.Timelines.ChangeLogs.Changes;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityChangeByEntityTypeAndId;
 using CyveTor.Storage;
-using CyveTor.Storage.Helpers;
+using Shared.Storage.Entities;
 
 namespace Shared.Storage.Timelines
 {
@@ -38,17 +32,8 @@ namespace Shared.Storage.Timelines
     private async Task<Dictionary<string, Change>> GetSourceIdsMappedToLastMergedChangesAsync(string timelineKey, string entityType, IEnumerable<string> sourceIds, CancellationToken cancellationToken)
     {
       var timeline = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-      using (_logger.CreateDiagnosticLogger("Getting last merged change log changes: {2}", LogType.Definitions, entityType))
-      {
-        // Looks only at public changes up to the current sequence, so changes past it are not
-        // taken as merged.
-        return await _timelineDatabase.GetLastMergedEntitiesBySourceIdAsync(
-          timeline.PublicChangeLogKey,
-          timeline.PublicChangeLog.CurrentChangesUntil.Sequence,
-          entityType,
-          sourceIds.ToArray(),
-          cancellationToken).ConfigureAwait(false);
-      }
+      // The entity source map of the public log points at each entity's latest change.
+      return await _timelineDatabase.GetChangesAsync(timeline, EntitySourceIdMapEntityTypes.GetEntityTypeId(entityType), sourceIds, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<TimelineSubscription[]> GetTimelineSubscriptions(string subscriptionName, CancellationToken cancellationToken)
@@ -100,7 +85,7 @@ namespace Shared.Storage.Timelines
     /// timeline with its old private log pushed onto the undo logs and the merge log as its new
     /// private log, plus up to maxChangeCount of the merged changes.
     /// </summary>
-    private async Task<Tuple<Timeline, Change[]>> GetChanges(Timeline timeline, int maxChangeCount, CancellationToken cancellationToken)
+    private async Task<Tuple<Timeline, Change[]>> MergePrivateAndPublicChangeLogs(Timeline timeline, int maxChangeCount, CancellationToken cancellationToken)
     {
       // Merging reads through these indexes, so each log's indexes must be current up to its
       // committed end; otherwise the merge fails rather than running on stale data.

@@ -8,7 +8,7 @@ namespace Shared.Storage.Timelines
   using ChangeLogs;
   using ChangeLogs.Indexes.EntityKey;
   using ChangeLogs.Indexes.EntityChangeByEntityId;
-  using ChangeLogs.Indexes.EntityReference;
+  using ChangeLogs.Indexes.EntityReferenceCount;
   using ChangeLogs.Schema;
   using CyveTor.Storage;
 
@@ -57,7 +57,7 @@ namespace Shared.Storage.Timelines
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task<bool> ShouldUpdateChangeLogIndices(
+    public async Task<bool> UpdatePublicChangeLogIndexesAsync(
       string publicChangeLogKey,
       ChangeLogSchema schema,
       RandomSequence minExpectedChangeId,
@@ -81,7 +81,7 @@ namespace Shared.Storage.Timelines
         publicChangeLogKey,
         schema,
         minExpectedChangeId,
-        ChangeLogEntityReferenceIndex.Name,
+        ChangeLogEntityReferenceCountIndex.Name,
         cancellationToken).ConfigureAwait(false);
     }
 

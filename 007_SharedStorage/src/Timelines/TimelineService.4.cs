@@ -17,7 +17,7 @@ namespace Shared.Storage.Timelines
         /// stopping at fromSequence or once maxChangeCount changes are found. If maxChangeCount is
         /// zero or less, the loop never runs and the result is empty.
         /// </summary>
-        private async Task<Change[]> GetChangesAsync(string changeLogKey, int fromSequence, int toSequence, int maxChangeCount, CancellationToken cancellationToken)
+        private async Task<Change[]> GetChangesFromEnd(string changeLogKey, int fromSequence, int toSequence, int maxChangeCount, CancellationToken cancellationToken)
         {
             IEnumerable<Change> changeLogRows = Enumerable.Empty<Change>();
             // First window covers the last maxChangeCount sequences, e.g. from=1, to=100, max=10
@@ -70,7 +70,7 @@ namespace Shared.Storage.Timelines
             return toTimeline;
         }
 
-        private async Task<int?> GetEntityIdByEntityKeyAsync(string timelineKey, string entityType, object entityKey, CancellationToken cancellationToken)
+        public async Task<int?> GetEntityIdByEntityKeyAsync(string timelineKey, string entityType, object entityKey, CancellationToken cancellationToken)
         {
             var entityKeyViewItem = await GetEntityKeyViewItemByEntityKeyAsync(timelineKey, entityType, entityKey, cancellationToken).ConfigureAwait(false);
             return entityKeyViewItem?.Item2.EntityId;
@@ -92,7 +92,7 @@ namespace Shared.Storage.Timelines
             return changes.FirstOrDefault();
         }
 
-        private async Task<TimelineChanges> GetChangesAsync(string timelineKey, IEnumerable<RandomSequence> changeIds, CancellationToken cancellationToken)
+        public async Task<TimelineChanges> GetChangesAsync(string timelineKey, IEnumerable<RandomSequence> changeIds, CancellationToken cancellationToken)
         {
             var timeline = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
             AssertTimelineExists(timelineKey, timeline);

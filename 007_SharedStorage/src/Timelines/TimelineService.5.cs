@@ -43,7 +43,7 @@ namespace Shared.Storage.Timelines
 				var newChanges = await _timelineDatabase.GetChangesAsync(
 						cl.ChangeLogKey,
 						from, to, 
-						resultCountLimit: maxChangeCount - changes.Count,
+						maxChangeCount: maxChangeCount - changes.Count,
 						cancellationToken: cancellationToken)
 					.ConfigureAwait(false);
 
@@ -79,6 +79,10 @@ namespace Shared.Storage.Timelines
 			{
 				await addChanges(timeline.PublicChangeLog, fromSequence, toSequence)
 					.ConfigureAwait(false);
+
+				// A private log begun on an empty public log has no base, and its changes follow.
+				if (timeline.PrivateChangeLog != null)
+					await addChanges(timeline.PrivateChangeLog, fromSequence, toSequence).ConfigureAwait(false);
 			}
 
 			return new TimelineChanges(timeline, changes.ToArray());
@@ -100,7 +104,7 @@ namespace Shared.Storage.Timelines
 			var timeline = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 			AssertTimelineExists(timelineKey, timeline);
 
-			return await timeline.GetEntityKeysAsync(_timelineDatabase, entityType, entityIds, cancellationToken)
+			return await _timelineDatabase.GetEntitySourceIdsAsync(timeline.PublicChangeLogKey, entityType, entityIds, cancellationToken)
 				.ConfigureAwait(false);
 		}
 
@@ -111,7 +115,7 @@ namespace Shared.Storage.Timelines
 		/// <param name="entityType"></param>
 		/// <param name="entityKey"></param>
 		/// <param name="cancellationToken"></param>
-		public async Task<Tuple<ChangeLog, EntityKeyViewItem>> GetEntityKeyViewItemByEntityKey(
+		public async Task<Tuple<ChangeLog, EntityKeyViewItem>> GetEntityKeyViewItemByEntityKeyAsync(
 			string timelineKey,
 			string entityType,
 			object entityKey,
@@ -127,7 +131,7 @@ namespace Shared.Storage.Timelines
 			if (timeline.PrivateChangeLog?.ContinuesFrom == null &&
 				timeline.PrivateChangeLog?.CommitedRange == null) // if we have no base changes, and private timeline - simply return published changes
 			{
-				var changeLogEntityKeyIndexItem = await GetEntityKeyViewItemByEntityKeyAsync(
+				var changeLogEntityKeyIndexItem = await GetChangeEntityKeyAsync(
 					timeline.PublicChangeLog,
 					timeline.Schema,
 					entityType,
@@ -142,7 +146,7 @@ namespace Shared.Storage.Timelines
 
 			if (timeline.PrivateChangeLog.CommitedRange != null) // operate with private timeline
 			{
-				var changeLogEntityKeyIndexItem = await GetEntityKeyViewItemByEntityKeyAsync(
+				var changeLogEntityKeyIndexItem = await GetChangeEntityKeyAsync(
 						timeline.PrivateChangeLog, 
 						timeline.Schema,
 						entityType,
@@ -219,55 +223,6 @@ namespace Shared.Storage.Timelines
 			#endregion
 		}
 
-		public async Task<EntityKeyViewItem> GetEntityKeyViewItemByEntityKeyAsync(
-			ChangeLog changeLog,
-			ChangeLogSchema schema,
-			string entityType,
-			object entityKey,
-			CancellationToken cancellationToken)
-		{
-				// When the index can be brought current it is used directly; otherwise the entity
-				// is looked up from its raw changes.
-				if (await _changeLogEntityKeyIndex.TryUpdateAndCheckAvailabilityAsync(
-						changeLog,
-						schema,
-						cancellationToken) // Read latest private change index
-					.ConfigureAwait(false))
-				{
-					return await _changeLogEntityKeyIndex
-						.GetAsync(changeLog.ChangeLogKey, entityType, entityKey, cancellationToken)
-						.ConfigureAwait(false);
-				}
-				else // fall back for case, when entity key index is not available - manually read anchor points for the entity properties
-				{
-					var anchorAttribute = _entityProcessor.GetType(entityType).KeyDefinition;
-					if (anchorAttribute == null)
-						throw new Exception($"Unable to get key attributes for entity {entityType}. Missing [ChangeLogEntityAnchor] on entity type.");
-
-					// Only the first matching anchor change is needed to learn the entity id.
-					var id = (await _timelineDatabase
-							.GetChangesAsync(
-								changeLog.ChangeLogKey, 
-								anchorAttribute.EntityType,
-								entityKeyFilter: entityKey.ToString(), 
-								resultCountLimit: 1,
-								cancellationToken: cancellationToken)
-							.ConfigureAwait(false))
-						.FirstOrDefault()?.Id.Id;
-
-					if (id == null)
-						return null;
-
-					return (await _timelineDatabase
-							.GetLatestEntityKeyViewItemAsync(
-								changeLog.ChangeLogKey, 
-								new[] { $"{anchorAttribute.EntityType}/{id}" },
-								cancellationToken: cancellationToken)
-							.ConfigureAwait(false))
-						.FirstOrDefault();
-			}
-		}
-
 		public async Task RemoveOldTimelineEnvironmentsAsync(
 			Timeline[] timelines,
 			TimelineEnvironment[] timelineEnvironments,
@@ -293,10 +248,7 @@ namespace Shared.Storage.Timelines
 
 			foreach (var environment in oldEnvironments)
 			{
-				// Each environment is deleted from both stores, the first call synchronous and the
-				// second awaited, one environment at a time.
-				_database.DeleteTimelineEnvironment(environment.Environment.EnvironmentId);
-				await _timelineDatabase.DeleteTimelineEnvironmentAsync(
+				await _timelineEnvironmentDatabase.DeleteAsync(
 						environment.Environment.EnvironmentId,
 						cancellationToken)
 					.ConfigureAwait(false);

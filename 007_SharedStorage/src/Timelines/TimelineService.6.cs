@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CyveTor.Storage;
 using CyveTor.Storage.ChangeLogs;
-using CyveTor.Storage.ChangeLogs.Interfaces;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
@@ -18,7 +17,7 @@ namespace Shared.Storage.Timelines
     /// Answers false for a null timeline rather than throwing; otherwise true only when some change
     /// log of the timeline is found holding the ID.
     /// </summary>
-    public async Task<bool> HasChangeAsync(Timeline timeline, RandomSequence changeId, CancellationToken cancellationToken)
+    public async Task<bool> TimelineContainsChangeAsync(Timeline timeline, RandomSequence changeId, CancellationToken cancellationToken)
     {
       if (timeline == null)
         return false;
@@ -41,7 +40,7 @@ namespace Shared.Storage.Timelines
       return await _changeLogEntityKeyIndex.GetAsync(changeLog.ChangeLogKey, entityType, entityKey, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<bool> IsChangeInChangeLogAsync(ChangeLog changeLog, RandomSequence changeId, bool isUndoLog, CancellationToken cancellationToken)
+    private async Task<bool> ChangeLogContainsChangeAsync(ChangeLog changeLog, RandomSequence changeId, bool isUndoLog, CancellationToken cancellationToken)
     {
       // Undo logs store their own IDs, so the ID is mapped first; a null result means the change
       // is not in this log.
@@ -71,7 +70,7 @@ namespace Shared.Storage.Timelines
     /// Trims only from the start of the committed range; the new From must be the first stored ID
     /// at or after it, and the end must stay unchanged.
     /// </summary>
-    private async Task<ChangeLog> DeleteChangesRangeAsync(ChangeLog changeLog, RandomSequenceRange commitedRange, RandomSequence continuesFrom, CancellationToken cancellationToken)
+    private async Task<ChangeLog> SetCommitedRangeAsync(ChangeLog changeLog, RandomSequenceRange commitedRange, RandomSequence continuesFrom, CancellationToken cancellationToken)
     {
       var newChangeLog = changeLog.SetCommitedRange(commitedRange, continuesFrom);
 
@@ -93,7 +92,7 @@ namespace Shared.Storage.Timelines
       return newChangeLog;
     }
 
-    public async Task<Timeline> DeleteChangesAsync(Timeline timeline, Change[] changes, CancellationToken cancellationToken)
+    public async Task<Timeline> RemoveChangesFromPrivateChangeLogAsync(Timeline timeline, Change[] changes, CancellationToken cancellationToken)
     {
       if (changes == null || !changes.Any() || timeline.PrivateChangeLog == null || timeline.PrivateChangeLog.CommitedRange == null)
         return timeline;

@@ -6,27 +6,9 @@ using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Settings.Data;
-using Oblatix.CyveTor.Shared.Diagnostics;
 using CyveTor.Storage;
-using Shared.Storage.Helpers;
-using Shared.Storage.Timelines.Activities;
-using Shared.Storage.Timelines.Attributes;
 using Shared.Storage.Timelines.ChangeLogs;
-using Shared.Storage.Timelines.ChangeLogs.V5;
-using Shared.Storage.Timelines.Data;
-using Shared.Storage.Timelines.Databases;
 using Shared.Storage.Timelines.Diagnostics;
-using Shared.Storage.Timelines.EntitySourceMaps;
-using Shared.Storage.Timelines.EntitySourceMaps.V5;
-using Shared.Storage.Timelines.OpenChangeLogs;
-using Shared.Storage.Timelines.OpenChangeLogs.V5;
-using Shared.Storage.Timelines.Schema;
-using Shared.Storage.Timelines.Schema.Data;
-using TrackerProductivityMapEntry = Shared.Storage.Timelines.Data.TrackerProductivityMapEntry;
-using CategorizationMapEntry = Shared.Storage.Timelines.Data.CategorizationMapEntry;
-using ReactiveExtensions = CyveTor.Storage.ReactiveExtensions;
-using Oblatix.CyveTor.Shared.ProtocolVersion.Api;
 
 namespace Shared.Storage.Timelines
 {

@@ -22,9 +22,11 @@ namespace Shared.Storage.Timesheets
 
         public RandomSequence Timestamp { get; set; }
 
+        public int DateRangeType { get; set; }
         public string From { get; set; }
         public string To { get; set; }
         public string Name { get; set; }
+        public string NameTranslationKey { get; set; }
         public int UserType { get; set; }
         public int DataFrom { get; set; }
         public string DataFromIds { get; set; }
@@ -32,6 +34,8 @@ namespace Shared.Storage.Timesheets
         public int TotalBy { get; set; }
         public string GroupBy { get; set; }
         public bool IncludeNotes { get; set; }
+        public bool HideZeroResultColumns { get; set; }
+        public bool UseDecimalFormat { get; set; }
         public bool EnableRounding { get; set; }
         public bool NeverRoundToZero { get; set; }
         public int RoundAccuracy { get; set; }

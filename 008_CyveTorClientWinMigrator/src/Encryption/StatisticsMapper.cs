@@ -30,11 +30,11 @@ namespace Encryption {
 			topTypes = types;
 		}
 		public static StatisticsGroupDto[] MigrateStatisticsGroups(SourceDatabaseReader reader, CancellationToken cancellationToken) {
-			SourceDbStatisticsGroup[] statisticsGroups = reader.GetStatisticsGroups(cancellationToken).ToArray();
-			SourceDbStatistics[] statistics = reader.GetStatistics(cancellationToken).ToArray();
-			SourceDbTopStatistics[] topStatistics = reader.GetTopStatistics(cancellationToken).ToArray();
-			SourceDbGroupStatistics[] groupStatistics = reader.GetGroupStatistics(cancellationToken).ToArray();
-			SourceDbGroupStatisticsGroup[] groupStatisticsGroups = reader.GetGroupStatisticsGroup(cancellationToken).ToArray();
+			SourceDbStatisticsGroup[] statisticsGroups = reader.EnumerateMainStatisticsGroups(cancellationToken).ToArray();
+			SourceDbStatistics[] statistics = reader.EnumerateStatistics(cancellationToken).ToArray();
+			SourceDbTopStatistics[] topStatistics = reader.EnumerateTopStatistics(cancellationToken).ToArray();
+			SourceDbGroupStatistics[] groupStatistics = reader.EnumerateGroupStats(cancellationToken).ToArray();
+			SourceDbGroupStatisticsGroup[] groupStatisticsGroups = reader.EnumerateStatisticsGroups(cancellationToken).ToArray();
 			SourceTimeline[] timelines = reader.GetTimelines(cancellationToken).ToArray();
 			List<StatisticsGroupDto> result = new List<StatisticsGroupDto>();
 			for (Int32 index = 0; index < statisticsGroups.Length; index++) {

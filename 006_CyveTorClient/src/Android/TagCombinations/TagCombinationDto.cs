@@ -1,4 +1,4 @@
-namespace CyveTor.Client.Android.TagCombinations
+namespace CyveTor.Client.TagCombinations
 {
   /// <summary>
   /// Transfer form of TagCombination; the tag array is shared by reference in both directions, not

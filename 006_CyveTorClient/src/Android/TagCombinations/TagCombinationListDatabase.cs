@@ -8,7 +8,7 @@ using Oblatix.CyveTor.Shared.Tags;
 using CyveTor.Storage;
 using Shared.Storage.DocumentDb;
 
-namespace CyveTor.Client.Android.TagCombinations
+namespace CyveTor.Client.TagCombinations
 {
     /// <summary>
     /// Stores the one allowed tag combination list as a single document and publishes events so the

@@ -53,7 +53,7 @@ namespace CyveTor.Client.Storage.Synchronization
 			var remoteState = await remote.GetTimelineStateAsync(timeline.TimelineKey, cancellationToken).ConfigureAwait(false);
 			// A remote copy using an older update protocol is deleted only when settings ask for
 			// it; otherwise it is kept as is.
-			if (remoteState != null && remoteState.UpdateProtocol != TimelineUpdateProtocol.Version2 && _appSettingsSnapshot.GetLegacyServerTimelineAction() == LegacyServerTimelineAction.Delete)
+			if (remoteState != null && remoteState.UpdateProtocol != TimelineUpdateProtocol.Changes && _appSettingsSnapshot.GetLegacyServerTimelineAction() == LegacyServerTimelineAction.Delete)
 			{
 				await remote.DeleteTimelineAsync(timeline.TimelineKey, cancellationToken).ConfigureAwait(false);
 				remoteState = null;

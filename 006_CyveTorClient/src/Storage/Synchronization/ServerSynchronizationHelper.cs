@@ -9,7 +9,7 @@ namespace CyveTor.Client.Storage.Synchronization
 		/// Key is the server id and entity key separated by a semicolon; with no entity key, the
 		/// entity type's name is used instead.
 		/// </summary>
-		public static string GetSynchronizationEntityKey(string serverId, SynchronizationEntityType entityType, string entityKey)
+		public static string GetSynchronizationEntityKey(string serverId, SynchronizationEntityType entityType, string entityKey = null)
 		{
 			if (entityType == SynchronizationEntityType.Timeline)
 			{

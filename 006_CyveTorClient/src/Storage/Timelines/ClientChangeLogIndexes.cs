@@ -8,15 +8,15 @@ namespace CyveTor.Client.Storage.Timelines
 	public static class ClientChangeLogIndexes
 	{
 		/// <summary>
-		/// Client logs keep only the entity key index in real time, while snapshot and skeleton
-		/// logs keep none.
+		/// Private logs keep only the entity key index in real time, while merge and undo logs
+		/// keep none.
 		/// </summary>
 		private static readonly Dictionary<ChangeLogType, string[]> AllRealTime = new Dictionary<ChangeLogType, string[]>
 		{
-			[ChangeLogType.Server] = ChangeLogIndexes.GetAllValid(ChangeLogType.Server),
-			[ChangeLogType.Client] = new[] { ChangeLogEntityKeyIndex.Name },
-			[ChangeLogType.Snapshot] = new string[0],
-			[ChangeLogType.Skeleton] = new string[0],
+			[ChangeLogType.Public] = ChangeLogIndexes.GetAllValid(ChangeLogType.Public),
+			[ChangeLogType.Private] = new[] { ChangeLogEntityKeyIndex.Name },
+			[ChangeLogType.Merge] = new string[0],
+			[ChangeLogType.Undo] = new string[0],
 		};
 
 		/// <summary>

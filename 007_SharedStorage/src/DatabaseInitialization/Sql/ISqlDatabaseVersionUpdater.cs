@@ -9,7 +9,7 @@ namespace Shared.Storage.DatabaseInitialization.Sql
 	/// <summary>
 	/// Writes a version row for the named database and returns it.
 	/// </summary>
-	public delegate DatabaseVersionRow SetDatabaseVersion(IDatabaseQueryable queryable, string databaseName, Version version, string details, RandomSequence currentTimestamp);
+	public delegate DatabaseVersionRow SetDatabaseVersion(IDatabaseQueryable queryable, string databaseName, Version version, string details = null, RandomSequence currentTimestamp = null);
 
 	/// <summary>
 	/// One upgrade step to a fixed version, optionally with a patch.

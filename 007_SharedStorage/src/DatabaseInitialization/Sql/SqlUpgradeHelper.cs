@@ -29,7 +29,7 @@ namespace Shared.Storage.DatabaseInitialization.Sql
             return latestVersionRow.Version < updaters.Last().Version
                    || updaters.Any(u => lastUseVersion != null && u.Version > lastUseVersion && u.ContainsPatch)
                        ? DatabaseVersionCheckResult.UpgradeNeeded
-                       : DatabaseVersionCheckResult.Ok;
+                       : DatabaseVersionCheckResult.UpgradeNotNeeded;
         }
 
         public static ISqlDatabaseVersionUpdater[] GetUpgraders(DatabaseVersionRow latestVersionRow, DatabaseLastUseRow lastUseRow, ISqlDatabaseVersionUpdater[] updaters)

@@ -38,12 +38,13 @@ namespace Shared.Storage.Reporting.Sql
         DbTable GroupTable { get; }
 
         /// <summary>
-        /// Takes parameter names for group ids and for group key hashes, so groups can be found by
-        /// either.
+        /// Takes parameter names for group ids, group key hashes and folder ids, so groups can be found
+        /// by any of them.
         /// </summary>
         string GetGroupsSql(
             IEnumerable<string> groupIdParameters,
-            IEnumerable<string> groupKeyHashParameters);
+            IEnumerable<string> groupKeyHashParameters,
+            IEnumerable<string> folderIdParameters);
 
         string UpdateGroupSql();
 

@@ -4,15 +4,11 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CyveTor.Shared.Reporting;
-using CyveTor.Shared.Utilities;
+using Oblatix.CyveTor.Shared.Helpers;
 using CyveTor.Storage;
-using Shared.Reactive;
 using Shared.Storage.DocumentCaching;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.Databases;
-using Shared.Storage.Reporting.Abstraction;
-using Shared.Storage.Utilities;
 
 namespace Shared.Storage.Reporting.Sql
 {
@@ -34,7 +30,7 @@ namespace Shared.Storage.Reporting.Sql
 			// need no body fields.
 			_documentDatabase.Configure<ReportDto>(DocumentConfiguration.Create<ReportDto>()
 																 .SetDocumentType("Report")
-																 .SetId(r => r.ReportId, autoGenerateId: false)
+																 .SetId(r => r.ReportId, serialize: false)
 																 .DoNotSerialize(r => r.ReportId)
 																 .SetIndex(r => r.ReportName)
 																 .SetComputedKey((ReportDto r) => ReportDto.GetComputedKey(r.ReportName, r.TimelinePublishKey))
@@ -72,7 +68,7 @@ namespace Shared.Storage.Reporting.Sql
 
 		public async Task<SqlReport> GetReportAsync(IDatabaseQueryable queryable, string reportName, string timelinePublishKey, CancellationToken cancellationToken)
 		{
-			var query = DocumentQuery.All.WithIndex(reportName).SerializeAsProperty(r => r.TimelinePublishKey, timelinePublishKey).Limit(1);
+			var query = DocumentQuery.All.WithKeys(ReportDto.GetComputedKey(reportName, timelinePublishKey));
 			var reports = await this.GetReportsAsync(queryable, query, cancellationToken).ConfigureAwait(false);
 			// Only the first matching report is fetched; if it is marked for deletion, the result
 			// is null.
@@ -86,14 +82,14 @@ namespace Shared.Storage.Reporting.Sql
 			ReportDto reportDto;
 			if (report == null)
 			{
-				reportDto = await this._documentDatabase.InsertAsync(transaction,
+				reportDto = await this._documentDatabase.CreateAsync(transaction,
 																	 new ReportDto
 																		{
 																			ReportName = reportName,
 																			TimelineKey = timelineKey,
 																			TimelinePublishKey = timelinePublishKey,
-																			SubscriptionKey1 = subscriptionKey,
-																			SubscriptionPosition1 = newSubscriptionPosition.Format()
+																			SubscriptionKey = subscriptionKey,
+																			SubscriptionPosition = newSubscriptionPosition.Format()
 																		}, cancellationToken)
 												  .ConfigureAwait(false);
 			}
@@ -108,31 +104,19 @@ namespace Shared.Storage.Reporting.Sql
 																			ReportName = report.Report.ReportName,
 																			TimelineKey = report.Report.TimelineKey,
 																			TimelinePublishKey = report.Report.TimelinePublishKey,
-																			Timestamp = report.Report.Timestamp,
+																			Timestamp = report.Report.Timestamp.Format(),
 																			UpdatedUtcTime = report.Report.UpdatedUtcTime,
-																			TimelineUpdatedTimeInUtcTicks = report.Report.TimelineUpdatedTimeInUtcTicks,
-																			SubscriptionKey1 = subscriptionKey,
-																			SubscriptionPosition1 = newSubscriptionPosition.Format(),
-																			Bitmap = report.Bitmap,
-																			HoursByTags = report.HoursByTags,
-																			HoursByTagsAndTitles = report.HoursByTagsAndTitles,
-																			TimelineRules = report.TimelineRules,
-																			Tags = report.Tags,
-																			TimelineFileLocation = report.Report.TimelineFileLocation,
-																			OldHoursByTags = report.OldHoursByTags,
-																			OldHoursByTagsAndTitles = report.OldHoursByTagsAndTitles,
-																			TimelineCreationTimeInUtcTicks = report.Report.TimelineCreationTimeInUtcTicks,
-																			UserName = "",
-																			Description = ""
+																			SubscriptionKey = subscriptionKey,
+																			SubscriptionPosition = newSubscriptionPosition.Format(),
 																		}, cancellationToken)
 												  .ConfigureAwait(false);
 			}
             var reportAfterSave = SqlReport.CreateFromDto(reportDto);
 			// The cache update and the saved notification wait until commit, so a rolled-back save
 			// leaves neither the cache nor subscribers seeing the new report.
-			transaction.Committed(() => 
+			transaction.ExecuteAfterCommit(() => 
 				{
-					this._reportCache.Update(reportAfterSave);
+					this._reportCache.Update(reportAfterSave, null);
 					// The previous report is null when this call inserted the report, so
 					// subscribers can tell an insert from an update.
 					this._reportSavedObserver.OnNext(new ReportSaved(report?.Report, reportAfterSave.Report));
@@ -152,27 +136,15 @@ namespace Shared.Storage.Reporting.Sql
 																	ReportName = report.Report.ReportName,
 																	TimelineKey = report.Report.TimelineKey,
 																	TimelinePublishKey = report.Report.TimelinePublishKey,
-																	Timestamp = report.Report.Timestamp,
-																	TimelineUpdatedTimeInUtcTicks = report.Report.TimelineUpdatedTimeInUtcTicks,
-																	TimelineCreationTimeInUtcTicks = report.Report.TimelineCreationTimeInUtcTicks,
-																	TimelineFileLocation = report.Report.TimelineFileLocation,
+																	Timestamp = report.Report.Timestamp.Format(),
 
-																	Bitmap = report.Bitmap,
-																	HoursByTags = report.HoursByTags,
-																	HoursByTagsAndTitles = report.HoursByTagsAndTitles,
-																	TimelineRules = report.TimelineRules,
-																	Tags = report.Tags,
 
-																	OldHoursByTags = report.OldHoursByTags,
-																	OldHoursByTagsAndTitles = report.OldHoursByTagsAndTitles,
-																	MarkedForDeletion = "1",
-																	UserName = "",
-																	Description = ""
+																	MarkedForDeletion = true,
 																}, cancellationToken)
 														.ConfigureAwait(false);
-			transaction.Committed(() => 
+			transaction.ExecuteAfterCommit(() => 
 				{
-					this._reportCache.Update(SqlReport.CreateFromDto(reportDto));
+					this._reportCache.Update(SqlReport.CreateFromDto(reportDto), null);
 					// A null new report in the notification signals that the report was marked
 					// deleted.
 					this._reportSavedObserver.OnNext(new ReportSaved(report.Report, null));
@@ -184,8 +156,8 @@ namespace Shared.Storage.Reporting.Sql
 		public async Task DeleteReportAsync(IDatabaseTransaction transaction, string reportName, string timelinePublishKey, RandomSequence timestamp, CancellationToken cancellationToken)
 		{	
 			var report = await this.GetReportAsync(transaction, reportName, timelinePublishKey, timestamp, cancellationToken).ConfigureAwait(false);
-			await this._documentDatabase.DeleteAsync(transaction, report.ReportId, cancellationToken).ConfigureAwait(false);
-			transaction.Committed(() => 
+			await this._documentDatabase.DeleteAsync<ReportDto>(transaction, DocumentQuery.All.WithIds(report.ReportId.ToString()), cancellationToken).ConfigureAwait(false);
+			transaction.ExecuteAfterCommit(() => 
 			{
 				// The cache entry is removed only after commit, so a rolled-back delete keeps the
 				// cached report.
@@ -198,7 +170,7 @@ namespace Shared.Storage.Reporting.Sql
 			var timelinePublishKeyHashSet = new HashSet<string>(timelinePublishKeys);
 			// Cached entries are used only when no maximum age is given or the entry is no older
 			// than it; the remaining keys are read from the database.
-			var reportByTimelinePublishKey = this._reportCache.Values.Where(t => (!maxCacheAge.HasValue || (maxCacheAge.HasValue && t.Age <= maxCacheAge.Value)) && timelinePublishKeyHashSet.Contains(t.Document.Report.TimelinePublishKey))
+			var reportByTimelinePublishKey = this._reportCache.GetAllEntries().Where(t => (!maxCacheAge.HasValue || (maxCacheAge.HasValue && t.Age <= maxCacheAge.Value)) && timelinePublishKeyHashSet.Contains(t.Document.Report.TimelinePublishKey))
 																	 .ToDictionary(t => t.Document.Report.TimelinePublishKey, t => t.Document);
 
 			var computedKeys = timelinePublishKeys.Where(k => !reportByTimelinePublishKey.ContainsKey(k))
@@ -207,7 +179,7 @@ namespace Shared.Storage.Reporting.Sql
 
 			// Computed keys are queried in batches of 100; Add throws if two reports share a
 			// publish key.
-			foreach (var timelinePublishKeysBatch in computedKeys.Split(100))
+			foreach (var timelinePublishKeysBatch in computedKeys.Batch(100))
 			{
 				var query = DocumentQuery.All.WithKeys(timelinePublishKeysBatch);
 				var reports = await this.GetReportsAsync(connection, query, cancellationToken).ConfigureAwait(false);
@@ -227,7 +199,7 @@ namespace Shared.Storage.Reporting.Sql
 
 		private async Task<SqlReport> GetReportAsync(IDatabaseTransaction transaction, string reportName, string timelinePublishKey, RandomSequence timestamp, CancellationToken cancellationToken)
 		{
-			var query = DocumentQuery.All.WithIndex(reportName).SerializeAsProperty(r => r.TimelinePublishKey, timelinePublishKey);
+			var query = DocumentQuery.All.WithKeys(ReportDto.GetComputedKey(reportName, timelinePublishKey));
 			// The query filters by publish key, and the result is checked again by exact key
 			// comparison before the first match is taken.
 			var report = (await this.GetReportsAsync(transaction, query, cancellationToken).ConfigureAwait(false)).FirstOrDefault(r => r.Report.TimelinePublishKey == timelinePublishKey);
@@ -243,7 +215,7 @@ namespace Shared.Storage.Reporting.Sql
 
 		private async Task<SqlReport[]> GetReportsAsync(IDatabaseQueryable queryable, DocumentQuery query, CancellationToken cancellationToken)
 		{	
-			var metadata = await this._documentDatabase.GetMetadataAsync(queryable, query, cancellationToken).ConfigureAwait(false);
+			var metadata = await this._documentDatabase.GetMetadataAsync<ReportDto>(queryable, query, cancellationToken).ConfigureAwait(false);
 
 			// A cached report is reused only when its timestamp equals the stored one or has a
 			// higher sequence, so a newer write kept in the cache is never replaced by an older
@@ -263,9 +235,9 @@ namespace Shared.Storage.Reporting.Sql
 
 			// Ids are fetched in batches of 100, so 250 stale reports take three GetByIdsAsync
 			// calls (100, 100, 50).
-			foreach (var reportIdBatch in reportIdsToLoad.Split(100))
+			foreach (var reportIdBatch in reportIdsToLoad.Batch(100))
 			{
-				var reports = (await this._documentDatabase.GetByIdsAsync<ReportDto>(queryable, reportIdBatch, cancellationToken))
+				var reports = (await this._documentDatabase.GetAsync<ReportDto>(queryable, DocumentQuery.All.WithIds(reportIdBatch), cancellationToken))
 							  .Select(SqlReport.CreateFromDto)
 							  .ToArray();
 				foreach (var r in reports)
@@ -276,7 +248,7 @@ namespace Shared.Storage.Reporting.Sql
 					// committed.
 					if (queryable is IDatabaseConnection)
 					{
-						this._reportCache.Update(r);
+						this._reportCache.Update(r, null);
 					}
 				}
 			}

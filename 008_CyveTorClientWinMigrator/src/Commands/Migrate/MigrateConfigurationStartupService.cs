@@ -85,7 +85,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
             using (Profiler.Task(nameof(MigrateConfigurationStartupService) + ".CopyDatabaseFile"))
             {
                 var fileSize = new FileInfo(_sourceFilePath).Length;
-                var reporter = _progressReport.GetReporter(fileSize, estimatedTotalSeconds: 3);
+                var reporter = _progressReport.GetReporter(fileSize, totalPct: 3);
 
                 if(Directory.Exists(snapshot.TempDir()) == false)
                 {

@@ -9,14 +9,12 @@ using Oblatix.CyveTor.Shared.StartupServices;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Core;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Target.DataMapping;
-using CyveTor.Client.Win.Migrator.Commands.Migrate.Target.LocaleDb;
-using CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Settings;
 using CyveTor.Client.Win.Migrator.Infrastructure;
 using CyveTor.Client.Win.Migrator.Infrastructure.ConsoleWriting;
 using Newtonsoft.Json;
 using Shared.Storage.Databases;
-using Shared.Storage.Files;
 using Shared.Storage.Timelines.ChangeLogs;
+using Oblatix.CyveTor.Shared.Helpers;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 {
@@ -27,7 +25,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 		#region Private methods
 		/// <summary>
 		/// Turns the queued changes into content rows and change rows inside the given transaction.
-		/// Returns the last content number used and how many non-Same changes were written.
+		/// Returns the last content number used and how many changes were written.
 		/// </summary>
 		private async Task<Tuple<int, int>> StoreChanges(ConcurrentQueue<Change> changes, 
 			int contentFrom,
@@ -77,8 +75,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 				await targetCoreDatabase.CreateChangeRowAsync(transaction, encryptionKey, processing.Changes.Last().ChangeId.Sequence, contentCount, cancellationToken)
 					.ConfigureAwait(false);
 
-				// Same changes are stored but not counted.
-				changeCount += processing.Changes.Count(c => c.Type != ChangeType.Same);
+				changeCount += processing.Changes.Length;
 			}
 
 			return Tuple.Create(contentCount, changeCount);

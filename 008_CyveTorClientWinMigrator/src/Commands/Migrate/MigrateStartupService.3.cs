@@ -8,7 +8,7 @@ using Oblatix.CyveTor.Shared.StartupServices;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Core;
 using CyveTor.Client.Win.Migrator.Infrastructure.ConsoleWriting;
-using CyveTor.Client.Win.Migrator.Infrastructure.ConsoleWriting.ConsoleEntry;
+using static CyveTor.Client.Win.Migrator.Infrastructure.ConsoleWriting.ConsoleEntry;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
@@ -34,7 +34,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
             if (sourceGroupListIds.Any())
             {
                 // Add throws if the reader returns the same id twice.
-                sourceDatabaseReader.GetGroupLists(sourceGroupListIds, cancellationToken).Each(
+                sourceDatabaseReader.EnumerateGroups(sourceGroupListIds, cancellationToken).Each(
                     groupList => sourceGroupLists.Add(groupList.GroupListId, groupList));
 
                 // Ids the reader did not return are reported but not fatal. Activities using them

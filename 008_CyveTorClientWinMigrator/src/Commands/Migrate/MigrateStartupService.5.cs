@@ -7,21 +7,16 @@ using Autofac;
 using Encryption;
 using Oblatix.CyveTor.Shared.DeviceInformation;
 using Oblatix.CyveTor.Shared.Profiling;
-using Oblatix.CyveTor.Shared.Runtime;
 using Oblatix.CyveTor.Shared.StartupServices;
 using Oblatix.CyveTor.Shared.SystemInformation;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Core;
 using CyveTor.Client.Win.Migrator.Infrastructure.ConsoleWriting;
-using CyveTor.Client.Win.Migrator.Infrastructure.Tasks;
-using Shared.Storage.ConnectionStrings;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
-using Shared.Storage.Timelines.ChangeLogs.Parsing;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
-using Shared.Storage.Timelines.TimelineDatabases;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 {
@@ -63,8 +58,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                     // key and a null created timeline in the result.
                     if (sourceTimeline.SourceTypeName == "UsersTimeline")
                     {
-                        var newTimelineKey = $"client/{sourceSystemEnvironment.EnvironmentId}/{sourceTimeline.TimelineId}";
-                        var changeLogSchema = ChangeLogSchemas.All.FirstOrDefault(x => x.TimelineType.FullName == sourceTimeline.TypeName);
+                        var newTimelineKey = $"client-{sourceSystemEnvironment.EnvironmentId}-{sourceTimeline.TimelineId}";
+                        var changeLogSchema = ChangeLogSchemas.All.FirstOrDefault(x => x.Type.Name == sourceTimeline.TypeName);
                         // A users timeline whose type has no matching change-log schema stops the
                         // whole migration here, before its transaction starts.
                         if (changeLogSchema == null)

@@ -1,17 +1,14 @@
 using Autofac;
-using Oblatix.CyveTor.Shared.Commands;
-using Oblatix.CyveTor.Shared.Exceptions;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.StartupServices;
-using Oblatix.CyveTor.Shared.Storage.Settings;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source;
-using CyveTor.Client.Win.Migrator.Framework.Timelines;
 using CyveTor.Storage;
 using Shared.Storage.Databases.Sql.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
-using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey.Extensions;
+using Shared.Storage.Databases;
+using Shared.Storage.Timelines;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -26,7 +23,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
     {
         /// <summary>
         /// Returns null when ChangeIndex is 0; otherwise returns the updated change log and the key
-        /// items of every change with Version 1, in the order the changes were produced.
+        /// items of every change but activities, in the order the changes were produced.
         /// </summary>
         public async Task<Tuple<ChangeLog, EntityKeyItem[]>> MigrateApplySourceActivitiesAsync(Timeline Timeline, IDatabaseTransaction Transaction, SourceTimeline Source, Dictionary<int, int> TimelineIdMap, int ChangeIndex, int EntityCount, CancellationToken CancelToken)
         {
@@ -54,13 +51,9 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 int LastChangeId = 0;
                 int TotalChanges = 0;
                 List<EntityKeyItem> EntityKeys = new List<EntityKeyItem>();
-                Action<Change> OnChange = delegate (Change c)
-                {
-                    if (c.Version == 1)
-                    {
-                        EntityKeys.Add(new EntityKeyItem(c.EntityId, c.IdValue));
-                    }
-                };
+                ChangeCollector Collector = new ChangeCollector { PendingChanges = PendingChanges, EntityKeys = EntityKeys, ChangeLogStore = ChangeLogStore, ReportProgress = ReportProgress,
+                    RunContext = new MigrationRunContext { Timeline = Timeline, Transaction = Transaction, CancelToken = CancelToken, Service = this } };
+                Action<Change> OnChange = Collector.CollectChange;
                 // These maps are shared with the folder and activity steps that follow, so ids
                 // assigned here are reused by later changes rather than assigned again.
                 Change[] sourceChanges = this.GetChanges(Source.TypeName, Timeline.Schema, IdMap, ActivityIdMap, NameById, IdByName, CancelToken);
@@ -101,7 +94,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 Task copyTask = null;
                 try
                 {
-                    foreach (SourceActivity[] batch in this.sourceDatabaseReader.GetActivities(Source.TimelineId, CancelToken).Batch(2000))
+                    foreach (SourceActivity[] batch in this.sourceDatabaseReader.EnumerateActivities(Source.TimelineId, CancelToken).Batch(2000))
                     {
                         // The reading scope only covers the time spent fetching a batch, so it is
                         // closed once the batch has arrived and reopened after the next write has
@@ -131,7 +124,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                                 await copyTask.ConfigureAwait(false);
                             }
                         }
-                        copyTask = Task.Run(() => this.DequeueMigratePrivateTimelinePersistWorker(PendingChanges), CancelToken);
+                        copyTask = Task.Run(() => Collector.CopyChangesAsync(), CancelToken);
                         ActivityScope = Profiler.Task(StringResources.ReadString(7070), null);
                     }
                 }
@@ -150,14 +143,15 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 }
                 using (Profiler.Task(StringResources.ReadString(7157), null))
                 {
-                    LastChangeId = (await this.WriteChangesAsync(Transaction, PendingChanges, LastChangeId, ChangeLogStore.ContentSize, ChangeLogStore.ChangeLog.ChangeLogKey, true, CancelToken).ConfigureAwait(false)).Item1;
+                    LastChangeId = (await this.WriteChangesAsync(Transaction, PendingChanges, Collector.LastChangeId, ChangeLogStore.ContentSize, ChangeLogStore.ChangeLog.ChangeLogKey, true, CancelToken).ConfigureAwait(false)).Item1;
                 }
                 ReportProgress(ChangeIndex);
                 // KeySequence stays null only when no step produced any change, and in that case
                 // the committed range and entity id are left as they were.
                 if (KeySequence != null)
                 {
-                    SqlChangeLog arg = new SqlChangeLog(ChangeLogStore.ChangeLog.SetCommitedRange(KeySequence, IdSequence, null).SetEntityId(RetryCount), ChangeLogStore.ContentSize);
+                    ChangeLog changeLog = ChangeLogStore.ChangeLog;
+                    SqlChangeLog arg = new SqlChangeLog(ChangeLog.CreateFromValues(changeLog.ChangeLogKey, new RandomSequenceRange(KeySequence, IdSequence), changeLog.ContinuesFrom, RetryCount, changeLog.ChangeLogLockKey, changeLog.Timestamp), ChangeLogStore.ContentSize);
                     ChangeLogStore = await this.targetCoreDatabase.UpdateChangeLogAsync(Transaction, arg, CancelToken).ConfigureAwait(false);
                 }
                 // The sequence is stored only when the write reported a positive last change id.

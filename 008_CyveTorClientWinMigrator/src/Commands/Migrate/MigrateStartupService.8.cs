@@ -4,7 +4,7 @@ using Encryption;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.StartupServices;
 using CyveTor.Client.Win.Migrator.Infrastructure.ConsoleWriting;
-using CyveTor.Client.Win.Migrator.Infrastructure.ConsoleWriting.ConsoleEntry;
+using static CyveTor.Client.Win.Migrator.Infrastructure.ConsoleWriting.ConsoleEntry;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 {
@@ -17,10 +17,9 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
         /// </summary>
         private async Task RunMigrationStepsAsync(MigrationInfo migrationInfo, CancellationToken cancellationToken)
         {
-            // Settings go first and are the only step besides timesheets that receives
-            // migrationInfo.
+            // Settings go first; recent searches and timesheets also need migrationInfo.
             await MigrateSettingsAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
-            await MigrateRecentSearchesAsync(cancellationToken).ConfigureAwait(false);
+            await SaveRecentSearchesAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
             await MigrateStatisticsAsync(cancellationToken).ConfigureAwait(false);
             await MigrateTimesheetsAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
             await MigrateLastActiveTagAsync(cancellationToken).ConfigureAwait(false);

@@ -84,6 +84,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
             this.tagSourceInstanceDatabase = tagSourceInstanceDatabase;
             this.tagCombinationListDatabase = tagCombinationListDatabase;
             this.passwordEncryptor = passwordEncryptor;
+            this.storageUserPassword = configuration.DatabasePassword;
             // The connection string is read from a snapshot of the app settings taken at
             // construction, so every later step writes to the database that was current at that
             // moment.

@@ -44,6 +44,11 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 		{
 			get { return this.sourceTimelineIdToTargetTimelineMap; }
 		}
+
+		/// <summary>
+		/// The primary server is the one whose password is this one.
+		/// </summary>
+		public string StorageUserPassword { get; set; }
 		#endregion
 
 

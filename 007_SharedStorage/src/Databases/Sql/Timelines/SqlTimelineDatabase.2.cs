@@ -10,6 +10,7 @@ using Oblatix.CyveTor.Shared.Helpers;
 using CyveTor.Storage;
 using Shared.Storage.Databases.Sql.Timelines.Dto;
 using Shared.Storage.DocumentDb;
+using Shared.Storage.Entities;
 using Shared.Storage.Timelines;
 
 namespace Shared.Storage.Databases.Sql.Timelines

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Shared.Storage.Databases;
 using Shared.Storage.Reporting.CommonQueries;
-using Shared.Storage.Reporting.ExtraProperties;
 using Shared.Storage.Reporting.ReportQueries;
 
 namespace Shared.Storage.Reporting.ActivityReport.Sql {
@@ -26,10 +25,13 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql {
 		string DeleteActivitySql();
 		string CollectActivityGarbageSql();
 		string GetActivitySql();
-		string GetActivitiesSql([NotNull] IEnumerable<string> reportIdParameters);
+		string GetActivitiesSql([NotNull] IEnumerable<string> reportIdParameters, DateTime? fromTime, DateTime? toTime, bool? orderAscending);
+		string GetActivitiesByIdsSql([NotNull] IEnumerable<string> activityIdParameters);
+		string GetActivitiesByGroupIdsSql([NotNull] IEnumerable<string> groupIdParameters);
+		string DeleteActivityTimeByHourSql(int? queryIndex);
 
-		string GetActiveTimeActivitiesSql([NotNull] IEnumerable<string> reportIdParameters);
-		string GetFirstLastActivitiesFromComputerUsageSql([NotNull] IEnumerable<string> reportIdParameters);
+		string GetActiveTimeActivitiesSql([NotNull] IEnumerable<string> reportIdParameters, DateTime fromTime, DateTime toTime);
+		string GetFirstLastActivitiesSql([NotNull] IEnumerable<string> reportIdParameters, bool onlyActive);
 		/// <summary>
 		/// Inverse selects activities without the given tags instead of with them.
 		/// </summary>
@@ -88,7 +90,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql {
 		string CollectTimeGarbageSql(ActivityReportTimeTableRule timeTableRule, byte reportGroupType);
 
 		[NotNull]
-		string GetCommonGroupListSql();
+		string GetCommonGroupListSql([NotNull] IEnumerable<string> keyStartParameters);
 		[NotNull]
 		string GetCommonGroupListSql([NotNull] IEnumerable<int> commonIds);
 

@@ -9,8 +9,6 @@ using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Json;
 using Shared.Storage.Databases;
-using Shared.Storage.Extensions;
-using Shared.Storage.Historian.Sql;
 using Shared.Storage.Reporting.Sql;
 
 namespace Shared.Storage.Reporting.ActivityReport.Sql
@@ -78,22 +76,6 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
 
 
         #region GetReportId
-
-        private async Task<int?> GetReportIdAsync(IDatabaseConnection connection, string timelinePublishKey, CancellationToken cancellationToken)
-        {
-            Dictionary<string, int> map = await _reportingDatabase.GetReportIdsByTimelinePublishKeysAsync(connection, ReportName, new[] { timelinePublishKey }, null, cancellationToken).ConfigureAwait(false);
-            // Null means no report of this kind is stored for the key.
-            return map.TryGetValue(timelinePublishKey, out int value) ? value : (int?) null;
-        }
-
-        private async Task<int[]> GetReportIdsAsync(IDatabaseConnection connection, string[] timelinePublishKeys, CancellationToken cancellationToken)
-        {
-            Dictionary<string, int> map = await _reportingDatabase.GetReportIdsByTimelinePublishKeysAsync(connection, ReportName, timelinePublishKeys, null, cancellationToken).ConfigureAwait(false);
-            // Keeps only keys that resolved to a report, in the order of timelinePublishKeys, so
-            // the result may be shorter than the input and no longer lines up with it by index.
-            // Duplicate keys yield duplicate ids.
-            return timelinePublishKeys.Select(x => map.TryGetValue(x, out int value) ? value : (int?) null).Where(x => x != null).Cast<int>().ToArray();
-        }
 
         private Task<Dictionary<int, string>> GetTimelinePublishKeysByReportIdsAsync(IDatabaseConnection connection, string[] timelinePublishKeys, CancellationToken cancellationToken)
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Shared.Storage.Databases;
-using Shared.Storage.Tables;
 
 namespace Shared.Storage.Reporting.CategoryReporting.Sql
 {

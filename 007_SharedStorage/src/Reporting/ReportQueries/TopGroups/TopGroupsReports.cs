@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -5,6 +6,7 @@ using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Tags;
 using Shared.Storage.Reporting.ActivityReport;
+using Shared.Storage.Reporting.ActivityReport.Sql;
 using Shared.Storage.Reporting.CommonQueries;
 
 namespace Shared.Storage.Reporting.ReportQueries.TopGroups
@@ -18,6 +20,34 @@ namespace Shared.Storage.Reporting.ReportQueries.TopGroups
         {
             _commonReportingQueries = commonReportingQueries;
             _activityReportDatabase = activityReportDatabase;
+        }
+
+        /// <summary>
+        /// Groups ranked by hours, largest first; tag reports rank tag combinations, so each tagged
+        /// second counts once.
+        /// </summary>
+        public async Task<GroupReportResult[]> GetAsync(GetTopGroupsQuery query, CancellationToken cancellationToken)
+        {
+            if (query.ReportQuery.GroupType == null)
+                throw new ArgumentException("ReportGroupType", "" + query.ReportQuery.GroupType);
+
+            var isTag = query.ReportQuery.GroupType == ReportGroupType.Tag;
+            var reportGroupType = isTag ? ActivityReportTables.GroupListTimeType : (byte)query.ReportQuery.GroupType.Value;
+            var timelinePublishKeys = query.ReportQuery.GetTimelinePublishKeys();
+            var hourQueryByTable = _commonReportingQueries.GetHourQueryByTable(query.FromDate, query.ToDate,
+                query.IsAllDaysOfWeek() ? 0 : ActivityReportTimeTableRules.DayRuleIndex, query.ReportQuery.ShiftDayStart);
+
+            var totalSeconds = await _activityReportDatabase.GetTotalSecondsAsync(timelinePublishKeys, reportGroupType, hourQueryByTable,
+                query.DaysOfWeek, query.HoursOfDay, query.ReportQuery.ShiftDayStart, cancellationToken).ConfigureAwait(false);
+            var topGroups = await _activityReportDatabase.GetTopGroupsAsync(timelinePublishKeys, reportGroupType, query.MaxResultCount, hourQueryByTable,
+                query.DaysOfWeek, query.HoursOfDay, query.ReportQuery.ShiftDayStart, cancellationToken).ConfigureAwait(false);
+
+            var groups = topGroups.ToDictionary(g => g.Key, g => new GroupReportResult { CommonId = g.Key, TotalHours = g.Value / 3600.0 });
+            if (isTag)
+                await FillTagsWithDetails(groups, totalSeconds / 3600.0, cancellationToken).ConfigureAwait(false);
+            else
+                await FillGroupsWithDetails(groups, totalSeconds / 3600.0, cancellationToken).ConfigureAwait(false);
+            return groups.Values.OrderByDescending(g => g.TotalHours).ToArray();
         }
 
         /// <summary>

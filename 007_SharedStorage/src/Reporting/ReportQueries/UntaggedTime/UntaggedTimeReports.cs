@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Logging;
 using Oblatix.CyveTor.Shared;
-using Shared.Logging;
-using Shared.Storage.Extensions;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Timelines;
 
@@ -29,9 +26,12 @@ namespace Shared.Storage.Reporting.ReportQueries.UntaggedTime
             
 			// ToDictionary throws if two of the user's timelines share a publish key.
 			Dictionary<string, Timeline> timelinesByTimelinePublishKey = timelines.ToDictionary(x => x.PublishKey);
+			// The report days run from the shifted start of the first day to that of the day after the last.
+			DateTime fromTime = query.FromDate.DateTime.AddHours(query.ShiftDayStart);
+			DateTime toTime = query.ToDate.AddDays(1).DateTime.AddHours(query.ShiftDayStart);
 
 			Dictionary<string, ActiveTimeActivity[]> multiTimelineActiveTimes =
-					await _activityReportDatabase.GetSimpleActivitiesAsync(query.Time, query.TimelineKeys, cancellationToken).ConfigureAwait(false);
+					await _activityReportDatabase.GetSimpleActivitiesAsync(timelinesByTimelinePublishKey.Keys.ToArray(), fromTime, toTime, cancellationToken).ConfigureAwait(false);
 
 			// Rekeys activities from publish key to timeline key; a publish key with no matching
 			// timeline throws KeyNotFoundException.
@@ -46,7 +46,7 @@ namespace Shared.Storage.Reporting.ReportQueries.UntaggedTime
 			// is still kept if the database returned an entry for it.
 			return new UntaggedTimeReportResult(timelines
                 .Where(t => activeTimesByTimelineKey.Keys.Contains(t.TimelineKey)) //filter only timelines which are active for the given time (workday).
-                .ToDictionary(t => t.TimelineKey, t => t));
+                .ToDictionary(t => t.TimelineKey, t => t), activeTimesByTimelineKey, fromTime, toTime);
 		}
 
         private Interval<DateTime> CreateIntervalFromActivity(ActiveTimeActivity activityReportActivity)

@@ -1,6 +1,5 @@
 using System;
 using Shared.Storage.Databases;
-using Shared.Storage.DataSources;
 
 namespace Shared.Storage.Reporting.TeamReporting.Sql
 {

@@ -37,10 +37,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                     cancellationToken.ThrowIfCancellationRequested();
 
                     yield return new SourceFolder(
-                        id: row[0].AsInt32(),
-                        name: row[1].AsString(),
-                        parentId: row[2].AsInt32(),
-                        displayName: row[3].AsString());
+                        folderId: row[0].AsInt32(),
+                        displayName: row[1].AsString(),
+                        color: row[2].AsInt32(),
+                        key: row[3].AsString());
                 }
             }
         }
@@ -63,7 +63,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                            t.ShelfID,
                            s.ShelfName,
                            ISNULL(p.MaximumPeriod, 0) as MaximumHistoryDays,
-                           p.Description
+                           p.Description,
+                           t.CreatedUtc
                       FROM TimelineItem t
                            INNER JOIN EntryGroupItem g ON g.EntryGroupItemID = t.GroupID
                            INNER JOIN Shelf s on s.ID = t.ShelfID
@@ -75,14 +76,18 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                     
                     yield return new SourceTimeline(
                         timelineId: row[0].AsInt32(),
-                        timelineName: row[1].AsString(),
+                        typeName: row[1].AsString(),
                         displayName: row[2].AsString(),
-                        folderId: row[3].AsInt32(),
-                        folderName: row[4].AsString(),
-                        shelfId: row[5].AsString(),
-                        shelfName: row[6].AsString(),
-                        maximumHistoryDays: row[7].AsInt32(),
-                        maximumHistoryDaysName: row[8].AsString());
+                        displayOrder: row[3].AsInt32(),
+                        genericTypeName: row[4].AsString(),
+                        sourceTypeName: row[5].AsString(),
+                        sourceAddress: row[6].AsString(),
+                        updateInterval: row[7].AsInt32(),
+                        textData: row[8].AsString())
+                    {
+                        CreatedUtc = row[9].AsDateTime(),
+                        ReadItems = () => EnumerateActivities(row[0].AsInt32(), cancellationToken),
+                    };
                 }
             }
         }
@@ -107,10 +112,10 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     yield return new SourceFolder(
-                        id: row[0].AsInt32(),
-                        name: row[1].AsString(),
-                        parentId: row[2].AsInt32(),
-                        displayName: row[3].AsString());
+                        folderId: row[0].AsInt32(),
+                        displayName: row[1].AsString(),
+                        color: row[2].AsInt32(),
+                        key: row[3].AsString());
                 }
             }
         }

@@ -34,7 +34,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 
                 // Each key becomes a quoted string literal with single quotes doubled, so O'Brien
                 // is written as 'O''Brien'.
-                var sql = $@"SELECT Id, Text, DownloadIcon, Icon, Color, ElementId, ParentId, IsTitle, IsBrowser
+                var sql = $@"SELECT Id, Text, DownloadIcon, Icon, Color, ParentId, ElementId, ParentGuid, IsTitle, IsBrowser
                             FROM [Group]
                             WHERE Id in ({string.Join(",", groupKeys.Select(x => $"'{x.Replace("'", "''")}'"))})";
 
@@ -115,13 +115,13 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                     bool text = row[1].AsBoolean();
                     int? groupId = row[2].AsNullableInt32();
 
-                    // The indexer throws KeyNotFoundException for a list id with no link rows,
-                    // because the inner join returns nothing for such a list.
+                    // A list id with no link rows gets no group ids, because the inner join
+                    // returns nothing for such a list.
                     SourceGroupList groupList = new SourceGroupList(
                         id,
                         text,
                         groupId,
-                        groupLinkValues[row[0].AsInt32()]
+                        groupLinkValues.GetValueOrDefault(row[0].AsInt32()) ?? new int[0]
                     );
 
                     yield return groupList;
@@ -142,7 +142,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // The timeline id is an integer and is written straight into the SQL text.
-                var sql = "SELECT Act.Id, Act.Text from Activity Act " + string.Format("WHERE Act.TimelineId = {0}", timelineId);
+                var sql = "SELECT Act.Id, Act.Text, Act.GroupId, Act.GroupListId, Act.StartLocal, Act.StartUtc, Act.EndLocal, Act.EndUtc, Act.Notes from Activity Act " + string.Format("WHERE Act.TimelineId = {0} ORDER BY Act.Id", timelineId);
 
                 // This task starts after the connection opens and ends when the first row arrives,
                 // so it times only the query up to its first result.

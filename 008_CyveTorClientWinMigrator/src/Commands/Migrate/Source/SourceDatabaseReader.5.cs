@@ -15,6 +15,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 
 	public partial class SourceDatabaseReader
 	{
+#if STATISTICS_ACTIVITY_LAYOUT // another version's readers: their rows do not fit SourceActivity and SourceDbGroupStatisticsGroup (see README)
 		/// <summary>
 		/// This is an iterator, so the connection opens only when enumeration starts. It is
 		/// disposed when enumeration completes or the enumerator is disposed early.
@@ -62,6 +63,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 				}
 			}
 		}
+#endif
 
 		public IEnumerable<SourceDbGroupStatistics> EnumerateGroupStats(CancellationToken cancellationToken)
 		{
@@ -83,6 +85,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 			}
 		}
 
+#if STATISTICS_ACTIVITY_LAYOUT // another version's readers: their rows do not fit SourceActivity and SourceDbGroupStatisticsGroup (see README)
 		public IEnumerable<SourceDbGroupStatisticsGroup> EnumerateGroupStatsGroup(CancellationToken cancellationToken)
 		{
 			using (Profiler.Task(QueryNames.SelectMigrationGroupStatsGroup))
@@ -106,6 +109,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 				}
 			}
 		}
+#endif
 
 		public IEnumerable<SourceDbTopStatistics> EnumerateTopStatistics(CancellationToken cancellationToken)
 		{

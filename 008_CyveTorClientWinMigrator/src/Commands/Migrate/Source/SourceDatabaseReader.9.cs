@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Database;
 using Oblatix.CyveTor.Shared.Json;
-using Oblatix.CyveTor.Shared.Storage;
-using Oblatix.CyveTor.Shared.Storage.Diagnostics;
 
 using Newtonsoft.Json;
 

@@ -58,6 +58,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
             }
         }
 
+#if SNAKE_CASE_LAYOUT // another version's readers: their rows do not fit the source DTOs (see README)
         public IEnumerable<SourceTimeline> GetTimelines(CancellationToken cancellationToken)
         {
             using (Profiler.Task("database: get timelines"))
@@ -425,6 +426,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Opens and closes a connection only to prove the path and password work. Success means
@@ -438,6 +440,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
             }
         }
 
+#if SNAKE_CASE_LAYOUT // another version's readers: their rows do not fit the source DTOs (see README)
         /// <summary>
         /// Statistics tables are read whole, in id order. The ids and group ids of these tables are
         /// cast to byte, so they must fit in 0 to 255.
@@ -640,6 +643,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Reads one JSON setting. ORDER BY [id] makes the scalar take the lowest-id row when a key
@@ -736,7 +740,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     const string commandText =
-                        "SELECT VALUE FROM [setting] WHERE [key] = 'pinned_tags' ORDER BY [id]";
+                        "SELECT VALUE FROM [setting] WHERE [key] = 'recent_searches' ORDER BY [id]";
                     var value = connection.ExecuteScalar<string>(commandText);
                     return value == null ? null : JsonConvert.DeserializeObject<SourceRecentSearches>(value, JsonSettings.Default);
                 }
@@ -758,6 +762,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
             }
         }
 
+#if SNAKE_CASE_LAYOUT // another version's readers: their rows do not fit the source DTOs (see README)
         /// <summary>
         /// Every setting whose key starts with this prefix is one document. The row key is copied
         /// onto the deserialized document because the JSON does not carry it.
@@ -949,6 +954,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Reads the current identity value for the named sequence from the engine's own catalog.

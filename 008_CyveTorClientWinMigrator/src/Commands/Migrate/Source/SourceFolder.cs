@@ -25,5 +25,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 		public int Color { get; }
 
 		public string Key { get; }
+
+		public string KeyHash => DocumentFolderKeys.GetKeyHashFromKey(Key);
 	}
 }

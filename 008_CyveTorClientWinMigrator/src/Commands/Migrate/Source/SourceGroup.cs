@@ -49,6 +49,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 
 		public string Key { get; }
 
+		public string KeyHash => DocumentFolderKeys.GetKeyHashFromKey(Key);
+
 		public bool DeleteWhenNotUsed { get; }
 
 		public bool SkipColor { get; }

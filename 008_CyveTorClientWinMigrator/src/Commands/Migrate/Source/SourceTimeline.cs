@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 {
 	public class SourceTimeline
@@ -42,5 +45,14 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 		/// Kept as raw text; nothing here parses or validates it.
 		/// </summary>
 		public string TextData { get; }
+
+		public DateTime CreatedUtc { get; init; }
+
+		public Func<IEnumerable<SourceActivity>> ReadItems { private get; init; }
+
+		/// <summary>
+		/// The timeline's activities, read from the source on each call.
+		/// </summary>
+		public IEnumerable<SourceActivity> Items() => ReadItems();
 	}
 }

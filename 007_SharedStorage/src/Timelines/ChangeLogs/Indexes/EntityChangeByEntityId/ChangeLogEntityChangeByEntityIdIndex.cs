@@ -31,3 +31,44 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityChangeByEntityId
             CancellationToken cancellationToken);
     }
 }
+
+namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityChangeByEntityId
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Shared.Storage.Timelines.ChangeLogs.Schema;
+
+    /// <summary>
+    /// The latest change of each entity, by entity id.
+    /// </summary>
+    public class ChangeLogEntityChangeByEntityIdIndex : IChangeLogIndexUpdater, IChangeLogEntityChangeByEntityIdIndexReader
+    {
+        public static readonly string Name = "Ei";
+
+        private readonly IChangeLogEntityChangeByEntityIdIndexDatabase _database;
+
+        public ChangeLogEntityChangeByEntityIdIndex(IChangeLogEntityChangeByEntityIdIndexDatabase database)
+        {
+            _database = database;
+        }
+
+        public string IndexName => Name;
+
+        public Task<ChangeLogIndex> UpdateAsync(ChangeLogIndex index, ChangeLogSchema schema, Change[] changes, CancellationToken cancellationToken)
+        {
+            var entries = changes
+                .GroupBy(c => c.EntityId)
+                .Select(g => g.Last())
+                .Select(c => new ChangeLogEntityChange(c.EntityId, c.ChangeId.Sequence, c.ChangeType))
+                .ToArray();
+            return _database.UpdateAsync(index, entries, cancellationToken);
+        }
+
+        public Task<ChangeLogEntityChange[]> GetAsync(string changeLogKey, IEnumerable<int> entityIds, CancellationToken cancellationToken)
+        {
+            return _database.GetAsync(changeLogKey, entityIds, cancellationToken);
+        }
+    }
+}

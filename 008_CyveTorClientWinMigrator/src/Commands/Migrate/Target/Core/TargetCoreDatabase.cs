@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Encryption;
-using Oblatix.CyveTor.Shared.Application.Common;
 using Oblatix.CyveTor.Shared.Profiling;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Source;
 using CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Plugins;
@@ -181,12 +180,12 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Core
                 // and the content id go in as parameters.
                 var changeTableName = SqlChangeLogTableNameGenerator.GetChangeLogChangeTableName(changeLogkey);
 
-                // Column x holds the content id that the change row points to, so the content row
+                // Column ContentId holds the content id that the change row points to, so the content row
                 // is expected to exist under that id.
-                var command = string.Format("INSERT INTO {0} (seq, x) VALUES (@seq, @immutableId)", changeTableName);
+                var command = string.Format("INSERT INTO {0} (LastSequence, ContentId) VALUES (@seq, @immutableId)", changeTableName);
                 return transaction.ExecuteNonQueryAsync(command,
-                    DbQueryParameter.Create("seq", lastSequence),
-                    DbQueryParameter.Create("immutableId", contentId),
+                    new[] { DbQueryParameter.Create("seq", lastSequence),
+                    DbQueryParameter.Create("immutableId", contentId) },
                     cancellationToken);
             }
         }
@@ -197,15 +196,15 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Core
             // Upsert in two statements: the update is tried first and the insert runs only when no
             // row carried the name, so an existing counter is overwritten rather than duplicated.
             // Both run in the caller's transaction.
-            if (await transaction.ExecuteNonQueryAsync("UPDATE Sequences SET Last = @value WHERE Name = @name",
-                DbQueryParameter.Create("name", name),
-                DbQueryParameter.Create("value", value),
+            if (await transaction.ExecuteNonQueryAsync("UPDATE Sequence SET Value = @value WHERE Name = @name",
+                new[] { DbQueryParameter.Create("name", name),
+                DbQueryParameter.Create("value", value) },
                 cancellationToken
                 ).ConfigureAwait(false) == 0)
             {
-                await transaction.ExecuteNonQueryAsync("INSERT INTO Sequences (Name, Last) VALUES (@name, @value)",
-                    DbQueryParameter.Create("name", name),
-                    DbQueryParameter.Create("value", value),
+                await transaction.ExecuteNonQueryAsync("INSERT INTO Sequence (Name, Value) VALUES (@name, @value)",
+                    new[] { DbQueryParameter.Create("name", name),
+                    DbQueryParameter.Create("value", value) },
                     cancellationToken
                     ).ConfigureAwait(false);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Core
@@ -29,6 +30,12 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Core
         public DateTime UpdatedUtcTime { get; set; }
 
         public Dictionary<String, Object> Properties { get; set; }
+
+        /// <summary>
+        /// View timeline ids continue above the highest one migrated.
+        /// </summary>
+        [JsonIgnore]
+        public Int32 GlobalSequence => TimelineId;
       
         /// <summary>
         /// Looks up a property by name and returns it as T, or default(T) when the name is absent.

@@ -21,7 +21,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.TagSource
         {
             // Each result pairs the source DocumentId with its converted document; setups that
             // MigrateTagSources drops produce no entry.
-            return sourceDatabaseReader.GetTagSourceInstanceDocuments(cancellationToken)
+            return sourceDatabaseReader.GetTagSources(cancellationToken)
                 .MigrateTagSources(sourceDatabaseReader, migrationInfo, cancellationToken)
                 .Select(d => new Tuple<int, TagSourceInstanceDocument>(d.DocumentId, CreateTagSourceInstanceDocument(d)))
                 .ToArray();
@@ -33,7 +33,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.TagSource
             CancellationToken cancellationToken)
         {
             SourceTagSourceInstanceCacheDocument[] cacheDocuments =
-                sourceDatabaseReader.GetTagSourceInstanceCacheDocuments(cancellationToken).ToArray();
+                sourceDatabaseReader.EnumerateTagSourceInstanceCache(cancellationToken).ToArray();
 
             // Iterates the id map, not the cache list, so caches whose instance was not migrated
             // are skipped. Each result takes the new id from the map value, e.g. a source cache

@@ -7,6 +7,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Plugins.AutoTagTim
 {
     public static class AutoTagTimelineHelper
     {
+        public const string SourceType = "CyveTor/AutoTagTimeline";
+
         /// <summary>
         /// Builds the auto-tag properties from the stored XML.
         /// </summary>

@@ -7,6 +7,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Plugins.ExchangeCa
 {
     public static class ExchangeCalendarHelper
     {
+        public const string SourceType = "CyveTor/ExchangeCalendar";
+
         /// <summary>
         /// Copies colour, credentials and calendar id from the stored Exchange calendar XML. The
         /// password stays in its encrypted form.

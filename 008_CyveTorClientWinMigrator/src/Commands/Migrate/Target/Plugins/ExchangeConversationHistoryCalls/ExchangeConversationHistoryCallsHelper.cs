@@ -7,6 +7,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Plugins.ExchangeCo
 {
     public static class ExchangeConversationHistoryCallsHelper
     {
+        public const string SourceType = "CyveTor/ExchangeConversationHistoryCalls";
+
         /// <summary>
         /// Copies only the username and the already encrypted password. The password is not
         /// decrypted here.

@@ -7,6 +7,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Plugins.GoogleCale
 {
     public static class GoogleCalendarHelper
     {
+        public const string SourceType = "CyveTor/GoogleCalendar";
+
         /// <summary>
         /// Reads the Google Calendar settings from XML. The timeline key stored in that XML
         /// replaces the key the caller passed in.

@@ -7,6 +7,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Plugins.Moves
 {
     public static class MovesHelper
     {
+        public const string SourceType = "CyveTor/Moves";
+
         /// <summary>
         /// Copies the credential and data blob from the stored Moves XML into target properties.
         /// </summary>

@@ -7,6 +7,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Plugins.OutlookCal
 {
     public static class OutlookCalendarHelper
     {
+        public const string SourceType = "CyveTor/OutlookCalendar";
+
         /// <summary>
         /// Reads the Outlook calendar settings from the stored XML into the target's property bag.
         /// </summary>

@@ -6,6 +6,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.Plugins.ServerTime
 {
     public static class ServerTimelineHelper
     {
+        public const string SourceType = "CyveTor/ServerTimeline";
+
         /// <summary>
         /// Expects the source address as "serverId;timelineKey", for example "3;abc". It is
         /// rewritten with the mapped target server id.

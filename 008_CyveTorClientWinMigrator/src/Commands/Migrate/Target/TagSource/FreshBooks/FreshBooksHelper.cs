@@ -22,7 +22,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Target.TagSource.FreshBoo
 
             // All records are read, not filtered by this instance, so every instance of this kind
             // receives the same set.
-            var documents = sourceDatabaseReader.GetFreshBooksDailyTimeEntryPerProjectDocuments(cancellationToken);
+            var documents = sourceDatabaseReader.ReadSourceFreshBooksDailyTimeEntryPerProjectDocuments(cancellationToken);
 
             var settings = new FreshBooksTagSourceSettings()
             {

@@ -1,0 +1,8 @@
+namespace CyveTor.Client.Tracker.Storage.LocalStoreWriting.LocalStoreLogging
+{
+    public enum LogEntryType
+    {
+        Trace,
+        Error
+    }
+}

@@ -1,0 +1,1 @@
+create index if not exists IX_Document_UpdatedUtcTime on Document (DocumentType, UpdatedUtcTime);

@@ -1,0 +1,2 @@
+create table {tablePrefix}Activity (ReportId integer not null, ActivityId integer not null, Name text, GroupId integer, GroupListId integer, StartLocalTime datetime, EndLocalTime datetime, CurrentChangeSequence integer, CurrentChangeRandomValue integer, primary key (ReportId, ActivityId));
+create table {tablePrefix}CommonGroup (CommonId integer primary key autoincrement, KeyHash text, [Key] text, Name text);

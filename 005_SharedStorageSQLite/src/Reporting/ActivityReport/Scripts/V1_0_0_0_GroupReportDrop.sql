@@ -1,0 +1,2 @@
+drop table if exists {tablePrefix}GroupTimeByHour;
+drop table if exists {tablePrefix}GroupTimeByDay;

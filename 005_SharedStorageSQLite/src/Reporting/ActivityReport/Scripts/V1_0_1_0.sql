@@ -1,0 +1,1 @@
+create index if not exists {tablePrefix}Activity_GroupId on {tablePrefix}Activity (ReportId, GroupId);

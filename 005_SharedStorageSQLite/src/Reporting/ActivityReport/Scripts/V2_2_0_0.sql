@@ -1,0 +1,1 @@
+create index {tablePrefix}Activity_StartLocalTime on {tablePrefix}Activity (ReportId, StartLocalTime);

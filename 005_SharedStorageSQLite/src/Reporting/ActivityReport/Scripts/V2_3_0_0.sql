@@ -1,0 +1,1 @@
+alter table {tablePrefix}Group add column GroupType text;

@@ -1,0 +1,5 @@
+create table {tablePrefix}Timeline (ReportId integer not null primary key, TimelineKey text, PublishKey text, Name text, SchemaName text, SchemaVersion text, OwnerId integer, Other text);
+create table {tablePrefix}Folder (ReportId integer not null, FolderId integer not null, [Key] text, Name text, Color text, CurrentChangeSequence integer, CurrentChangeRandomValue integer, primary key (ReportId, FolderId));
+create table {tablePrefix}Group (ReportId integer not null, GroupId integer not null, KeyHash text, [Key] text, Name text, Color text, FolderId integer, CurrentChangeSequence integer, CurrentChangeRandomValue integer, primary key (ReportId, GroupId));
+create table {tablePrefix}GroupList (ReportId integer not null, GroupListId integer not null, KeyHash text, [Key] text, Name text, CurrentChangeSequence integer, CurrentChangeRandomValue integer, primary key (ReportId, GroupListId));
+create table {tablePrefix}GroupListItem (ReportId integer not null, GroupListId integer not null, GroupId integer not null, DisplayOrder integer);

@@ -1,0 +1,4 @@
+create table Sequence (
+    Name nvarchar(450) not null primary key,
+    Value integer not null
+);

@@ -1,0 +1,1 @@
+create table if not exists {TableName} (ContentId integer not null primary key, Content blob not null);

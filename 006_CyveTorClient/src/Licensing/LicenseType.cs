@@ -1,0 +1,8 @@
+namespace CyveTor.Client.Licensing
+{
+    public enum LicenseType
+    {
+        Unlicensed,
+        Full
+    }
+}

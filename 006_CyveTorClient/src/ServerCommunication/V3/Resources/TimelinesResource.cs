@@ -1,0 +1,7 @@
+namespace CyveTor.Client.ServerCommunication.V3.Resources
+{
+    public class TimelinesResource
+    {
+        public TimelineResource[] Timelines { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CyveTor.Client.ServerCommunication.V3.Resources
+{
+    public class V3EnvironmentResource
+    {
+        public string EnvironmentId { get; set; }
+        public string DeviceName { get; set; }
+    }
+}

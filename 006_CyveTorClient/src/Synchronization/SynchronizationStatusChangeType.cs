@@ -1,0 +1,10 @@
+namespace CyveTor.Client.Synchronization
+{
+    public enum SynchronizationStatusChangeType
+    {
+        Started,
+        ProgressChanged,
+        Completed,
+        ErrorOccured
+    }
+}

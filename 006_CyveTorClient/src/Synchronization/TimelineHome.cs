@@ -1,0 +1,7 @@
+namespace CyveTor.Client.Synchronization
+{
+    public static class TimelineHome
+    {
+        public const string Device = "device";
+    }
+}

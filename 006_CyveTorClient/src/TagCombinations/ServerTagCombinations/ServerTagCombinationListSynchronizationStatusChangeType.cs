@@ -1,0 +1,10 @@
+namespace CyveTor.Client.TagCombinations.ServerTagCombinations
+{
+    public enum ServerTagCombinationListSynchronizationStatusChangeType
+    {
+        Started,
+        Completed,
+        Canceled,
+        ErrorOccured
+    }
+}

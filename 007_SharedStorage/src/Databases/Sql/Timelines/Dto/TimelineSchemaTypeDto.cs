@@ -1,0 +1,11 @@
+namespace Shared.Storage.Databases.Sql.Timelines.Dto
+{
+    public class TimelineSchemaTypeDto
+    {
+        public TimelineSchemaTypeDto BaseType { get; set; }
+
+        public string Name { get; set; }
+
+        public string Version { get; set; }
+    }
+}

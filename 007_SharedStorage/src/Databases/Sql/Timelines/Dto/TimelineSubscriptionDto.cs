@@ -1,0 +1,29 @@
+using System;
+
+namespace Shared.Storage.Databases.Sql.Timelines.Dto
+{
+    public class TimelineSubscriptionDto
+    {
+        public string SubscriptionKey { get; set; }
+
+        public string SubscriptionName { get; set; }
+
+        public string TimelineKey { get; set; }
+
+        public string TimelinePublishKey { get; set; }
+
+        public string SubscriptionPosition { get; set; }
+
+        public DateTime UpdatedUtcTime { get; set; }
+
+        public string Timestamp { get; set; }
+
+        /// <summary>
+        /// One subscription per name and timeline publish key.
+        /// </summary>
+        public static string GetKey(string subscriptionName, string timelinePublishKey)
+        {
+            return subscriptionName + "/" + timelinePublishKey;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Oblatix.CyveTor.Shared
+{
+    public static partial class Clock
+    {
+        public static DateTime DateTimeUtcNow()
+        {
+            return DateTime.UtcNow;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Oblatix.CyveTor.Common.ServerHttp
+{
+	public class ServerHttpGetTagSourceResponse
+	{
+		public ServerHttpGetTagSourceResponse(ServerTagCombinationList serverTagCombinationList)
+		{
+			ServerTagCombinationList = serverTagCombinationList;
+		}
+
+		public ServerTagCombinationList ServerTagCombinationList { get; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Common.Servers.Web
+{
+	public enum HttpAuthenticationStatus
+	{
+		Success,
+		InvalidCredentials,
+		UnsupportedAuthenticationMethod
+	}
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Common.TagSources
+{
+	public class TagSourceItem
+	{
+		public string[] Tags { get; set; }
+	}
+}

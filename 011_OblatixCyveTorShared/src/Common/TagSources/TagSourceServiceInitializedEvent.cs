@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Common.TagSources
+{
+	public class TagSourceServiceInitializedEvent
+	{
+	}
+}

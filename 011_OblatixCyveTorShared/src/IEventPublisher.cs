@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared
+{
+    public interface IEventPublisher
+    {
+        void Publish<TEvent>(TEvent @event);
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Shared
+{
+    public class ThreadSafeRandom
+    {
+        public int Next()
+        {
+            return Random.Shared.Next();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Oblatix.CyveTor.Shared.TimeSheet
+{
+    public enum RoundingOption
+    {
+        None,
+        Up,
+        Down,
+        Nearest
+    }
+}

@@ -1,0 +1,10 @@
+namespace Oblatix.CyveTor.Shared.TimeSheet
+{
+    public enum TotalType
+    {
+        None,
+        Day,
+        Week,
+        Month
+    }
+}
