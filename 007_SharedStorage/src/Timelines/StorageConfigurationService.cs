@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
+using Oblatix.CyveTor.Common;
 using Oblatix.CyveTor.Shared.StartupServices;
 using Shared.Storage.Databases;
 
@@ -26,6 +27,8 @@ namespace Shared.Storage.Timelines
             var builder = new ContainerBuilder();
             builder.RegisterDatabaseServices(Engine);
             builder.Update(_container);
+            // Upgrades and password changes work on copies in the temp folder.
+            _container.Resolve<TempFileHandler>().EnsureTempDirectoryExists();
             return Task.FromResult(StartupServiceStartResult.Ok);
         }
 

@@ -49,7 +49,7 @@ namespace Backend.Tests.Tracker
         private static DocumentInfo GetDocument(string windowTitle)
         {
             var container = new ContainerBuilder().Build();
-            new PluginLoader(container).LoadPlugins(new[] { typeof(Plugins.BluebeamRevu.PluginRegistrator).Assembly });
+            new PluginLoader(container).LoadPlugins(new[] { typeof(global::Plugins.BluebeamRevu.PluginRegistrator).Assembly });
             var tracker = new HandedEventTracker();
             var handler = new DocumentTrackingHandler(tracker, new[] { container.Resolve<IDocumentRetreiver>() });
             var published = handler.Observe().OfType<ApplicationEvent>().FirstAsync().ToTask();

@@ -57,7 +57,7 @@ namespace Backend.Tests.Tracker
             }))
             {
                 BluebeamRevuDocumentTests.WriteRecentFiles("/projects/site", "Plan A.pdf");
-                new PluginLoader(storage.Container).LoadPlugins(new[] { typeof(Plugins.BluebeamRevu.PluginRegistrator).Assembly });
+                new PluginLoader(storage.Container).LoadPlugins(new[] { typeof(global::Plugins.BluebeamRevu.PluginRegistrator).Assembly });
                 var writer = storage.Resolve<ILocalStoreWriter>();
                 var commits = new List<LocalStoreCommit>();
                 writer.ObserveCommits().Subscribe(commits.Add);
