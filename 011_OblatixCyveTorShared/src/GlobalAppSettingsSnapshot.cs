@@ -23,12 +23,13 @@ namespace Oblatix.CyveTor.Shared
         }
 
         /// <summary>
-        /// Defaults to the per-user application data folder, as the installer does.
+        /// Defaults to the per-user application data folder, as the installer does; always a full
+        /// path, so the paths built from it do not depend on the current folder.
         /// </summary>
         public string DataDir()
         {
-            return _settings.Get<string>(Tokens.DataDir)
-                   ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Oblatix", "CyveTor");
+            return Path.GetFullPath(_settings.Get<string>(Tokens.DataDir)
+                   ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Oblatix", "CyveTor"));
         }
 
         public string TempDir()
