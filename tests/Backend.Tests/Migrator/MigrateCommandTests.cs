@@ -47,6 +47,9 @@ namespace Backend.Tests.Migrator
 
             // Identity: the old database id is this storage's environment.
             Assert.Equal("3f6d1c2a-8b41-4c1e-9a57-0d2c5e7b9a10", (await storage.Resolve<IDeviceInfoReader>().GetDeviceInfoAsync(None)).EnvironmentId);
+            // The newest user-set instance name, read through the settings as the client start joins them.
+            await storage.Resolve<DatabaseSettingsSourceStartupService>().StartAsync(None);
+            Assert.Equal("Office PC", storage.Resolve<GlobalAppSettings>().InstanceName);
 
             // The users timeline: folders, groups, group lists and activities as changes, keys indexed.
             var timelineService = storage.Resolve<ITimelineService>();

@@ -1,4 +1,5 @@
 using Oblatix.CyveTor.Shared.StartupServices;
+using Shared.Storage.AppSettings;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.Timelines;
 
@@ -16,6 +17,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 .Add<MigrateConfigurationStartupService>()
                 .Add<StorageConfigurationService>()
                 .Add<DatabaseInitializationService>()
+                .Add<DatabaseSettingsSourceStartupService>()
                 .Add<MigrateStartupService>();
         }
     }

@@ -21,7 +21,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
             using (Profiler.Task($"{GetType()}.{nameof(Update)}"))
             {
                 MigratorConsoleWriter.Write(new ConsoleEntry.Info("Updating"));
-                var dynamicSettings = new DynamicSettings();
+                // Starts from the stored settings, so the instance name written before stays.
+                var dynamicSettings = await settingsDatabase.GetAsync(cancellationToken).ConfigureAwait(false);
                 // Every loader writes into one shared DynamicSettings passed by ref, and the store
                 // is updated once at the end, so a failing loader leaves the stored settings
                 // untouched.
