@@ -14,13 +14,14 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
     {
         public IEnumerable<SourceFolder> GetFolders(int timelineId, CancellationToken cancellationToken)
         {
-            return EnumerateFolders($"TimelineId = {timelineId}", cancellationToken);
+            return EnumerateFolders("TimelineId = @timelineId", cancellationToken, new KeyValuePair<string, object>("timelineId", timelineId));
         }
 
         public IEnumerable<SourceFolder> GetFolders(int[] folderIds, CancellationToken cancellationToken)
         {
             return folderIds.Any()
-                ? EnumerateFolders($"Id in ({string.Join(",", folderIds)})", cancellationToken)
+                ? EnumerateFolders($"Id in ({string.Join(",", folderIds.Select((id, i) => $"@id{i}"))})", cancellationToken,
+                    folderIds.Select((id, i) => new KeyValuePair<string, object>($"id{i}", id)).ToArray())
                 : Enumerable.Empty<SourceFolder>();
         }
 
@@ -50,13 +51,13 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
             return GetGroups(groupIds, cancellationToken);
         }
 
-        private IEnumerable<SourceFolder> EnumerateFolders(string condition, CancellationToken cancellationToken)
+        private IEnumerable<SourceFolder> EnumerateFolders(string condition, CancellationToken cancellationToken, params KeyValuePair<string, object>[] parameters)
         {
             using (Profiler.Task("SourceDatabaseReader.EnumerateFolders"))
             using (var connection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                foreach (var row in connection.EnumerateValues($"SELECT Id, Name, Color, [Key] FROM Folder WHERE {condition} ORDER BY Id"))
+                foreach (var row in connection.EnumerateValues($"SELECT Id, Name, Color, [Key] FROM Folder WHERE {condition} ORDER BY Id", parameters))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     yield return new SourceFolder(row[0].AsInt32(), row[1].AsString(), row[2].AsInt32(), row[3].AsString());
