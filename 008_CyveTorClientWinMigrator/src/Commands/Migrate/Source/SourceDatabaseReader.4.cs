@@ -115,13 +115,13 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                     bool text = row[1].AsBoolean();
                     int? groupId = row[2].AsNullableInt32();
 
-                    // A list id with no link rows gets no group ids, because the inner join
-                    // returns nothing for such a list.
+                    // The indexer throws KeyNotFoundException for a list id with no link rows,
+                    // because the inner join returns nothing for such a list.
                     SourceGroupList groupList = new SourceGroupList(
                         id,
                         text,
                         groupId,
-                        groupLinkValues.GetValueOrDefault(row[0].AsInt32()) ?? new int[0]
+                        groupLinkValues[row[0].AsInt32()]
                     );
 
                     yield return groupList;
@@ -142,7 +142,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // The timeline id is an integer and is written straight into the SQL text.
-                var sql = "SELECT Act.Id, Act.Text, Act.GroupId, Act.GroupListId, Act.StartLocal, Act.StartUtc, Act.EndLocal, Act.EndUtc, Act.Notes from Activity Act " + string.Format("WHERE Act.TimelineId = {0} ORDER BY Act.Id", timelineId);
+                var sql = "SELECT Act.Id, Act.Text, Act.GroupId, Act.GroupListId, Act.StartLocal, Act.StartUtc, Act.EndLocal, Act.EndUtc, Act.Notes from Activity Act " + string.Format("WHERE Act.TimelineId = {0}", timelineId);
 
                 // This task starts after the connection opens and ends when the first row arrives,
                 // so it times only the query up to its first result.
