@@ -105,8 +105,8 @@ namespace Shared.Storage.DocumentDb
         }
 
         /// <summary>
-        /// Throws DBConcurrencyException when the document is gone or, for documents with a
-        /// timestamp, was changed since the document's timestamp was read.
+        /// Throws DBConcurrencyException when the document is gone or, for a document that carries
+        /// a timestamp, was changed since that timestamp was read; one carrying none is not compared.
         /// </summary>
         public async Task<T> UpdateAsync<T>(IDatabaseTransaction transaction, T document, CancellationToken cancellationToken)
         {
@@ -114,7 +114,7 @@ namespace Shared.Storage.DocumentDb
             var id = GetRequiredId(configuration, document);
             var currentTimestamp = GetTimestamp(configuration, document);
             var hasKey = configuration.Key != null || configuration.GetKey != null;
-            var hasTimestamp = configuration.CreateNewTimestamp != null;
+            var hasTimestamp = configuration.CreateNewTimestamp != null && currentTimestamp != null;
 
             var metadata = CreateMetadata(configuration, document, id, configuration.CreateNewTimestamp?.Invoke(currentTimestamp));
             var parameters = new List<DbQueryParameter>

@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Autofac;
+using CyveTor.Client.Screenshots.Storage;
 using CyveTor.Storage;
 using Shared.Storage.DocumentDb;
 using Xunit;
@@ -64,6 +67,20 @@ namespace Backend.Tests.Storage
 
                 await Assert.ThrowsAsync<DBConcurrencyException>(() => documents.UpdateAsync(stale, CancellationToken.None));
                 Assert.Equal("first", (await documents.GetAsync<Note>(DocumentQuery.All, CancellationToken.None)).Single().Text);
+            }
+        }
+
+        [Fact]
+        public async Task ScreenshotSequence_CountsOnWithoutTimestamp()
+        {
+            using (var storage = await TestStorage.CreateAsync(register: b => b.RegisterModule<ScreenshotStorageModule>()))
+            {
+                var states = storage.Resolve<ScreenshotCaptureStateDatabase>();
+                var sequences = new List<long>();
+                for (var i = 0; i < 3; i++)
+                    sequences.Add((await states.IncrementSequenceAsync(7, "env-1", CancellationToken.None)).Sequence);
+
+                Assert.Equal(new long[] { 1, 2, 3 }, sequences);
             }
         }
     }

@@ -87,6 +87,23 @@ namespace Backend.Tests.Timelines
         }
 
         [Fact]
+        public async Task WriteFromTimelineOneSaveBehindIsRefused()
+        {
+            using (var storage = await TestStorage.CreateAsync())
+            {
+                var service = storage.Resolve<ITimelineService>();
+                var stale = await CreateMasterAsync(service);
+                var next = stale.GetLastChangeId().Next();
+                await service.AddChangesAsync(stale, new[] { Change.CreateNew(next, EntityTypes.Folder, 4, Values("key", "Tools", "name", "Tools")) }, null, MasterEnv, true, Ct);
+
+                await Assert.ThrowsAsync<DBConcurrencyException>(() => service.AddChangesAsync(stale, new[] { Change.CreateNew(next, EntityTypes.Folder, 5, Values("key", "Home", "name", "Home")) }, null, MasterEnv, true, Ct));
+                Assert.Equal(TimelineEntityUpdateResult.MergeRequired, await storage.Resolve<GroupService>().ChangeGroupColorAsync(stale, new[] { 2 }, "red", Ct));
+                var changes = (await service.GetChangesAsync(Key, 1, 10, 10, Ct)).Changes;
+                Assert.Equal(Tuple.Create(4, "Tools"), Tuple.Create(changes.Length, changes[3].NewValues.GetValue<string>("name")));
+            }
+        }
+
+        [Fact]
         public async Task ReplicaImportsPublicChangesAndRefusesStaleChangeId()
         {
             using (var master = await TestStorage.CreateAsync())

@@ -517,7 +517,8 @@ namespace Shared.Storage.Databases.Sql.Timelines
 
         /// <summary>
         /// A change log first saved creates its tables; the changes are added in one content row
-        /// per window of sequences.
+        /// per window of sequences, after the change log document, so a stale change log throws
+        /// DBConcurrencyException before any row is written.
         /// </summary>
         private async Task<SqlChangeLog> SaveChangeLogAsync(IDatabaseTransaction transaction, ChangeLog changeLog, Change[] changesToAdd, CancellationToken cancellationToken)
         {
@@ -532,17 +533,17 @@ namespace Shared.Storage.Databases.Sql.Timelines
                 ? new ContentSequenceCalculator(DefaultContentSize)
                 : await GetContentSequenceCalculatorAsync(transaction, changeLog.ChangeLogKey, cancellationToken).ConfigureAwait(false);
 
+            var dto = ChangeLogDto.CreateFrom(new SqlChangeLog(changeLog, calculator.ContentSize));
+            dto = isNew
+                ? await _documentDatabase.CreateAsync(transaction, dto, cancellationToken).ConfigureAwait(false)
+                : await _documentDatabase.UpdateAsync(transaction, dto, cancellationToken).ConfigureAwait(false);
+
             foreach (var window in changesToAdd.GroupBy(c => calculator.GetContentIndexBySequence(c.ChangeId.Sequence)))
             {
                 var changes = window.OrderBy(c => c.ChangeId.Sequence).ToArray();
                 var contentId = await CreateContentAsync(transaction, changeLog.ChangeLogKey, new[] { changes }, cancellationToken).ConfigureAwait(false);
                 await UpdateChangeRows(transaction, changeLog.ChangeLogKey, new[] { new ChangeRow(changes.Last().ChangeId.Sequence, contentId) }, cancellationToken).ConfigureAwait(false);
             }
-
-            var dto = ChangeLogDto.CreateFrom(new SqlChangeLog(changeLog, calculator.ContentSize));
-            dto = isNew
-                ? await _documentDatabase.CreateAsync(transaction, dto, cancellationToken).ConfigureAwait(false)
-                : await _documentDatabase.UpdateAsync(transaction, dto, cancellationToken).ConfigureAwait(false);
             return dto.CreateChangeLog();
         }
 
