@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.SQLite;
 using System.Linq;
 using Autofac;
@@ -33,8 +32,6 @@ using Shared.Storage.SQLite.Reporting;
 using Shared.Storage.SQLite.Reporting.ActivityReport;
 using Shared.Storage.SQLite.Reporting.ActivityReport.Updaters;
 using Shared.Storage.Tagging;
-using Shared.Storage.Teams;
-using Shared.Storage.Reporting.TeamReporting;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
@@ -292,25 +289,6 @@ namespace Backend.Tests.Reporting
 
                 await Assert.ThrowsAsync<InvalidOperationException>(() => storage.Resolve<TagService>().SaveTagActivityAsync(
                     tags, null, new TagActivity[0], null, "Beta", null, new[] { Time(Day1, 11, 0, 12, 0) }, Ct));
-            }
-        }
-
-        [Fact]
-        public async Task TeamReport_IsWrittenUnderItsTimestamp_StaleWritesFail()
-        {
-            using (var storage = await TestStorage.CreateAsync())
-            {
-                var teams = storage.Resolve<ITeamReportDatabase>();
-                var timestamp = await teams.UpdateReportAsync(new TeamReportUpdate(null,
-                    new[] { new ReportTeam { TeamId = 1, Name = "Dev", Members = new[] { new TeamMember(OwnerId, "Desk") }, UpdatedUtcTime = DateTime.UtcNow } }, null, null), Ct);
-                var team = (await teams.GetTeamsAsync(Ct)).Single();
-                Assert.Equal(("Dev", OwnerId, "Desk"), (team.Name, team.Members.Single().UserId, team.Members.Single().DeviceName));
-
-                await Assert.ThrowsAsync<DBConcurrencyException>(() => teams.UpdateReportAsync(new TeamReportUpdate(null, null, null, new[] { 1 }), Ct));
-                await teams.DeleteReportAsync(timestamp, Ct);
-
-                Assert.Empty(await teams.GetTeamsAsync(Ct));
-                Assert.Null(await teams.GetReportTimestampAsync(Ct));
             }
         }
 

@@ -7,15 +7,11 @@ using Shared.Storage.DatabaseRegistry;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.Reporting.ActivityReport;
 using Shared.Storage.Reporting.ActivityReport.Sql;
-using Shared.Storage.Reporting.CategoryReporting;
 using Shared.Storage.Reporting.CategoryReporting.Sql;
 using Shared.Storage.Reporting.CommonQueries;
-using Shared.Storage.Reporting.EnvironmentReporting;
 using Shared.Storage.Reporting.EnvironmentReporting.Sql;
 using Shared.Storage.Reporting.Sql;
-using Shared.Storage.Reporting.TeamReporting;
 using Shared.Storage.Reporting.TeamReporting.Sql;
-using Shared.Storage.Reporting.UserReporting;
 using Shared.Storage.Reporting.UserReporting.Sql;
 using Shared.Storage.SQLite.DocumentDb;
 using Shared.Storage.SQLite.Reporting.ActivityReport.Updaters;
@@ -61,7 +57,7 @@ namespace Shared.Storage.SQLite.Reporting.ActivityReport
                     c.Resolve<SqlActivityReportCache>(),
                     c.Resolve<CommonReportingQueries>())
                 )
-                .As<IActivityReportDatabase>().As<IEnvironmentReportDatabase>().As<IUserReportDatabase>().As<ITeamReportDatabase>().As<ICategoryReportDatabase>().SingleInstance();
+                .As<IActivityReportDatabase>().SingleInstance();
             // Registered as self and as the interface so both resolutions return the same
             // singleton.
             builder.RegisterType<SQLiteActivityReportDatabaseProvider>().AsSelf().As<ISqlActivityReportDatabaseProvider>().SingleInstance();

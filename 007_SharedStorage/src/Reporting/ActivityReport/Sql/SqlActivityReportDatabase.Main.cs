@@ -29,17 +29,13 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         private readonly ISqlDatabase _database;
         private readonly ISqlActivityReportDatabaseProvider _activityDatabaseProvider;
         private readonly ISqlEntityReportDatabaseProvider _entityDatabaseProvider;
-        private readonly ISqlEnvironmentReportDatabaseProvider _environmentDatabaseProvider;
-        private readonly ISqlUserReportDatabaseProvider _userDatabaseProvider;
-        private readonly ISqlTeamReportDatabaseProvider _teamDatabaseProvider;
-        private readonly ISqlCategoryReportDatabaseProvider _categoryDatabaseProvider;
         private readonly SqlReportingDatabase _reportingDatabase;
-        private readonly SqlDocumentDatabase _documentDatabase;
         private readonly SqlActivityReportCache _cache;
 
         /// <summary>
         /// Reports are numbered by the reporting database's documents and queries build their own
-        /// hour ranges, so the sequence and common queries are not kept.
+        /// hour ranges, so the sequence and common queries are not kept; nothing reads environment,
+        /// user, team or category reports, so their providers and the document database are not kept.
         /// </summary>
         public SqlActivityReportDatabase(
             ISqlDatabaseProvider databaseProvider,
@@ -59,16 +55,10 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
             _database = databaseProvider.GetDatabase(activityDatabaseProvider.ConnectionString);
             _activityDatabaseProvider = activityDatabaseProvider;
             _entityDatabaseProvider = entityDatabaseProvider;
-            _environmentDatabaseProvider = environmentDatabaseProvider;
-            _userDatabaseProvider = userDatabaseProvider;
-            _teamDatabaseProvider = teamDatabaseProvider;
-            _categoryDatabaseProvider = categoryDatabaseProvider;
             _reportingDatabase = reportingDatabase;
-            _documentDatabase = documentDatabase;
             _cache = cache;
             _entityReportDatabase = new SqlEntityReportDatabase(_database, entityDatabaseProvider, entityReportCache,
                 (connection, timelinePublishKey, ct) => GetReportIdAsync(connection, timelinePublishKey, ct));
-            ConfigureEntityReports();
         }
 
         private readonly SqlEntityReportDatabase _entityReportDatabase;
