@@ -75,7 +75,7 @@ namespace Shared.Storage.Timelines
 				}
 			}
 
-			else // if we don't have private change log for this timeline - let's apply public change log for this timeline
+			else // no private change log with a base: the public change log, then any private one
 			{
 				await addChanges(timeline.PublicChangeLog, fromSequence, toSequence)
 					.ConfigureAwait(false);
