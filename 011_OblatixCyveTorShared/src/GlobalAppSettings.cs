@@ -18,7 +18,7 @@ namespace Oblatix.CyveTor.Shared
         private readonly object _sync = new object();
         private readonly List<IDynamicSettingsSource> _sources = new List<IDynamicSettingsSource>();
         private readonly List<IDisposable> _sourceSubscriptions = new List<IDisposable>();
-        private readonly Subject<IGlobalAppSettingsSnapshot> _changes = new Subject<IGlobalAppSettingsSnapshot>();
+        private readonly BehaviorSubject<IGlobalAppSettingsSnapshot> _changes;
         private readonly AsyncLock _updaterLock = new AsyncLock();
         private DynamicSettings _localSettings;
         private IGlobalAppSettingsSnapshot _snapshot;
@@ -32,6 +32,7 @@ namespace Oblatix.CyveTor.Shared
         {
             _localSettings = localSettings;
             _snapshot = new GlobalAppSettingsSnapshot(localSettings);
+            _changes = new BehaviorSubject<IGlobalAppSettingsSnapshot>(_snapshot);
         }
 
         public string InstanceName => GetSnapshot().Get<string>(nameof(InstanceName));
@@ -54,7 +55,7 @@ namespace Oblatix.CyveTor.Shared
         }
 
         /// <summary>
-        /// Calls back with the new snapshot after each change.
+        /// Calls back with the current snapshot at once, then with the new one after each change.
         /// </summary>
         public IDisposable Subscribe(Action<IGlobalAppSettingsSnapshot> onChange)
         {

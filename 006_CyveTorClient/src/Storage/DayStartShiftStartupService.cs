@@ -23,7 +23,7 @@ namespace CyveTor.Client.Storage
 
         public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
         {
-            SetShift(_appSettings.GetSnapshot());
+            // The subscription delivers the current settings at once.
             _settingsSubscription = _appSettings.Subscribe(SetShift);
 
             return Task.FromResult(StartupServiceStartResult.Completed);

@@ -31,9 +31,9 @@ namespace CyveTor.Client.Synchronization
 
         public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
         {
-            // Checks once for the current settings, then on every settings change.
+            // Subscribing to the settings source may deliver the current settings right away,
+            // which triggers an immediate check.
             _settingsSubscription = _appSettings.Subscribe(_ => CheckTimelines());
-            CheckTimelines();
 
             _checkTimer.Start();
 
