@@ -17,6 +17,7 @@ using CyveTor.Client.Tracker.EventTracking;
 using CyveTor.Client.Tracker.LocalStoreWriting;
 using CyveTor.Client.Tracker.Storage.LocalStoreWriting;
 using CyveTor.Client.Tracker.Win.EventTracking;
+using CyveTor.Client.Win.Migrator.Commands;
 using Oblatix.CyveTor.Client;
 using Oblatix.CyveTor.Common;
 using Oblatix.CyveTor.Common.IoC;
@@ -30,6 +31,7 @@ using Oblatix.CyveTor.Shared.Plugins;
 using Oblatix.CyveTor.Shared.StartupServices;
 using Shared.Storage;
 using Shared.Storage.AppSettings;
+using Shared.Storage.Databases;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.Reporting;
 using Shared.Storage.SQLite;
@@ -40,8 +42,9 @@ using Shared.Storage.Timelines.Diagnostics;
 namespace CyveTor.Client.Start
 {
     /// <summary>
-    /// The client's back end without its UI: "[-DataDir folder]"; tracker events are read from
-    /// standard input, one JSON object a line, until Ctrl+C or the end of the input.
+    /// The client's back end without its UI: "[-DataDir folder] [-DatabasePassword password]";
+    /// tracker events are read from standard input, one JSON object a line, until Ctrl+C or the
+    /// end of the input.
     /// </summary>
     public static class Program
     {
@@ -64,8 +67,11 @@ namespace CyveTor.Client.Start
             var settings = new DynamicSettings();
             for (var i = 0; i + 1 < arguments.Length; i += 2)
             {
-                if (arguments[i].Equals("-DataDir", StringComparison.OrdinalIgnoreCase))
-                    settings = settings.Update(Tokens.DataDir, Path.GetFullPath(arguments[i + 1]));
+                CommandArgumentHelper.TryParse(arguments[i], arguments[i + 1], "-DataDir", v => !string.IsNullOrEmpty(v),
+                    v => settings = settings.Update(Tokens.DataDir, Path.GetFullPath(v)));
+                // The core databases share the file that the migrator encrypts; the reports file is plain.
+                CommandArgumentHelper.TryParse(arguments[i], arguments[i + 1], "-DatabasePassword", v => !string.IsNullOrEmpty(v),
+                    v => settings = new[] { "Document", "Timeline", "ChangeLogIndex" }.Aggregate(settings, (s, name) => s.Update($"{Tokens.Databases}.{name}.{DatabaseTypes.Other}.password", v)));
             }
 
             var appSettings = new GlobalAppSettings(settings);
@@ -117,7 +123,7 @@ namespace CyveTor.Client.Start
 
                 // Database setup first: the later services resolve what the databases' service
                 // providers register.
-                var registry = container.Resolve<IStartupServiceRegistry>()
+                container.Resolve<IStartupServiceRegistry>()
                     .Add<StorageConfigurationService>()
                     .Add<DatabaseInitializationService>()
                     .Add<DatabaseSettingsSourceStartupService>()
@@ -126,6 +132,8 @@ namespace CyveTor.Client.Start
                     .Add<ReplicationServerStartupService>()
                     .AddReportingServices();
                 var controller = container.Resolve<StartupServiceController>();
+                controller.ServiceStarted += serviceType => ConsoleWriter.Info($"Started {serviceType.Name}");
+                controller.ServiceStopped += serviceType => ConsoleWriter.Info($"Stopped {serviceType.Name}");
                 ServerTagCombinationListSynchronizationScheduler tagCombinationScheduler = null;
                 ILocalStoreWriter writer = null;
                 var exitCode = 0;
@@ -136,8 +144,6 @@ namespace CyveTor.Client.Start
                         Console.Error.WriteLine("A startup service failed.");
                         return 1;
                     }
-                    foreach (var serviceType in registry.ServiceTypes)
-                        ConsoleWriter.Info($"Started {serviceType.Name}");
 
                     container.Resolve<TagSourceService>().Initialize();
                     tagCombinationScheduler = container.Resolve<ServerTagCombinationListSynchronizationScheduler>();
@@ -166,6 +172,11 @@ namespace CyveTor.Client.Start
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
                 }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(e.Message);
+                    exitCode = 1;
+                }
                 finally
                 {
                     tagCombinationScheduler?.Stop();
@@ -173,11 +184,6 @@ namespace CyveTor.Client.Start
                     if (writer != null)
                         await writer.StopAsync(CancellationToken.None).ConfigureAwait(false);
                     await controller.StopAllServicesAsync(TimeSpan.FromSeconds(30), CancellationToken.None).ConfigureAwait(false);
-                    if (writer != null)
-                    {
-                        foreach (var serviceType in registry.ServiceTypes.Reverse())
-                            ConsoleWriter.Info($"Stopped {serviceType.Name}");
-                    }
                 }
                 return exitCode;
             }

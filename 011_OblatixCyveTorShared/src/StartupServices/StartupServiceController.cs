@@ -24,6 +24,12 @@ namespace Oblatix.CyveTor.Shared.StartupServices
         }
 
         /// <summary>
+        /// Raised with the type of each service that has started (DisableForThisProcess aside) and
+        /// of each that has stopped without an error.
+        /// </summary>
+        public event Action<Type> ServiceStarted, ServiceStopped;
+
+        /// <summary>
         /// Returns Error as soon as a service returns it, leaving the later services unbuilt;
         /// Success once every service has started.
         /// </summary>
@@ -43,6 +49,7 @@ namespace Oblatix.CyveTor.Shared.StartupServices
                 {
                     lock (_startedServices)
                         _startedServices.Add(service);
+                    ServiceStarted?.Invoke(serviceType);
                 }
             }
 
@@ -71,6 +78,7 @@ namespace Oblatix.CyveTor.Shared.StartupServices
                     try
                     {
                         await services[i].StopAsync(cts.Token).ConfigureAwait(false);
+                        ServiceStopped?.Invoke(services[i].GetType());
                     }
                     catch (Exception ex)
                     {

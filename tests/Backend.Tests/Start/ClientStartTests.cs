@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using Backend.Tests.Migrator;
 using CyveTor.Client.Start;
+using Shared.Storage.Timelines.Caching;
 using Xunit;
 
 namespace Backend.Tests.Start
@@ -45,14 +48,51 @@ namespace Backend.Tests.Start
             Assert.Equal("", error);
             Assert.Equal(0, exitCode);
             Assert.Equal(4, output.Count(l => l.StartsWith("Loaded plug-in ")));
-            var started = output.Where(l => l.StartsWith("Started ")).Select(l => l.Substring(8)).ToArray();
-            Assert.Equal(new[] { "StorageConfigurationService", "DatabaseInitializationService", "DatabaseSettingsSourceStartupService" }, started.Take(3));
-            Assert.Contains("TimelineMasterAndReplicaChangeService", started);
-            Assert.Contains("ReplicationServerStartupService", started);
-            Assert.Equal(started.Length, output.Count(l => l.StartsWith("Stopped ")));
+            var services = new[]
+            {
+                "StorageConfigurationService", "DatabaseInitializationService", "DatabaseSettingsSourceStartupService", "TimelineEnvironmentCacheRefreshService",
+                "ServerSynchronizationStartupService", "TimelineIndexStartupService", "ClientTimelineIndexUpdateStartupService", "DayStartShiftStartupService",
+                "TimelineMasterAndReplicaChangeService", "ReplicationServerStartupService", "ReportUpdateService", "ReportingDiagnosticsWatcherService"
+            };
+            Assert.Equal(services, Services(output, "Started "));
+            Assert.Equal(services.Reverse(), Services(output, "Stopped "));
             // Written by the last flush, on stop: the input ended before any periodic flush.
             Assert.Contains("Activity CyveTor/Applications 'Excel' 2026-03-10T09:00:00.0000000+00:00 - 2026-03-10T09:30:00.0000000+00:00", output);
             Assert.True(File.Exists(Path.Combine(dataDir, "CyveTorCore.db")));
+        }
+
+        private static string[] Services(string[] output, string prefix)
+        {
+            return output.Where(l => l.StartsWith(prefix)).Select(l => l.Substring(prefix.Length)).ToArray();
+        }
+
+        [Fact]
+        public async Task Start_OnAMigratedEncryptedFolder_NeedsItsPassword()
+        {
+            var dataDir = TestStorage.CreateDataDir();
+            MigrateCommandTests.CreateOldDatabase(Path.Combine(dataDir, "CyveTor.sdf"));
+            Assert.Equal(0, MigratorProgram.Run("Migrate", "-DataDir", dataDir, "-DatabasePassword", "secret").ExitCode);
+
+            // The database initialization cannot read the file, so it is left out for this process;
+            // the settings source then fails the start.
+            var (exitCode, output, error) = Run("", "-DataDir", dataDir, "-DatabasePassword", "wrong");
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("file is encrypted or is not a database", error);
+            Assert.Equal(new[] { "StorageConfigurationService" }, Services(output, "Started "));
+            Assert.Equal(new[] { "StorageConfigurationService" }, Services(output, "Stopped "));
+
+            (exitCode, output, error) = Run(
+                "{\"time\":\"2026-03-10T09:00:00+00:00\",\"application\":\"Excel.exe\",\"version\":16,\"title\":\"Budget.xlsx - Excel\"}\n" +
+                "{\"time\":\"2026-03-10T09:30:00+00:00\",\"usage\":\"SessionLocked\"}\n",
+                "-datadir", dataDir, "-databasepassword", "secret");
+
+            Assert.Equal(("", 0), (error, exitCode));
+            Assert.Contains("Activity CyveTor/Applications 'Excel' 2026-03-10T09:00:00.0000000+00:00 - 2026-03-10T09:30:00.0000000+00:00", output);
+            using var storage = await MigrateCommandTests.OpenMigratedStorageAsync(dataDir, "secret");
+            var timelines = storage.Resolve<ITimelineCache>().Timelines;
+            Assert.Contains(timelines, t => t.TimelineKey == "client-3f6d1c2a-8b41-4c1e-9a57-0d2c5e7b9a10-1");
+            Assert.Contains(timelines, t => t.Schema.Type.Name == "CyveTor/Applications");
         }
 
         [Fact]
