@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Backend.Tests.Sync;
 using CyveTor.Client.ServerCommunication;
 using Oblatix.CyveTor.Common.Servers.Web;
 using Xunit;
@@ -11,28 +12,14 @@ namespace Backend.Tests.Client
         [Fact]
         public async Task BadCredentials_GiveInvalidCredentials()
         {
-            string url = null;
-            using (var server = new LoopbackServer((request, response) =>
-                   {
-                       if (request.HttpMethod == "POST")
-                       {
-                           response.StatusCode = 400;
-                           return "{\"Error\":\"invalid_grant\"}";
-                       }
-
-                       response.StatusCode = 401;
-                       response.AddHeader("WWW-Authenticate", "Bearer");
-                       return "{\"Links\":[{\"Rel\":\"cyvetor/token\",\"Href\":\"" + url + "token\"}]}";
-                   }))
+            var (server, url) = await TimelineSynchronizationTests.StartServerAsync();
+            await using (server)
+            using (var storage = await ClientServicesTests.CreateStorageAsync())
             {
-                url = server.Url;
-                using (var storage = await ClientServicesTests.CreateStorageAsync())
-                {
-                    var result = await storage.Resolve<TestServerConnection>().TestAsync(url, "user", "wrong", CancellationToken.None);
+                var result = await storage.Resolve<TestServerConnection>().TestAsync(url, "alice", "wrong", CancellationToken.None);
 
-                    Assert.Equal(HttpAuthenticationStatus.InvalidCredentials, result.Status);
-                    Assert.Equal(HttpAuthenticationMethods.Bearer, result.AuthenticationMethod);
-                }
+                Assert.Equal(HttpAuthenticationStatus.InvalidCredentials, result.Status);
+                Assert.Equal(HttpAuthenticationMethods.Bearer, result.AuthenticationMethod);
             }
         }
     }

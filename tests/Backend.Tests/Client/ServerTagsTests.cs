@@ -1,19 +1,29 @@
+using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Backend.Tests.Sync;
+using CyveTor.Client.ServerCommunication;
 using CyveTor.Client.Synchronization;
 using Oblatix.CyveTor.Common.Servers.ServerTags;
+using Oblatix.CyveTor.Common.Servers.Web;
 using Oblatix.CyveTor.Common.TagSources;
 using Oblatix.CyveTor.Shared.Plugins;
 using Xunit;
 
 namespace Backend.Tests.Client
 {
+    /// <summary>
+    /// The server tags plug-in loaded and the tag sources started as the client start does, against
+    /// the server replacement.
+    /// </summary>
     public class ServerTagsTests
     {
         private static async Task<TestStorage> LoadServerTagsPluginAsync(string serverUrl)
         {
             var storage = await ClientServicesTests.CreateStorageAsync();
-            await ClientServicesTests.SetServerAsync(storage.AppSettings, new SettingsServer { Id = "s1", Url = serverUrl });
+            var token = ((OAuthHttpAuthenticationResult)await storage.Resolve<TestServerConnection>().TestAsync(serverUrl, "alice", "secret", CancellationToken.None)).Token;
+            await ClientServicesTests.SetServerAsync(storage.AppSettings, new SettingsServer { Id = "s1", Url = serverUrl, AuthenticationToken = token });
             new PluginLoader(storage.Container).LoadPlugins(new[] { typeof(ServerTagsPlugin).Assembly });
             storage.Resolve<TagSourceService>().Initialize();
             return storage;
@@ -22,11 +32,13 @@ namespace Backend.Tests.Client
         [Fact]
         public async Task Instance_FollowsThePrimaryServer()
         {
-            using (var storage = await LoadServerTagsPluginAsync("http://127.0.0.1:9/"))
+            var (server, url) = await TimelineSynchronizationTests.StartServerAsync();
+            await using (server)
+            using (var storage = await LoadServerTagsPluginAsync(url))
             {
                 var tagSourceService = storage.Resolve<TagSourceService>();
 
-                Assert.Equal("http://127.0.0.1:9/", tagSourceService.GetTagSourceInstances().Single().Name);
+                Assert.Equal(url, tagSourceService.GetTagSourceInstances().Single().Name);
 
                 await ClientServicesTests.SetServerAsync(storage.AppSettings, null);
 
@@ -35,25 +47,26 @@ namespace Backend.Tests.Client
         }
 
         [Fact]
-        public async Task Update_FetchesTheServerTagCombinationsIntoTheCache()
+        public async Task Update_FetchesTheServerTagCombinationsIntoTheCacheAndRecordsARefusedSignIn()
         {
-            string url = null;
-            using (var server = new LoopbackServer((request, response) => request.Url.AbsolutePath == "/tagsource"
-                       ? "{\"TagCombinations\":[\"Project, Meeting\"],\"ETag\":\"e1\"}"
-                       : "{\"Links\":[{\"Rel\":\"cyvetor/tagsource\",\"Href\":\"" + url + "tagsource\"}]}"))
+            var (server, url) = await TimelineSynchronizationTests.StartServerAsync("--TagCombinations:0=Project A, Meeting");
+            await using (server)
+            using (var storage = await LoadServerTagsPluginAsync(url))
             {
-                url = server.Url;
-                using (var storage = await LoadServerTagsPluginAsync(url))
-                {
-                    var tagSourceService = storage.Resolve<TagSourceService>();
-                    var instance = tagSourceService.GetTagSourceInstances().Single();
+                var tagSourceService = storage.Resolve<TagSourceService>();
+                var cache = storage.Resolve<ITagSourceCache>();
+                var instanceId = tagSourceService.GetTagSourceInstances().Single().Id;
 
-                    tagSourceService.UpdateTagSourceInstance(instance.Id);
+                for (var i = 0; i < 100 && tagSourceService.GetTagSourceInstances().Single().LastSuccessUpdateTime == null; i++)
+                    await Task.Delay(100);
 
-                    var cache = storage.Resolve<ITagSourceCache>();
-                    Assert.Equal(new[] { "Project", "Meeting" }, cache.GetItems(instance.Id).Single().Tags);
-                    Assert.Equal("e1", cache.GetETag(instance.Id));
-                }
+                Assert.Equal(new[] { "Project A", "Meeting" }, cache.GetItems(instanceId).Single().Tags);
+
+                await ClientServicesTests.SetServerAsync(storage.AppSettings, new SettingsServer { Id = "s1", Url = url, AuthenticationToken = "unknown" });
+
+                Assert.Throws<AggregateException>(() => tagSourceService.UpdateTagSourceInstance(instanceId));
+                Assert.Contains("401 (Unauthorized)", tagSourceService.GetTagSourceInstances().Single().LastUpdateError);
+                Assert.Equal(new[] { "Project A", "Meeting" }, cache.GetItems(instanceId).Single().Tags);
             }
         }
     }

@@ -12,7 +12,6 @@ using CyveTor.Client.Synchronization;
 using CyveTor.Server;
 using CyveTor.Storage;
 using Microsoft.AspNetCore.Builder;
-using Newtonsoft.Json;
 using Oblatix.CyveTor.Common.Servers.Web;
 using Oblatix.CyveTor.Shared.DeviceInformation;
 using Oblatix.CyveTor.Shared.SystemInformation;
@@ -38,11 +37,19 @@ namespace Backend.Tests.Sync
         private WebApplication _server;
         private string _url;
 
+        /// <summary>
+        /// The server replacement on a free loopback port, where alice signs in with "secret".
+        /// </summary>
+        internal static async Task<(WebApplication Server, string Url)> StartServerAsync(params string[] settings)
+        {
+            var server = ServerApp.Create(new[] { "--urls", "http://127.0.0.1:0", "--Users:alice=secret", "--Logging:LogLevel:Default=Warning" }.Concat(settings).ToArray());
+            await server.StartAsync();
+            return (server, server.Urls.Single() + "/");
+        }
+
         public async Task InitializeAsync()
         {
-            _server = ServerApp.Create(new[] { "--urls", "http://127.0.0.1:0", "--Users:alice=secret", "--Logging:LogLevel:Default=Warning" });
-            await _server.StartAsync();
-            _url = _server.Urls.Single() + "/";
+            (_server, _url) = await StartServerAsync();
         }
 
         public async Task DisposeAsync()
@@ -61,12 +68,16 @@ namespace Backend.Tests.Sync
             return new SystemEnvironment { EnvironmentId = (await storage.Resolve<IDeviceInfoReader>().GetDeviceInfoAsync(Ct)).EnvironmentId, DeviceName = "This" };
         }
 
+        private static EntityValues Folder(int entityId)
+        {
+            return new EntityValues(new[] { new KeyValuePair<string, object>("key", "F" + entityId), new KeyValuePair<string, object>("name", "F" + entityId) });
+        }
+
         private static async Task<Timeline> AddFolderAsync(TestStorage storage, int entityId, bool isHome)
         {
             var timeline = await storage.Resolve<ITimelineService>().GetTimelineAsync(Key, Ct);
-            var values = new EntityValues(new[] { new KeyValuePair<string, object>("key", "F" + entityId), new KeyValuePair<string, object>("name", "F" + entityId) });
             var changeId = timeline.GetLastChangeId()?.Next() ?? RandomSequence.CreateNew();
-            return await storage.Resolve<ITimelineService>().AddChangesAsync(timeline, new[] { Change.CreateNew(changeId, EntityTypes.Folder, entityId, values) }, null, await GetEnvironmentAsync(storage), isHome, Ct);
+            return await storage.Resolve<ITimelineService>().AddChangesAsync(timeline, new[] { Change.CreateNew(changeId, EntityTypes.Folder, entityId, Folder(entityId)) }, null, await GetEnvironmentAsync(storage), isHome, Ct);
         }
 
         /// <summary>
@@ -79,29 +90,20 @@ namespace Backend.Tests.Sync
             await storage.Resolve<ITimelineService>().CreateTimelineAsync(CreateTimeline.ClientMaster(Key, 1, "Apps", ChangeLogSchemas.Application, null, await GetEnvironmentAsync(storage)), Ct);
             var timeline = await AddFolderAsync(storage, 1, true);
             var server = await SignInAsync(storage, SettingsServerType.Replication);
-            await SynchronizeMasterAsync(storage, server);
+            await SynchronizeAsync(storage, server);
             return (storage, server, timeline);
         }
 
-        private static Task SynchronizeMasterAsync(TestStorage storage, SettingsServer server)
+        /// <summary>
+        /// One timeline's run as ServerSynchronizationService starts it for the server.
+        /// </summary>
+        private static Task SynchronizeAsync(TestStorage storage, SettingsServer server)
         {
             var factory = storage.Resolve<TimelineSynchronizationFactory>();
             return storage.Resolve<TimelineSynchronizationService>().SynchronizeAsync(
                 factory.CreateRemote(server, ServerTimeline), factory.CreateLocal(ServerTimeline), factory.CreateHandler(server, ServerTimeline),
-                TimelineSynchronizationDirection.LocalToRemote, 1000, false, null, () => true, p => { }, Ct);
-        }
-
-        private static Task SynchronizeReplicaAsync(TestStorage storage, SettingsServer server, TimelineSynchronizationState remoteState = null)
-        {
-            var factory = storage.Resolve<TimelineSynchronizationFactory>();
-            return storage.Resolve<TimelineSynchronizationService>().SynchronizeAsync(
-                factory.CreateRemote(server, ServerTimeline), factory.CreateLocal(ServerTimeline), new ReplicaStateHandler(remoteState),
-                TimelineSynchronizationDirection.RemoteToLocal, 1000, false, null, () => true, p => { }, Ct);
-        }
-
-        private static async Task<string> GetChangesJsonAsync(TestStorage storage)
-        {
-            return JsonConvert.SerializeObject((await storage.Resolve<ITimelineService>().GetNewChangesAsync(Key, null, 1000, Ct)).Changes);
+                server.ServerType == SettingsServerType.Replication ? TimelineSynchronizationDirection.LocalToRemote : TimelineSynchronizationDirection.RemoteToLocal,
+                1000, false, null, () => true, p => { }, Ct);
         }
 
         [Fact]
@@ -116,65 +118,37 @@ namespace Backend.Tests.Sync
                 Assert.Equal(timeline.GetLastChangeId(), published.LastPublicChangeId);
 
                 timeline = await AddFolderAsync(storage, 2, true);
-                await SynchronizeMasterAsync(storage, server);
+                await SynchronizeAsync(storage, server);
 
                 Assert.Equal(timeline.GetLastChangeId(), (await remote.GetTimelineStateAsync(Key, Ct)).LastPublicChangeId);
             }
         }
 
         [Fact]
-        public async Task SecondStorage_PullsThePublishedTimelineAsReplica()
+        public async Task DeviceTimeline_TurnedReplica_PullsAChangeAddedOnTheServerAndPushesItsOwn()
         {
-            var (master, server, _) = await PublishMasterAsync();
-            using (master)
-            using (var replica = await ClientServicesTests.CreateStorageAsync())
+            var (storage, _, _) = await PublishMasterAsync();
+            using (storage)
             {
-                await SynchronizeReplicaAsync(replica, await SignInAsync(replica, SettingsServerType.Primary));
-
-                var timeline = await replica.Resolve<ITimelineService>().GetTimelineAsync(Key, Ct);
-                Assert.NotNull(timeline.PrivateChangeLog);
-                Assert.Equal(await GetChangesJsonAsync(master), await GetChangesJsonAsync(replica));
-            }
-        }
-
-        [Fact]
-        public async Task ReplicaChanges_ArePushedAndBecomePublic()
-        {
-            var (master, _, _) = await PublishMasterAsync();
-            using (master)
-            using (var replica = await ClientServicesTests.CreateStorageAsync())
-            {
-                var server = await SignInAsync(replica, SettingsServerType.Primary);
-                await SynchronizeReplicaAsync(replica, server);
-                var timeline = await AddFolderAsync(replica, 3, false);
-
-                await SynchronizeReplicaAsync(replica, server);
-
-                var remoteState = await replica.Resolve<TimelineSynchronizationFactory>().CreateRemote(server, ServerTimeline).GetTimelineStateAsync(Key, Ct);
-                var localState = await replica.Resolve<ILocalTimelineSynchronizationDatabase>().GetTimelineStateAsync(Key, Ct);
-                Assert.Equal(timeline.GetLastChangeId().Sequence, remoteState.LastPublicChangeId.Sequence);
-                Assert.Equal(remoteState.LastPublicChangeId, localState.LastPublicChangeId);
-                Assert.Equal(0, localState.PrivateChangeCount);
-            }
-        }
-
-        [Fact]
-        public async Task ReplicaChanges_OnAStaleLastChangeId_AreRefusedWithConflict()
-        {
-            var (master, masterServer, _) = await PublishMasterAsync();
-            using (master)
-            using (var replica = await ClientServicesTests.CreateStorageAsync())
-            {
-                var server = await SignInAsync(replica, SettingsServerType.Primary);
-                await SynchronizeReplicaAsync(replica, server);
-                await AddFolderAsync(replica, 3, false);
-                var staleState = await replica.Resolve<TimelineSynchronizationFactory>().CreateRemote(server, ServerTimeline).GetTimelineStateAsync(Key, Ct);
-
-                await AddFolderAsync(master, 2, true);
-                await SynchronizeMasterAsync(master, masterServer);
-
-                var error = await Assert.ThrowsAsync<HttpStatusCodeException>(() => SynchronizeReplicaAsync(replica, server, staleState));
+                var server = await SignInAsync(storage, SettingsServerType.Primary);
+                await ClientServicesTests.SetServerAsync(storage.AppSettings, server);
+                await storage.Resolve<TimelineMasterAndReplicaChanger>().CheckTimelinesAsync(Ct);
+                // Another client adds a change on the server; one more on the same last change is refused.
+                var remote = storage.Resolve<TimelineSynchronizationFactory>().CreateRemote(server, ServerTimeline);
+                var state = await remote.GetTimelineStateAsync(Key, Ct);
+                var change = Change.CreateNew(state.LastPublicChangeId.Next(), EntityTypes.Folder, 2, Folder(2));
+                await remote.AddPublicChangesAsync(Key, state.SchemaType, state.HomeEnvironment.EnvironmentId, state.LastPublicChangeId, new[] { change }, null, Ct);
+                var error = await Assert.ThrowsAsync<HttpStatusCodeException>(() =>
+                    remote.AddPublicChangesAsync(Key, state.SchemaType, state.HomeEnvironment.EnvironmentId, state.LastPublicChangeId, new[] { change }, null, Ct));
                 Assert.Equal(HttpStatusCode.Conflict, error.StatusCode);
+                await AddFolderAsync(storage, 3, false);
+
+                await SynchronizeAsync(storage, server);
+
+                var localState = await storage.Resolve<ILocalTimelineSynchronizationDatabase>().GetTimelineStateAsync(Key, Ct);
+                Assert.Equal((await remote.GetTimelineStateAsync(Key, Ct)).LastPublicChangeId, localState.LastPublicChangeId);
+                Assert.Equal(0, localState.PrivateChangeCount);
+                Assert.Equal(new[] { "F1", "F2", "F3" }, (await storage.Resolve<ITimelineService>().GetNewChangesAsync(Key, null, 1000, Ct)).Changes.Select(c => c.NewValues.GetValue<string>("name")));
             }
         }
 
@@ -186,35 +160,8 @@ namespace Backend.Tests.Sync
             {
                 server.AuthenticationToken = "unknown";
 
-                var error = await Assert.ThrowsAsync<HttpStatusCodeException>(() => SynchronizeMasterAsync(storage, server));
+                var error = await Assert.ThrowsAsync<HttpStatusCodeException>(() => SynchronizeAsync(storage, server));
                 Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
-            }
-        }
-
-        /// <summary>
-        /// Pulls the server timeline into a local replica, created on the first run; a given
-        /// remote state stands for one read before the server moved on.
-        /// </summary>
-        private class ReplicaStateHandler : ITimelineSynchronizationStateHandler
-        {
-            private readonly TimelineSynchronizationState _remoteState;
-
-            public ReplicaStateHandler(TimelineSynchronizationState remoteState)
-            {
-                _remoteState = remoteState;
-            }
-
-            public async Task<TimelineSynchronizationStates> InitializeStatesAsync(ILocalTimelineSynchronizationDatabase local, IRemoteTimelineSynchronizationDatabase remote, Func<bool> continueSync, CancellationToken cancellationToken)
-            {
-                var remoteState = _remoteState ?? await remote.GetTimelineStateAsync(Key, cancellationToken);
-                var localState = await local.GetTimelineStateAsync(Key, cancellationToken)
-                                 ?? await local.CreateTimelineReplicaAsync(Key, remoteState.TimelineName, remoteState.SchemaType, remoteState.HomeEnvironment, null, cancellationToken);
-                return new TimelineSynchronizationStates(localState, remoteState);
-            }
-
-            public Task<bool> HandleSynchronizationExceptionAsync(Exception exception, ILocalTimelineSynchronizationDatabase local, IRemoteTimelineSynchronizationDatabase remote, TimelineSynchronizationStates states, CancellationToken cancellationToken)
-            {
-                return Task.FromResult(false);
             }
         }
     }

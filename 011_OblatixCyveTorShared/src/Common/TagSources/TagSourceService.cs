@@ -1,20 +1,26 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace Oblatix.CyveTor.Common.TagSources
 {
 	/// <summary>
-	/// Holds the tag sources and their instances, and runs instance updates into the cache.
+	/// Holds the tag sources and their instances, and runs instance updates into the cache: once
+	/// initialized, each instance whose last update is older than the update interval, checked
+	/// every minute.
 	/// </summary>
-	public class TagSourceService
+	public class TagSourceService : IDisposable
 	{
+		private static readonly TimeSpan UpdateInterval = TimeSpan.FromMinutes(3);
+		private static readonly TimeSpan CheckInterval = TimeSpan.FromMinutes(1);
 		private readonly IEventHub _eventHub;
 		private readonly ITagSourceCache _tagSourceCache;
 		private readonly object _syncRoot = new object();
 		private readonly List<BasicTagSource> _tagSources = new List<BasicTagSource>();
 		private readonly Dictionary<int, TagSourceInstance> _instances = new Dictionary<int, TagSourceInstance>();
 		private int _lastInstanceId;
+		private Timer _updateTimer;
 
 		public TagSourceService(IEventHub eventHub, ITagSourceCache tagSourceCache)
 		{
@@ -32,6 +38,17 @@ namespace Oblatix.CyveTor.Common.TagSources
 		public void Initialize()
 		{
 			_eventHub.Publish(new TagSourceServiceInitializedEvent());
+			lock (_syncRoot)
+				_updateTimer = new Timer(_ => UpdateDueTagSourceInstances(), null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+		}
+
+		public void Dispose()
+		{
+			lock (_syncRoot)
+			{
+				_updateTimer?.Dispose();
+				_updateTimer = null;
+			}
 		}
 
 		public BasicTagSource[] GetTagSources()
@@ -85,6 +102,24 @@ namespace Oblatix.CyveTor.Common.TagSources
 				Record(With(instance, id, instance.LastSuccessUpdateTime, now, e.Message));
 				throw;
 			}
+		}
+
+		private void UpdateDueTagSourceInstances()
+		{
+			foreach (var instance in GetTagSourceInstances().Where(i => i.LastUpdateTime == null || DateTime.UtcNow - i.LastUpdateTime >= UpdateInterval))
+			{
+				try
+				{
+					UpdateTagSourceInstance(instance.Id);
+				}
+				catch (Exception)
+				{
+					// Recorded on the instance; it is tried again after the update interval.
+				}
+			}
+
+			lock (_syncRoot)
+				_updateTimer?.Change(CheckInterval, Timeout.InfiniteTimeSpan);
 		}
 
 		private void Record(TagSourceInstance instance)
