@@ -68,7 +68,7 @@ namespace CyveTor.Client.Start
             for (var i = 0; i + 1 < arguments.Length; i += 2)
             {
                 CommandArgumentHelper.TryParse(arguments[i], arguments[i + 1], "-DataDir", v => !string.IsNullOrEmpty(v),
-                    v => settings = settings.Update(Tokens.DataDir, Path.GetFullPath(v)));
+                    v => settings = settings.Update(Tokens.DataDir, v));
                 // The core databases share the file that the migrator encrypts; the reports file is plain.
                 CommandArgumentHelper.TryParse(arguments[i], arguments[i + 1], "-DatabasePassword", v => !string.IsNullOrEmpty(v),
                     v => settings = new[] { "Document", "Timeline", "ChangeLogIndex" }.Aggregate(settings, (s, name) => s.Update($"{Tokens.Databases}.{name}.{DatabaseTypes.Other}.password", v)));
