@@ -57,8 +57,9 @@ namespace Oblatix.CyveTor.Common.Servers.ServerTags
 			// Single throws unless exactly one server tag source is registered.
 			var tagSource = _tagSourceService.GetTagSources().Single(ts => ts.ServiceInfo.Id == "CyveTor.TagSource.ServerTags");
 			// SingleOrDefault throws if two instances share the server id; instances for other
-			// server ids are left untouched here.
+			// server ids are removed here.
 			var tagSourceInstance = serverTagSourceInstances.SingleOrDefault(i => ((ServerTagSourceSettings)i.Settings).ServerId == server.Id);
+			DeleteTagSourceInstances(serverTagSourceInstances.Where(i => ((ServerTagSourceSettings)i.Settings).ServerId != server.Id).ToArray(), server);
 
 			var name = server.Url;
 			bool isApproved = true;

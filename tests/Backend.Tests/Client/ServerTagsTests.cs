@@ -40,6 +40,10 @@ namespace Backend.Tests.Client
 
                 Assert.Equal(url, tagSourceService.GetTagSourceInstances().Single().Name);
 
+                await ClientServicesTests.SetServerAsync(storage.AppSettings, new SettingsServer { Id = "s2", Url = url });
+
+                Assert.Equal("s2", ((ServerTagSourceSettings)tagSourceService.GetTagSourceInstances().Single().Settings).ServerId);
+
                 await ClientServicesTests.SetServerAsync(storage.AppSettings, null);
 
                 Assert.Empty(tagSourceService.GetTagSourceInstances());
