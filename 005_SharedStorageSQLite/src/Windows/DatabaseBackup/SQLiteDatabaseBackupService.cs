@@ -26,8 +26,6 @@ namespace Shared.Storage.SQLite.Windows.DatabaseBackup
 			{
 				if (!overwriteOld)
 					throw new IOException($"The file '{backupPath}' already exists.");
-
-				File.Delete(backupPath);
 			}
 
 			// Creating the file fails if tempPath already exists.
@@ -42,6 +40,9 @@ namespace Shared.Storage.SQLite.Windows.DatabaseBackup
 				// password, so the backup can be keyed differently from the source.
 				source.BackupDatabase(destination, "main", "main", -1, null, -1);
 			}
+
+			if (File.Exists(backupPath))
+				File.Delete(backupPath);
 
 			File.Move(tempPath, backupPath);
 		}
