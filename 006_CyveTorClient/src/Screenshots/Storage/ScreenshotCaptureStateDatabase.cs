@@ -45,13 +45,15 @@ namespace CyveTor.Client.Screenshots.Storage
 			var stateDto = new ScreenshotSequenceDocumentDto(userId, environmentId, sequence);
 
 			// The read and the write are separate awaits, so two concurrent calls for the same
-			// pair can both read the same value and return the same number.
+			// pair can both read the same value; the stored timestamp goes with an update so the
+			// later write is checked against it.
 			if (existingStateDto == null)
 			{
 				await _documentDatabase.CreateAsync(stateDto, cancellationToken).ConfigureAwait(false);
 			}
 			else
 			{
+				stateDto.Timestamp = existingStateDto.Timestamp;
 				await _documentDatabase.UpdateAsync(stateDto, cancellationToken).ConfigureAwait(false);
 			}
 
