@@ -98,6 +98,7 @@ namespace CyveTor.Client
 
                 _updateTimer?.Dispose();
                 _updateTimer = null;
+                _servers = new Dictionary<string, SettingsServer>();
 
                 // Clearing the schedule means that a later Start schedules every server from
                 // scratch.
@@ -222,7 +223,7 @@ namespace CyveTor.Client
 
         private void SetServers(License license, SettingsServer[] servers)
         {
-            var oldServers = _servers;
+            var oldServers = servers != null ? _servers : new Dictionary<string, SettingsServer>();
 
             if (servers != null)
             {
