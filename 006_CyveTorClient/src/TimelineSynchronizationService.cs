@@ -257,7 +257,7 @@ namespace CyveTor.Client
                 // Runs on every exit, including exceptions. It blocks synchronously on the unlock,
                 // which does nothing when no lock key was taken.
                 if (states.Remote?.TimelineKey != null)
-                    UnlockIfLockedAsync(remote, states.Remote.TimelineKey, remoteLockKey, cancellationToken).Wait(cancellationToken);
+                    UnlockIfLockedAsync(remote, states.Remote.TimelineKey, remoteLockKey, CancellationToken.None).Wait();
             }
         }
 
