@@ -36,6 +36,8 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
             // references unchanged.
             using (var transaction = await _indexDatabase.OpenTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
+                string tableName = _indexDatabase.GetChangeLogIndexTableName(index.ChangeLogKey, index.IndexName);
+
                 #region Deletes
 
                 // Deletes run before inserts, so a pair that is both removed and re-added in one
@@ -44,7 +46,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
                 {
                     foreach (var delete in deletes)
                     {
-                        transaction.ExecuteNonQuery(_databaseProvider.GetDeleteEntityReferenceSql(changeLogKey), DbQueryParameter.Create("EntityId", delete.EntityId), DbQueryParameter.Create("ReferencedEntityId", delete.ReferencedEntityId));
+                        transaction.ExecuteNonQuery(_databaseProvider.DeleteEntitySql(tableName), DbQueryParameter.Create("EntityId", delete.EntityId), DbQueryParameter.Create("ReferencedEntityId", delete.ReferencedEntityId));
                     }
                 }
 
@@ -56,7 +58,7 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
                 {
                     foreach (var insert in inserts)
                     {
-                        transaction.ExecuteNonQuery(_databaseProvider.GetInsertEntityReferenceSql(changeLogKey), DbQueryParameter.Create("EntityId", insert.EntityId), DbQueryParameter.Create("ReferencedEntityId", insert.ReferencedEntityId));
+                        transaction.ExecuteNonQuery(_databaseProvider.CreateEntitySql(tableName), DbQueryParameter.Create("EntityId", insert.EntityId), DbQueryParameter.Create("ReferencedEntityId", insert.ReferencedEntityId));
                     }
                 }
 
