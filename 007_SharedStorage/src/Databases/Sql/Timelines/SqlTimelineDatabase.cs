@@ -97,11 +97,6 @@ namespace Shared.Storage.Databases.Sql.Timelines
                         sqlChangeLogs.Add(sqlChangeLog);
                     }
 
-                    // The change-log cache is updated before commit. If a later step throws and
-                    // the transaction rolls back, the cache can hold change logs that were never
-                    // committed.
-                    sqlChangeLogs.ForEach(cl => _changeLogCache.UpdateChangeLog(cl));
-
                     DateTime utcNow = DateTime.UtcNow;
 
                     var oldUpdate = new TimelineLastUpdate(currentTimeline.LastUpdate);
@@ -163,10 +158,14 @@ namespace Shared.Storage.Databases.Sql.Timelines
                     // subscribers never see changes that were rolled back.
                     await tran.CommitAsync().ConfigureAwait(false);
 
+                    // The change-log cache is updated only after commit, so it never holds change
+                    // logs that were rolled back.
+                    sqlChangeLogs.ForEach(cl => _changeLogCache.UpdateChangeLog(cl));
+
                     currentUpdateState.CheckpointStreamingFinished();
                     newUpdateState.CheckpointStreamingFinished();
 
-                    foreach (var l in changeLogsToAdd)
+                    foreach (var l in sqlChangeLogs.Select(cl => cl.ChangeLog))
                     {
                         await _cache.StoreInCache(string.Format(DocumentCacheKeys.DocumentChangeLog, l.ChangeLogKey), l, cancellationToken).ConfigureAwait(false);
                         await _publisher.PublishAsync(l, cancellationToken).ConfigureAwait(false);
