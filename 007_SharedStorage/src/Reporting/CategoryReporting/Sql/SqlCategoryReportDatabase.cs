@@ -104,16 +104,15 @@ namespace Shared.Storage.Reporting.CategoryReporting.Sql
                             .With("MaxTimestamp", timestamp.Format()), cancellationToken)
                     .ConfigureAwait(false);
 
-                // Anything other than exactly one deleted category row means the report did not
-                // match the name and timestamp bound. Returning without commit leaves the groups
-                // untouched too.
-                if (affectedRows != 1)
+                // Zero deleted category rows means the report did not match the name and
+                // timestamp bound. Returning without commit leaves the groups untouched too.
+                if (affectedRows == 0)
                 {
                     // Transaction will be rolled back when disposed.
                     return;
                 }
 
-                // Groups are deleted only after the category delete affected exactly one row, and
+                // Groups are deleted only after the category delete affected at least one row, and
                 // both deletes commit together.
                 await transaction
                     .ExecuteNonQueryAsync(
