@@ -121,12 +121,12 @@ namespace Backend.Tests.Reporting
 
         /// <summary>
         /// Tags Alpha and Beta on two days over computer usage that runs half an hour past the
-        /// tagged time on the first day.
+        /// tagged time on the first day and again for an hour in its afternoon.
         /// </summary>
         private static async Task<(Timeline Tags, Timeline Usage)> WriteTaggedDaysAsync(TestStorage storage)
         {
             var usage = await AddActivitiesAsync(storage, await CreateTimelineAsync(storage, ChangeLogSchemas.ComputerUsage), new string[0],
-                (null, Time(Day1, 9, 0, 12, 0), true), (null, Time(Day1, 12, 0, 13, 0), false), (null, Time(Day2, 9, 0, 10, 0), true));
+                (null, Time(Day1, 9, 0, 12, 0), true), (null, Time(Day1, 12, 0, 13, 0), false), (null, Time(Day1, 14, 0, 15, 0), true), (null, Time(Day2, 9, 0, 10, 0), true));
             var tags = await CreateTimelineAsync(storage, ChangeLogSchemas.Tag);
             foreach (var (tag, time) in new[] { ("Alpha", Time(Day1, 9, 0, 10, 0)), ("Beta", Time(Day1, 10, 0, 11, 30)), ("Alpha", Time(Day2, 9, 0, 10, 0)) })
             {
@@ -234,7 +234,7 @@ namespace Backend.Tests.Reporting
 
                 var untagged = result.GetUntaggedActiveIntervalsByDate(0);
                 Assert.Equal(Day1, untagged.Single().Date);
-                Assert.Equal(new[] { (11.5 * 3600, 12 * 3600.0) }, untagged.Single().Intervals.Select(i => ((double)i.Start, (double)i.End)).ToArray());
+                Assert.Equal(new[] { (11.5 * 3600, 12 * 3600.0), (14 * 3600.0, 15 * 3600.0) }, untagged.Single().Intervals.Select(i => ((double)i.Start, (double)i.End)).ToArray());
             }
         }
 

@@ -21,9 +21,10 @@ namespace Shared.Storage.Reporting.ReportQueries.UntaggedTime
                 .SelectMany(v => GetIntervalsByDate(v.Value, shiftDayStart, result.FromDate, result.ToDate))
                 .ToArray();
             var intervalsByDate = hourIntervals
-                .GroupBy(g => g.Date, g => Interval.Create(g.StartTime, g.EndTime), (g, i) =>
+                .GroupBy(g => g.Date, g => g.Intervals, (g, i) =>
                 {
                     var intervals = i
+                        .SelectMany(x => x)
                         .JoinIntervals()
                         .ToArray();
                     // JoinIntervals leaves the intervals ordered, which is what StartTime and
