@@ -63,9 +63,9 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityReference
                 }
                 else if (change.ChangeType == ChangeType.Delete)
                 {
-                    // On delete the new-value ids are used; GetReferencedEntities falls back to
-                    // them when a field has no old value.
-                    var removedReferences = reference.Item2.Select(id => Tuple.Create(id, localChange.EntityId)).ToArray();
+                    // On delete the old-value ids are used; GetReferencedEntities falls back to
+                    // the new ids when a field has no old value.
+                    var removedReferences = reference.Item1.Select(id => Tuple.Create(id, localChange.EntityId)).ToArray();
                     references.RemoveRange(removedReferences);
                     deletedReferences.AddRange(removedReferences);
                 }
