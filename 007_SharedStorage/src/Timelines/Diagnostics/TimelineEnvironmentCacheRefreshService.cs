@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.StartupServices;
 
 namespace Shared.Storage.Timelines.Diagnostics
@@ -34,7 +35,12 @@ namespace Shared.Storage.Timelines.Diagnostics
             // Object observers.
             using( _timelineEnvironmentCache.Observe().Subscribe() ) {
                 // Initial "forced" refresh.
-                await _timelineEnvironmentCache.RefreshCacheIfStaleAsync( System.TimeSpan.FromSeconds( 0 ), cancellationToken ).ConfigureAwait( false );
+                try {
+                    await _timelineEnvironmentCache.RefreshCacheIfStaleAsync( System.TimeSpan.FromSeconds( 0 ), cancellationToken ).ConfigureAwait( false );
+                } catch( Exception ex ) when( !cancellationToken.IsCancellationRequested ) {
+                    // The next cycle tries again.
+                    ApplicationLog.WriteError( ex );
+                }
 
                 // Service refreshes.
                 while( !cancellationToken.IsCancellationRequested ) {
@@ -47,7 +53,12 @@ namespace Shared.Storage.Timelines.Diagnostics
 
                     // With a 30-second max age and 30-second delay, a reload happens roughly every
                     // cycle unless a concurrent refresh just ran.
-                    await _timelineEnvironmentCache.RefreshCacheIfStaleAsync( System.TimeSpan.FromSeconds( 30 ), cancellationToken ).ConfigureAwait( false );
+                    try {
+                        await _timelineEnvironmentCache.RefreshCacheIfStaleAsync( System.TimeSpan.FromSeconds( 30 ), cancellationToken ).ConfigureAwait( false );
+                    } catch( Exception ex ) when( !cancellationToken.IsCancellationRequested ) {
+                        // The next cycle tries again.
+                        ApplicationLog.WriteError( ex );
+                    }
                 }
             }
         }
