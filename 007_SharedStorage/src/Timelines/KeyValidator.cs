@@ -20,7 +20,7 @@ namespace Shared.Storage.Timelines
             if (key.Length > 50)
                 return false;
 
-            return Regex.IsMatch(key, "^[a-z0-9-]+$");
+            return Regex.IsMatch(key, @"^[a-z0-9-]+\z");
         }
     }
 }
