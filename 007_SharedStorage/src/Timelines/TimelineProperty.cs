@@ -47,7 +47,7 @@ namespace Shared.Storage.Timelines
 
         public TimelineProperty SetValue(string value)
         {
-            return new TimelineProperty(Name, value, UpdatedUtcTime, IsPublic);
+            return new TimelineProperty(Name, value, Clock.DateTimeUtcNow(), IsPublic);
         }
     }
 }
