@@ -107,7 +107,7 @@ namespace Shared.Storage.Timelines
       {
         // Reads stored IDs from the first deleted sequence onward so that the entry after the
         // batch gives the new start of the range.
-        var lastCommitedIds = await _timelineDatabase.GetChangeIdsAsync(timeline.PrivateChangeLogKey, changes.First().ChangeId.Sequence, changes.Last().ChangeId.Sequence + 1, int.MaxValue, cancellationToken).ConfigureAwait(false);
+        var lastCommitedIds = await _timelineDatabase.GetChangeIdsAsync(timeline.PrivateChangeLogKey, changes.First().ChangeId.Sequence, timeline.PrivateChangeLog.CommitedRange.To.Sequence, changes.Length + 1, cancellationToken).ConfigureAwait(false);
         RandomSequence lastCommitedId = null;
         RandomSequence firstNotCommitedId = null;
         // Walks the batch against the stored IDs in order; the first mismatch is where committed
