@@ -33,7 +33,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 			progressReports.Add(counter);
 			return s =>
 			       {
-						  counter.CurrentPct = Math.Max(Math.Min(s, totalValue), 0L) * totalPct / totalValue;
+						  counter.CurrentPct = totalValue == 0L ? totalPct : Math.Max(Math.Min(s, totalValue), 0L) * totalPct / totalValue;
 				       // Convert.ToInt32 rounds halves to the nearest even number.
 				       this.Report(Convert.ToInt32(progressReports.Sum(v => v.CurrentPct)));
 			       };
