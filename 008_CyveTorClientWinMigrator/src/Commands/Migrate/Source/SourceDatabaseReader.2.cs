@@ -106,7 +106,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                               i.ParentEntryGroupItemID,
                               i.DisplayName
                          FROM EntryGroupItem as i
-                        WHERE EntryGroupItemID NOT IN ({string.Join(",", nonEmptyFolderIds)})";
+                        WHERE {(nonEmptyFolderIds.Length == 0 ? "1 = 1" : $"EntryGroupItemID NOT IN ({string.Join(",", nonEmptyFolderIds)})")}";
 
                 foreach (var row in connection.EnumerateValues(sql))
                 {
