@@ -32,7 +32,9 @@ SELECT
   Timestamps,
   StateId,
   Rule,
-  [Parameter]
+  [Parameter],
+  HideTags,
+  HideTotals
 FROM
   [Group]
 WHERE
@@ -73,7 +75,7 @@ ORDER BY
       {
         cancellationToken.ThrowIfCancellationRequested();
 
-        var queryStart = @"SELECT Id, Title, DisplayOrder, Type, Timestamps, StateId, Rule, [Parameter] FROM [Group] WHERE Rule in ";
+        var queryStart = @"SELECT Id, Title, DisplayOrder, Type, Timestamps, StateId, Rule, [Parameter], HideTags, HideTotals FROM [Group] WHERE Rule in ";
         var queryInTemplate = @"('{0}')";
         var queryEnd = @" ORDER BY DisplayOrder ASC";
         // Doubling single quotes keeps each rule inside its own literal. For example, {"a'b",
