@@ -115,13 +115,13 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                     bool text = row[1].AsBoolean();
                     int? groupId = row[2].AsNullableInt32();
 
-                    // The indexer throws KeyNotFoundException for a list id with no link rows,
-                    // because the inner join returns nothing for such a list.
+                    // A list id with no link rows gets an empty array, because the inner join
+                    // returns nothing for such a list.
                     SourceGroupList groupList = new SourceGroupList(
                         id,
                         text,
                         groupId,
-                        groupLinkValues[row[0].AsInt32()]
+                        groupLinkValues.ContainsKey(row[0].AsInt32()) ? groupLinkValues[row[0].AsInt32()] : new int[0]
                     );
 
                     yield return groupList;
