@@ -78,10 +78,10 @@ namespace Encryption {
 						// GetFolders must return exactly one folder for the id, or Single throws
 						// and the whole migration stops.
 						String folderPath = topStatistic.FolderId == null ? null : GetFolderPath(timelineTypeName, reader.GetFolders(new[] { topStatistic.FolderId.Value }, cancellationToken).Single());
-						// Unlike the group branch, this call passes the timeline straight in, so a
-						// top statistic whose timeline id matches no timeline fails here instead
-						// of getting a null type name.
-						statisticsDtos.Add(StatisticsDto.CreateTopStatisticsDto(statistic.Name, statistic.Color, GetTimelineTypeName(timeline),
+						// Like the group branch, this call uses the looked-up type name, so a
+						// top statistic whose timeline id matches no timeline gets a null type
+						// name.
+						statisticsDtos.Add(StatisticsDto.CreateTopStatisticsDto(statistic.Name, statistic.Color, timelineTypeName,
 							statistic.StatisticsType, topStatistic.TopCount, GetTopType(topStatistic.TopType), folderPath));
 					}
 					else {
