@@ -92,7 +92,7 @@ namespace Encryption
             // Check if the timeline exists locally.
             if (info.SourceTimelineIdToTargetTimelineMap.Values.Any(x => x.TimelineKey == remoteTimelineKey))
             {
-                return false;
+                return true;
             }
 
             // Example: source "3;abc" with server 3 mapped to "s7" becomes "s7;abc".
