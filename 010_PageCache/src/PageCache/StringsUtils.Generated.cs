@@ -115,7 +115,7 @@ namespace PageCache
 			var localTmpPath = reader.ReadString();
 			var pagePos = reader.ReadString().Trim();
 
-			return new CacheEntry(fileName, path, lastAccessDateTime, count, localTmpPath, pagePos);
+			return new CacheEntry(path, fileName, lastAccessDateTime, count, localTmpPath, pagePos);
 		}
 
 		private sealed class EntryReadContext

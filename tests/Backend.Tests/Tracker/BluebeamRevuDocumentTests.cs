@@ -36,8 +36,8 @@ namespace Backend.Tests.Tracker
                 {
                     writer.Write(1024L);
                     writer.Write(false);
-                    writer.Write(folderAndFileNames[i]);
                     writer.Write(folderAndFileNames[i + 1]);
+                    writer.Write(folderAndFileNames[i]);
                     writer.Write(new DateTime(2026, 3, 1).AddDays(i).Ticks);
                     writer.Write(1);
                     writer.Write("");
