@@ -21,7 +21,7 @@ namespace Shared.Storage.Timelines
 
             // The + quantifier also rejects an empty name, so valid names hold 1 to 50 characters;
             // value is never validated and may be null.
-            if (!Regex.IsMatch(name, "^[a-zA-Z0-9]+$"))
+            if (!Regex.IsMatch(name, @"^[a-zA-Z0-9]+\z"))
             {
                 throw new ArgumentException(string.Format("Invalid characters in name: {0}", name));
             }
