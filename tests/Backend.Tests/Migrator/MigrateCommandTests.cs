@@ -60,11 +60,11 @@ namespace Backend.Tests.Migrator
             Assert.True(redesign.NewValues.GetValue<bool>("skipColor"));
             Assert.Equal(changes.Single(c => (string)c.NewValues.GetValueOrDefault<string>("key") == "Projects").EntityId, redesign.NewValues.GetValue<int>("folderId"));
             var groupLists = changes.Where(c => c.EntityType == "groupList").ToArray();
-            Assert.Equal(new[] { "3,4", "8" }, groupLists.Select(c => string.Join(",", c.NewValues.GetValue<int[]>("groupIds"))));
+            Assert.Equal(new[] { "3,4", "8", "" }, groupLists.Select(c => string.Join(",", c.NewValues.GetValue<int[]>("groupIds"))));
             var activities = changes.Where(c => c.EntityType == "activity").ToArray();
-            Assert.Equal(3, activities.Length);
+            Assert.Equal(4, activities.Length);
             Assert.Equal("2020-03-02T09:00:00.0000000+01:00/2020-03-02T10:30:00.0000000+01:00", activities[0].NewValues.GetValue<string>(ActivityTimeInterval.FieldName));
-            Assert.Equal(new[] { "Kick-off meeting", null, "Support" }, activities.Select(a => a.NewValues.GetValueOrDefault<string>("notes")));
+            Assert.Equal(new[] { "Kick-off meeting", null, "Support", "No tags" }, activities.Select(a => a.NewValues.GetValueOrDefault<string>("notes")));
             Assert.Equal(groupLists[1].EntityId, activities[2].NewValues.GetValue<int>("groupListId"));
             Assert.Equal(redesign.EntityId, await timelineService.GetEntityIdByEntityKeyAsync(TimelineKey, "group", "Website redesign", None));
 
@@ -87,7 +87,7 @@ namespace Backend.Tests.Migrator
             Assert.Equal(("Acme", TimelineKey), (recentSearch.SearchText, recentSearch.TimelineKey));
             Assert.Equal("Consulting", (await storage.Resolve<QuickBooksSettingsDatabase>().GetSingleAsync(None)).ServiceItemText);
             var statistics = (await DocumentsAsync<StatisticsGroupDto>(storage, storage.Resolve<StatisticsDatabase>())).Single();
-            Assert.Equal(new[] { "Acme and projects", "Top clients", "Everything" }, statistics.Statistics.Select(s => s.Name));
+            Assert.Equal(new[] { "Acme and projects", "Top clients", "Everything", "Top of a removed timeline" }, statistics.Statistics.Select(s => s.Name));
             Assert.Equal(new[] { "Projects" }, statistics.Statistics[0].Folders);
             Assert.Equal(5, statistics.Statistics[1].TopCount);
 

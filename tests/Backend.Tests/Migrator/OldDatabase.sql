@@ -39,6 +39,7 @@ CREATE TABLE GroupLinkA1 (Id int PRIMARY KEY, GroupId int);
 CREATE TABLE GroupLinkA2 (Id int, GroupLinkA1Id int);
 INSERT INTO BaseGroupLink VALUES (10, 0, 10, NULL);
 INSERT INTO BaseGroupLink VALUES (11, 0, 11, NULL);
+INSERT INTO BaseGroupLink VALUES (12, 0, 12, NULL);
 INSERT INTO GroupLinkA1 VALUES (10, 10);
 INSERT INTO GroupLinkA1 VALUES (11, 11);
 INSERT INTO GroupLinkA2 VALUES (1, 10);
@@ -50,6 +51,7 @@ CREATE TABLE Activity (Id int PRIMARY KEY, Text nvarchar(256), GroupId int, Grou
 INSERT INTO Activity VALUES (1, NULL, NULL, 10, '2020-03-02 09:00:00', '2020-03-02 08:00:00', '2020-03-02 10:30:00', '2020-03-02 09:30:00', 'Kick-off meeting', 1);
 INSERT INTO Activity VALUES (2, NULL, NULL, 10, '2020-03-02 11:00:00', '2020-03-02 10:00:00', '2020-03-02 12:00:00', '2020-03-02 11:00:00', NULL, 1);
 INSERT INTO Activity VALUES (3, NULL, NULL, 11, '2020-03-03 09:00:00', '2020-03-03 08:00:00', '2020-03-03 17:00:00', '2020-03-03 16:00:00', 'Support', 1);
+INSERT INTO Activity VALUES (4, NULL, NULL, 12, '2020-03-04 09:00:00', '2020-03-04 08:00:00', '2020-03-04 09:30:00', '2020-03-04 08:30:00', 'No tags', 1);
 
 CREATE TABLE setting (id int PRIMARY KEY, [key] nvarchar(256), value ntext);
 INSERT INTO setting VALUES (1, 'pinned_tags', '{"PinnedTags":[{"Groups":["Acme","Website redesign"],"IsBillable":true,"Notes":"Design work","PinIndex":0}]}');
@@ -73,11 +75,13 @@ INSERT INTO StatisticsGroup VALUES (1, 'Weekly', 1, 0, 1, 2, 0, 1);
 INSERT INTO Statistics VALUES (1, 'Acme and projects', 16711680, 1, 'Total', 1, 1);
 INSERT INTO Statistics VALUES (2, 'Top clients', 255, 1, 'Top', 1, 1);
 INSERT INTO Statistics VALUES (3, 'Everything', 0, 0, 'Total', 1, NULL);
+INSERT INTO Statistics VALUES (4, 'Top of a removed timeline', 0, 1, 'Top', 1, 99);
 INSERT INTO GroupStatistics VALUES (1, 'Or');
 INSERT INTO GroupStatisticsGroup VALUES (1, 1, 1, NULL);
 INSERT INTO GroupStatisticsGroup VALUES (2, 1, NULL, 2);
 -- The top type names are hidden strings; the migrator reads them as '#StringResource<id>'.
 INSERT INTO TopStatistics VALUES (2, 5, '#StringResource1917', 1);
+INSERT INTO TopStatistics VALUES (4, 3, '#StringResource1917', NULL);
 
 CREATE TABLE TimeSheetDocuments (Id int PRIMARY KEY, TimeSheetInstance ntext);
 INSERT INTO TimeSheetDocuments VALUES (1, '{"DateRangeViewSave":{"DateRangeType":3,"From":1,"To":7},"TotalByViewSave":1,"ColumnsViewSave":{"IncludeComments":true,"HideZeroResultColumns":true,"ColumnTypes":[1,2]},"TimelineSelectViewSave":{"SelectedTimelines":["1","1;team-timeline","2","77"]},"RoundViewSave":{"EnableRounding":true,"RoundingPrecision":15,"RoundingOption":1,"NeverRoundToZero":true},"Filter":"Acme","UseTimeFormat":true,"Name":"Monthly report","NameTranslationKey":null}');
