@@ -46,8 +46,8 @@ namespace Shared.Storage.DocumentDb
             // next word: "URLValue" becomes "urlValue", "ID" becomes "id".
             for (int i = 0; i < chars.Length; i++)
             {
-                bool flag = i + 1 < chars.Length;
-                if (i > 0 && flag && !char.IsUpper(chars[i + 1]))
+                bool hasNext = i + 1 < chars.Length;
+                if (i > 0 && hasNext && !char.IsUpper(chars[i + 1]))
                     break;
                 chars[i] = char.ToLowerInvariant(chars[i]);
             }

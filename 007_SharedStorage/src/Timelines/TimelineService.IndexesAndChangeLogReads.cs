@@ -93,7 +93,7 @@ namespace Shared.Storage.Timelines
       string indexName,
       CancellationToken cancellationToken)
     {
-      var randomSequence = (await _timelineIndexService.UpdateIndexAsync(
+      var lastIndexedChangeId = (await _timelineIndexService.UpdateIndexAsync(
         changeLogKey,
         schema,
         indexName,
@@ -102,7 +102,7 @@ namespace Shared.Storage.Timelines
 
       // A null LastIndexedChangeId means nothing has been indexed yet, which counts as not caught
       // up.
-      return randomSequence != null && randomSequence.IsEqualOrGreaterThan(minExpectedChangeId);
+      return lastIndexedChangeId != null && lastIndexedChangeId.IsEqualOrGreaterThan(minExpectedChangeId);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -126,17 +126,17 @@ namespace Shared.Storage.Timelines
 
         var changeLogLatestChange = GetActualChangeIdFromUndoChangeLog(changeLog, afterChangeId);
 
-        var fromChangeId = changeLog.CommitedRange.From.Sequence;
+        var fromSequence = changeLog.CommitedRange.From.Sequence;
         // When the undo position is not the requested one, the read stops one before it; for
         // example, sequence 40 gives an upper bound of 39.
-        var toChangeId2 = changeLogLatestChange.Equals(afterChangeId) ? changeLogLatestChange.Sequence : changeLogLatestChange.Sequence - 1;
+        var toSequence = changeLogLatestChange.Equals(afterChangeId) ? changeLogLatestChange.Sequence : changeLogLatestChange.Sequence - 1;
 
         // Undo logs are read backwards from the end, and each change is turned into its undo with
         // the undo id computed for its own change id.
         var changes = await GetChangesFromEnd(
           changeLog.ChangeLogKey,
-          fromChangeId,
-          toChangeId2,
+          fromSequence,
+          toSequence,
           maxChangeCount,
           cancellationToken).ConfigureAwait(false);
 
@@ -150,13 +150,13 @@ namespace Shared.Storage.Timelines
 
         // The read starts just after afterChangeId; with none given, it starts at the start of the
         // committed range.
-        var fromChangeId2 = afterChangeId != null ? afterChangeId.Sequence + 1 : changeLog.CommitedRange.From.Sequence;
-        var toChangeId3 = toChangeId.Sequence;
+        var fromSequence = afterChangeId != null ? afterChangeId.Sequence + 1 : changeLog.CommitedRange.From.Sequence;
+        var toSequence = toChangeId.Sequence;
 
         result = await _timelineDatabase.GetChangesAsync(
           changeLog.ChangeLogKey,
-          fromChangeId2,
-          toChangeId3,
+          fromSequence,
+          toSequence,
           maxChangeCount,
           cancellationToken).ConfigureAwait(false);
       }
