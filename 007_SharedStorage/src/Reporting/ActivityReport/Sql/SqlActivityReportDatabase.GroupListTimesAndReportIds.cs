@@ -29,8 +29,7 @@ namespace Shared.Storage.Reporting.ActivityReport.Sql
         {
             // Ids come from the keys of the lookup keyed by report id, so a publish key with no
             // report adds nothing and the result can be shorter than the input.
-            var jj = (await GetTimelinePublishKeysByReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false)).Keys.ToArray();
-            return jj;
+            return (await GetTimelinePublishKeysByReportIdsAsync(connection, timelinePublishKeys, cancellationToken).ConfigureAwait(false)).Keys.ToArray();
         }
 
         public async Task<int?> GetReportIdAsync(IDatabaseConnection connection, string timelinePublishKey, CancellationToken cancellationToken)
