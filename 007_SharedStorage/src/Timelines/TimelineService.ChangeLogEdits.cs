@@ -169,7 +169,7 @@ namespace Shared.Storage.Timelines
       // have gaps; for example, a batch ending at sequence 1999 makes the next read start at 2000.
       while (fromSeq <= toSeq)
       {
-        var changes = await _timelineDatabase.GetChangesAsync(fromChangeLog.ChangeLogKey, fromSeq, toSeq, 1000, cancellationToken).ConfigureAwait(false);
+        var changes = await _timelineDatabase.GetChangesAsync(fromChangeLog.ChangeLogKey, fromSeq, toSeq, MergeBatchSize, cancellationToken).ConfigureAwait(false);
 
         if (!changes.Any())
           break;

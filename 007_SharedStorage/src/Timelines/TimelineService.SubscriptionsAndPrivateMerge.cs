@@ -124,7 +124,7 @@ namespace Shared.Storage.Timelines
 
           // Private changes are read in pages of 1000, starting at entity id lastEntityId; an
           // empty page ends this entity type.
-          var includedChanges = await GetCurrentChangesAsync(timeline.PrivateChangeLogKey, entityType.Name, lastEntityId, 1000, cancellationToken).ConfigureAwait(false);
+          var includedChanges = await GetCurrentChangesAsync(timeline.PrivateChangeLogKey, entityType.Name, lastEntityId, MergeBatchSize, cancellationToken).ConfigureAwait(false);
 
           if (includedChanges.Length == 0)
             break;

@@ -26,7 +26,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
                 // Entity ids are queried 100 at a time, one parameter per id
                 // (EntityId0..EntityId99), to keep each statement's parameter count bounded. An
                 // empty array runs no query and returns an empty map.
-                foreach (var entityIdsBatch in entityIds.Batch(100))
+                foreach (var entityIdsBatch in entityIds.Batch(QueryBatchSize))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     DbQueryParameter[] parameters = entityIdsBatch.Select((k, i) => DbQueryParameter.Create("EntityId" + i, k)).ToArray();
