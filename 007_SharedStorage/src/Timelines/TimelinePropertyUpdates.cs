@@ -3,8 +3,7 @@ using System.Linq;
 namespace Shared.Storage.Timelines
 {
     /// <summary>
-    /// Immutable list of property sets and deletes to apply to a timeline in order; null values
-    /// stand for deletes.
+    /// Immutable list of property sets and deletes to apply to a timeline in order.
     /// </summary>
     public class TimelinePropertyUpdates
     {

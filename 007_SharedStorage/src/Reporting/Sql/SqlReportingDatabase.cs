@@ -70,8 +70,7 @@ namespace Shared.Storage.Reporting.Sql
 		{
 			var query = DocumentQuery.All.WithKeys(ReportDto.GetComputedKey(reportName, timelinePublishKey));
 			var reports = await this.GetReportsAsync(queryable, query, cancellationToken).ConfigureAwait(false);
-			// Only the first matching report is fetched; if it is marked for deletion, the result
-			// is null.
+			// The matching report is fetched; if it is marked for deletion, the result is null.
 			return reports.Where(r => !r.MarkedForDeletion).FirstOrDefault();
 		}
 
@@ -233,7 +232,7 @@ namespace Shared.Storage.Reporting.Sql
 										  .Select(m => m.Id)
 										  .ToArray();
 
-			// Ids are fetched in batches of 100, so 250 stale reports take three GetByIdsAsync
+			// Ids are fetched in batches of 100, so 250 stale reports take three GetAsync
 			// calls (100, 100, 50).
 			foreach (var reportIdBatch in reportIdsToLoad.Batch(100))
 			{
