@@ -80,7 +80,7 @@ namespace CyveTor.Client
                 // finishing run has removed its key under the same lock.
                 using (await _lock.LockAsync(server.Id).ConfigureAwait(false))
                 {
-                    // A Replica server takes local changes, so the direction is LocalToRemote. Any
+                    // A Replication server takes local changes, so the direction is LocalToRemote. Any
                     // other server type pulls from remote to local.
                     var synchronizationDirection = server.ServerType == SettingsServerType.Replication
                         ? TimelineSynchronizationDirection.LocalToRemote

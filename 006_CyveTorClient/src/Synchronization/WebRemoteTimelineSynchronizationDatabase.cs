@@ -187,7 +187,7 @@ namespace CyveTor.Client.Synchronization
 
         /// <summary>
         /// The server does not report the value in the sixth argument, so it is always 0 here, and
-        /// the seventh-from-last flag is always true.
+        /// the second-to-last flag is always true.
         /// </summary>
         private static TimelineSynchronizationState CreateTimelineSynchronizationState(TimelineResource timeline)
         {
