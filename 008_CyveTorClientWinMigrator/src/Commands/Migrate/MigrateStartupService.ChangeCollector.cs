@@ -25,7 +25,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 		{
 			public ConcurrentQueue<Change> PendingChanges;
 			public List<EntityKeyItem> EntityKeys;
-			public int LastChangeId;
+			public int LastContentId;
 			public SqlChangeLog ChangeLogStore;
 			public int TotalChanges;
 			public Action<long> ReportProgress;
@@ -49,14 +49,14 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 					Tuple<int, int> result = await RunContext.Service.WriteChangesAsync(
 						RunContext.Transaction,
 						PendingChanges,
-						LastChangeId,
+						LastContentId,
 						ChangeLogStore.ContentSize,
 						ChangeLogStore.ChangeLog.ChangeLogKey,
 						false,
 						RunContext.CancelToken).ConfigureAwait(false);
-					// The writer returns the last change id it assigned, so the next batch
+					// The writer returns the last content id it assigned, so the next batch
 					// continues numbering from there instead of restarting.
-					LastChangeId = result.Item1;
+					LastContentId = result.Item1;
 					// Item2 is this batch's count; the running total is what progress reports.
 					TotalChanges = TotalChanges + result.Item2;
 					ReportProgress(TotalChanges);

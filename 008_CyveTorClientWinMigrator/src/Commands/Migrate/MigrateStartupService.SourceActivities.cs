@@ -22,33 +22,33 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
     public partial class MigrateStartupService : IStartupService
     {
         /// <summary>
-        /// Returns null when ChangeIndex is 0; otherwise returns the updated change log and the key
+        /// Returns null when ItemCount is 0; otherwise returns the updated change log and the key
         /// items of every change but activities, in the order the changes were produced.
         /// </summary>
-        public async Task<Tuple<ChangeLog, EntityKeyItem[]>> MigrateApplySourceActivitiesAsync(Timeline Timeline, IDatabaseTransaction Transaction, SourceTimeline Source, Dictionary<int, int> TimelineIdMap, int ChangeIndex, int EntityCount, CancellationToken CancelToken)
+        public async Task<Tuple<ChangeLog, EntityKeyItem[]>> MigrateApplySourceActivitiesAsync(Timeline Timeline, IDatabaseTransaction Transaction, SourceTimeline Source, Dictionary<int, int> ActivityEntityIdMap, int ItemCount, int TotalItemCount, CancellationToken CancelToken)
         {
             using (Profiler.Task(StringResources.ReadString(7008), null))
             {
                 Profiler.Info(StringResources.ReadString(7053), Timeline.Schema.Type.Name);
-                // ChangeIndex is also the divisor's partner in the progress cap below and the
-                // final progress value, so a zero index returns before any database work is done.
-                if (ChangeIndex == 0)
+                // ItemCount is also the divisor's partner in the progress cap below and the
+                // final progress value, so a zero count returns before any database work is done.
+                if (ItemCount == 0)
                 {
                     return null;
                 }
-                // The cap is scaled by this timeline's share of all entities; EntityCount must be
-                // non-zero here or the division throws. For example, a cap of 90 with ChangeIndex
-                // 3 and EntityCount 10 gives 27.
-                Action<long> ReportProgress = this.progressReport.GetReporter(ChangeIndex, ProgressCapPercent * ChangeIndex / EntityCount);
+                // The cap is scaled by this timeline's share of all entities; TotalItemCount must be
+                // non-zero here or the division throws. For example, a cap of 90 with ItemCount
+                // 3 and TotalItemCount 10 gives 27.
+                Action<long> ReportProgress = this.progressReport.GetReporter(ItemCount, ProgressCapPercent * ItemCount / TotalItemCount);
                 SqlChangeLog ChangeLogStore = await this.targetCoreDatabase.GetChangeLogAsync(Transaction, Timeline.PublicChangeLogKey, CancelToken).ConfigureAwait(false);
-                Dictionary<int, int> IdMap = new Dictionary<int, int>();
-                Dictionary<int, int> ActivityIdMap = new Dictionary<int, int>();
-                Dictionary<int, int> ViewIdMap = new Dictionary<int, int>();
+                Dictionary<int, int> FolderIdMap = new Dictionary<int, int>();
+                Dictionary<int, int> GroupIdMap = new Dictionary<int, int>();
+                Dictionary<int, int> GroupListIdMap = new Dictionary<int, int>();
                 Dictionary<int, string> NameById = new Dictionary<int, string>();
                 ConcurrentQueue<Change> PendingChanges = new ConcurrentQueue<Change>();
                 Dictionary<string, int> IdByName = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                Dictionary<string, int> KeyIdMap = new Dictionary<string, int>();
-                int LastChangeId = 0;
+                Dictionary<string, int> GroupListIdByKey = new Dictionary<string, int>();
+                int LastContentId = 0;
                 int TotalChanges = 0;
                 List<EntityKeyItem> EntityKeys = new List<EntityKeyItem>();
                 ChangeCollector Collector = new ChangeCollector { PendingChanges = PendingChanges, EntityKeys = EntityKeys, ChangeLogStore = ChangeLogStore, ReportProgress = ReportProgress,
@@ -56,11 +56,11 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 Action<Change> OnChange = Collector.CollectChange;
                 // These maps are shared with the folder and activity steps that follow, so ids
                 // assigned here are reused by later changes rather than assigned again.
-                Change[] sourceChanges = this.GetChanges(Source.TypeName, Timeline.Schema, IdMap, ActivityIdMap, NameById, IdByName, CancelToken);
+                Change[] sourceChanges = this.GetChanges(Source.TypeName, Timeline.Schema, FolderIdMap, GroupIdMap, NameById, IdByName, CancelToken);
                 // The first change seen starts the committed range and the latest change ends it;
                 // each later step extends the range only when it produced changes.
-                RandomSequence KeySequence = sourceChanges.FirstOrDefault()?.ChangeId;
-                RandomSequence IdSequence = sourceChanges.LastOrDefault()?.ChangeId;
+                RandomSequence RangeStart = sourceChanges.FirstOrDefault()?.ChangeId;
+                RandomSequence RangeEnd = sourceChanges.LastOrDefault()?.ChangeId;
                 int num;
                 if (!sourceChanges.Any<Change>())
                 {
@@ -72,23 +72,23 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 }
                 // This holds the highest EntityId produced so far and is passed into each later
                 // step, which continues from it; it stays 0 when there are no source changes.
-                int RetryCount = num;
+                int LastEntityId = num;
                 sourceChanges.Each(OnChange);
-                Change[] folderChanges = this.GetFolderChanges(Source.TypeName, Source.TimelineId, IdMap, IdSequence, RetryCount, CancelToken);
+                Change[] folderChanges = this.GetFolderChanges(Source.TypeName, Source.TimelineId, FolderIdMap, RangeEnd, LastEntityId, CancelToken);
                 // The start of the range is kept from the earlier step when one exists, while the
                 // end moves to the newest change.
-                KeySequence = (KeySequence ?? folderChanges.FirstOrDefault()?.ChangeId);
-                IdSequence = (folderChanges.LastOrDefault()?.ChangeId ?? IdSequence);
+                RangeStart = (RangeStart ?? folderChanges.FirstOrDefault()?.ChangeId);
+                RangeEnd = (folderChanges.LastOrDefault()?.ChangeId ?? RangeEnd);
                 int num3;
                 if (!folderChanges.Any<Change>())
                 {
-                    num3 = RetryCount;
+                    num3 = LastEntityId;
                 }
                 else
                 {
                     num3 = folderChanges.Max((Change o) => o.EntityId);
                 }
-                RetryCount = num3;
+                LastEntityId = num3;
                 folderChanges.Each(OnChange);
                 IDisposable ActivityScope = Profiler.Task(StringResources.ReadString(7070), null);
                 Task copyTask = null;
@@ -103,15 +103,15 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                         ActivityScope = null;
                         using (Profiler.Task(StringResources.ReadString(7097), null))
                         {
-                            Change[] batchChanges = this.BuildChangeLog(Source.TypeName, Timeline.Schema, batch, IdMap, ActivityIdMap, ViewIdMap, NameById, IdByName, KeyIdMap, TimelineIdMap, IdSequence, RetryCount, CancelToken);
-                            if (KeySequence == null)
+                            Change[] batchChanges = this.BuildChangeLog(Source.TypeName, Timeline.Schema, batch, FolderIdMap, GroupIdMap, GroupListIdMap, NameById, IdByName, GroupListIdByKey, ActivityEntityIdMap, RangeEnd, LastEntityId, CancelToken);
+                            if (RangeStart == null)
                             {
                                 // First<Change> and Max assume that every activity batch yields at
                                 // least one change; an empty result would throw here.
-                                KeySequence = batchChanges.First<Change>().ChangeId;
+                                RangeStart = batchChanges.First<Change>().ChangeId;
                             }
-                            IdSequence = batchChanges.Last<Change>().ChangeId;
-                            RetryCount = batchChanges.Max((Change o) => o.EntityId);
+                            RangeEnd = batchChanges.Last<Change>().ChangeId;
+                            LastEntityId = batchChanges.Max((Change o) => o.EntityId);
                             batchChanges.Each(OnChange);
                         }
                         using (Profiler.Task(StringResources.ReadString(7124), null))
@@ -143,21 +143,21 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 }
                 using (Profiler.Task(StringResources.ReadString(7157), null))
                 {
-                    LastChangeId = (await this.WriteChangesAsync(Transaction, PendingChanges, Collector.LastChangeId, ChangeLogStore.ContentSize, ChangeLogStore.ChangeLog.ChangeLogKey, true, CancelToken).ConfigureAwait(false)).Item1;
+                    LastContentId = (await this.WriteChangesAsync(Transaction, PendingChanges, Collector.LastContentId, ChangeLogStore.ContentSize, ChangeLogStore.ChangeLog.ChangeLogKey, true, CancelToken).ConfigureAwait(false)).Item1;
                 }
-                ReportProgress(ChangeIndex);
-                // KeySequence stays null only when no step produced any change, and in that case
+                ReportProgress(ItemCount);
+                // RangeStart stays null only when no step produced any change, and in that case
                 // the committed range and entity id are left as they were.
-                if (KeySequence != null)
+                if (RangeStart != null)
                 {
                     ChangeLog changeLog = ChangeLogStore.ChangeLog;
-                    SqlChangeLog arg = new SqlChangeLog(ChangeLog.CreateFromValues(changeLog.ChangeLogKey, new RandomSequenceRange(KeySequence, IdSequence), changeLog.ContinuesFrom, RetryCount, changeLog.ChangeLogLockKey, changeLog.Timestamp), ChangeLogStore.ContentSize);
+                    SqlChangeLog arg = new SqlChangeLog(ChangeLog.CreateFromValues(changeLog.ChangeLogKey, new RandomSequenceRange(RangeStart, RangeEnd), changeLog.ContinuesFrom, LastEntityId, changeLog.ChangeLogLockKey, changeLog.Timestamp), ChangeLogStore.ContentSize);
                     ChangeLogStore = await this.targetCoreDatabase.UpdateChangeLogAsync(Transaction, arg, CancelToken).ConfigureAwait(false);
                 }
-                // The sequence is stored only when the write reported a positive last change id.
-                if (LastChangeId > 0)
+                // The sequence is stored only when the write reported a positive last content id.
+                if (LastContentId > 0)
                 {
-                    await this.targetCoreDatabase.SetSequenceAsync(Transaction, string.Format(StringResources.ReadString(7182), ChangeLogStore.ChangeLog.ChangeLogKey), LastChangeId, CancelToken).ConfigureAwait(false);
+                    await this.targetCoreDatabase.SetSequenceAsync(Transaction, string.Format(StringResources.ReadString(7182), ChangeLogStore.ChangeLog.ChangeLogKey), LastContentId, CancelToken).ConfigureAwait(false);
                 }
                 return Tuple.Create<ChangeLog, EntityKeyItem[]>(ChangeLogStore.ChangeLog, EntityKeys.ToArray());
             }
