@@ -19,7 +19,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 {
     public partial class MigrateStartupService : IStartupService
     {
-        private Change[] BuildChangeLog(string applicationId, ChangeLogSchema schema, SourceActivity[] items, Dictionary<int, int> targetFolders, Dictionary<int, int> targetGroups, Dictionary<int, int> targetGroupLists, Dictionary<int, string> groupNames, Dictionary<string, int> groupIdsByKey, Dictionary<string, int> groupListIdsByKey, Dictionary<int, int> activitiesEntityIdsByActivityId, RandomSequence rs, int lastLogId, CancellationToken cancellationToken)
+        private Change[] BuildChangeLog(string timelineTypeName, ChangeLogSchema schema, SourceActivity[] items, Dictionary<int, int> targetFolders, Dictionary<int, int> targetGroups, Dictionary<int, int> targetGroupLists, Dictionary<int, string> groupNames, Dictionary<string, int> groupIdsByKey, Dictionary<string, int> groupListIdsByKey, Dictionary<int, int> activitiesEntityIdsByActivityId, RandomSequence rs, int lastEntityId, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             // Ids already mapped to targets are not read from the source again.
@@ -102,9 +102,9 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 // Group and group list insert.
                 if (item.GroupId != null)
                 {
-                    if (!TryMigrateGroup(applicationId, schema, item.GroupId.Value, targetFolders, targetGroups,
+                    if (!TryMigrateGroup(timelineTypeName, schema, item.GroupId.Value, targetFolders, targetGroups,
                         groupNames, sourceGroups, sourceFolders, changes, groupIdsByKey,
-                        ref rs, ref lastLogId))
+                        ref rs, ref lastEntityId))
                     {
                         // The activity is dropped when its group cannot be resolved. Any folder or
                         // group changes already added for it stay in the list.
@@ -114,22 +114,22 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 
                 if (item.GroupListId != null)
                 {
-                    if (!TryMigrateGroupList(applicationId, schema, item.GroupListId.Value, targetFolders,
+                    if (!TryMigrateGroupList(timelineTypeName, schema, item.GroupListId.Value, targetFolders,
                         targetGroups, targetGroupLists, groupNames, sourceGroupLists, sourceGroups, sourceFolders,
-                        changes, groupIdsByKey, groupListIdsByKey, ref rs, ref lastLogId))
+                        changes, groupIdsByKey, groupListIdsByKey, ref rs, ref lastEntityId))
                     {
                         continue;
                     }
                 }
 
-                var entityValues = EntityValueFactory.CreateActivity(applicationId, item, groupNames,
+                var entityValues = EntityValueFactory.CreateActivity(timelineTypeName, item, groupNames,
                     targetGroups, targetGroupLists, activitiesEntityIdsByActivityId);
                 if (entityValues != null)
                 {
-                    // Each change takes the next value from rs and the next log id. Both are
+                    // Each change takes the next value from rs and the next entity id. Both are
                     // passed by ref through the helpers, so the order in which changes are added
-                    // matches the order of their log ids.
-                    var activityChange = Change.CreateNew(rs = rs.Next(), EntityTypes.Activity, ++lastLogId, entityValues);
+                    // matches the order of their entity ids.
+                    var activityChange = Change.CreateNew(rs = rs.Next(), EntityTypes.Activity, ++lastEntityId, entityValues);
                     changes.Add(activityChange);
 
                     // The activity id mapping is recorded only for the application schema. Add
@@ -144,11 +144,11 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
             return changes.ToArray();
         }
 
-        private bool TryMigrateGroupList(string applicationId, ChangeLogSchema schema, int groupListId,
+        private bool TryMigrateGroupList(string timelineTypeName, ChangeLogSchema schema, int groupListId,
             Dictionary<int, int> targetFolders, Dictionary<int, int> targetGroups,
             Dictionary<int, int> targetGroupLists, Dictionary<int, string> groupNames, Dictionary<int, SourceGroupList> sourceGroupLists,
             Dictionary<int, SourceGroup> sourceGroups, Dictionary<int, SourceFolder> sourceFolders,
-            List<Change> changes, Dictionary<string, int> groupIdsByKey, Dictionary<string, int> groupListIdsByKey, ref RandomSequence rs, ref int lastLogId)
+            List<Change> changes, Dictionary<string, int> groupIdsByKey, Dictionary<string, int> groupListIdsByKey, ref RandomSequence rs, ref int lastEntityId)
         {
             SourceGroupList sourceGroupList;
             if (!sourceGroupLists.TryGetValue(groupListId, out sourceGroupList))
@@ -160,8 +160,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 
             foreach (var innerGroupId in sourceGroupList.GroupIds)
             {
-                if (!TryMigrateGroup(applicationId, schema, innerGroupId, targetFolders, targetGroups, groupNames,
-                    sourceGroups, sourceFolders, changes, groupIdsByKey, ref rs, ref lastLogId))
+                if (!TryMigrateGroup(timelineTypeName, schema, innerGroupId, targetFolders, targetGroups, groupNames,
+                    sourceGroups, sourceFolders, changes, groupIdsByKey, ref rs, ref lastEntityId))
                 {
                     // A single unresolved inner group fails the whole list, so the activity is
                     // skipped.
@@ -185,7 +185,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 return true;
             }
 
-            var groupListChange = Change.CreateNew(rs = rs.Next(), EntityTypes.GroupList, ++lastLogId, entityValues);
+            var groupListChange = Change.CreateNew(rs = rs.Next(), EntityTypes.GroupList, ++lastEntityId, entityValues);
             changes.Add(groupListChange);
             groupListIdsByKey.Add(key, groupListChange.EntityId);
             sourceGroupLists.Remove(sourceGroupList.GroupListId);
@@ -193,11 +193,11 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
             return true;
         }
 
-        private static bool TryMigrateGroup(string applicationId, ChangeLogSchema schema, int groupId,
+        private static bool TryMigrateGroup(string timelineTypeName, ChangeLogSchema schema, int groupId,
             Dictionary<int, int> targetFolders, Dictionary<int, int> targetGroups,
             Dictionary<int, string> groupNames, Dictionary<int, SourceGroup> sourceGroups,
             Dictionary<int, SourceFolder> sourceFolders, List<Change> changes, Dictionary<string, int> groupIdsByKey,
-            ref RandomSequence rs, ref int lastLogId)
+            ref RandomSequence rs, ref int lastEntityId)
         {
             SourceGroup sourceGroup;
             if (!sourceGroups.TryGetValue(groupId, out sourceGroup))
@@ -207,11 +207,11 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 
             // If the folder cannot be found and was never migrated, the group is still migrated,
             // just without a folder. So a missing folder never causes an activity to be skipped.
-            var hasFolder = sourceGroup.FolderId != null && TryMigrateFolder(applicationId, sourceGroup.FolderId.Value, targetFolders, sourceFolders, changes, ref rs, ref lastLogId);
+            var hasFolder = sourceGroup.FolderId != null && TryMigrateFolder(timelineTypeName, sourceGroup.FolderId.Value, targetFolders, sourceFolders, changes, ref rs, ref lastEntityId);
 
             // The key is read from the values built here, so whether the folder is kept can change
             // the path used to detect duplicates.
-            var entityValues = EntityValueFactory.CreateGroup(applicationId, hasFolder ? sourceGroup : sourceGroup.WithoutFolder(), targetFolders);
+            var entityValues = EntityValueFactory.CreateGroup(timelineTypeName, hasFolder ? sourceGroup : sourceGroup.WithoutFolder(), targetFolders);
             var path = entityValues.GetValue<string>(schema.EntityTypes[EntityTypes.Group].KeyFieldName);
 
             // A group whose path is already known is not created again. The source id is mapped to
@@ -232,7 +232,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 return true;
             }
 
-            var groupChange = Change.CreateNew(rs = rs.Next(), EntityTypes.Group, ++lastLogId, entityValues);
+            var groupChange = Change.CreateNew(rs = rs.Next(), EntityTypes.Group, ++lastEntityId, entityValues);
             changes.Add(groupChange);
 
             groupIdsByKey.Add(path, groupChange.EntityId);
@@ -244,9 +244,9 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
             return true;
         }
 
-        private static bool TryMigrateFolder(string applicationId, int folderId,
+        private static bool TryMigrateFolder(string timelineTypeName, int folderId,
             Dictionary<int, int> targetFolders, Dictionary<int, SourceFolder> sourceFolders,
-            List<Change> changes, ref RandomSequence rs, ref int lastLogId)
+            List<Change> changes, ref RandomSequence rs, ref int lastEntityId)
         {
             SourceFolder sourceFolder;
             if (!sourceFolders.TryGetValue(folderId, out sourceFolder))
@@ -255,8 +255,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 return targetFolders.ContainsKey(folderId);
             }
 
-            var folderChange = Change.CreateNew(rs = rs.Next(), EntityTypes.Folder, ++lastLogId,
-                EntityValueFactory.CreateFolder(applicationId, sourceFolder));
+            var folderChange = Change.CreateNew(rs = rs.Next(), EntityTypes.Folder, ++lastEntityId,
+                EntityValueFactory.CreateFolder(timelineTypeName, sourceFolder));
 
             changes.Add(folderChange);
 

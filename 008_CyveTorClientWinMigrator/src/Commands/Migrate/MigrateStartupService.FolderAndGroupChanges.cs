@@ -20,7 +20,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 		/// computer usage get an empty array.
 		/// </summary>
 		private Change[] GetChanges(string timelineTypeName, ChangeLogSchema schema, Dictionary<int, int> mappedIds,
-			Dictionary<int, int> sourceTimelineIds, Dictionary<int, string> keysById, Dictionary<string, int> idsByKey,
+			Dictionary<int, int> targetGroups, Dictionary<int, string> keysById, Dictionary<string, int> idsByKey,
 			CancellationToken cancellationToken)
 		{
 			using (Profiler.Task(StringResources.ReadString(1358), null))
@@ -104,7 +104,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 					// only guarantees at least one.
 					foreach (SourceGroup group in keyHashes.Select(k => groups.Values.Single(g => g.KeyHash == k)))
 					{
-						TryMigrateGroup(timelineTypeName, schema, group.GroupId, mappedIds, sourceTimelineIds, keysById,
+						TryMigrateGroup(timelineTypeName, schema, group.GroupId, mappedIds, targetGroups, keysById,
 							groups, folders, changes, idsByKey, ref sequence, ref sequenceIndex);
 					}
 					return changes.ToArray();
