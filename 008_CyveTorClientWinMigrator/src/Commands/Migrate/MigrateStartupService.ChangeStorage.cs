@@ -32,7 +32,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 			int changeFrom, 
 			bool writeSame, 
 			int minBlobChunkSize, 
-			string encryptionKey, 
+			string changeLogKey, 
 			Action<long> dataProgressReport, 
 			IDatabaseTransaction transaction,
 			CancellationToken cancellationToken = default(CancellationToken))
@@ -65,14 +65,14 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
 			{
 				await targetCoreDatabase.CreateContentRowAsync(
 					transaction,
-					encryptionKey,
+					changeLogKey,
 					++contentCount,
 					processing.Content,
 					cancellationToken).ConfigureAwait(false);
 
 				// Each change row uses the sequence of the last change in its chunk and points at
 				// the content row just created.
-				await targetCoreDatabase.CreateChangeRowAsync(transaction, encryptionKey, processing.Changes.Last().ChangeId.Sequence, contentCount, cancellationToken)
+				await targetCoreDatabase.CreateChangeRowAsync(transaction, changeLogKey, processing.Changes.Last().ChangeId.Sequence, contentCount, cancellationToken)
 					.ConfigureAwait(false);
 
 				changeCount += processing.Changes.Length;
