@@ -160,22 +160,22 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 
                         int id = row[0].AsInt32();
                         string text = row[1].AsString();
-                        int? activityId = row[2].AsNullableInt32();
-                        int? iconId = row[3].AsNullableInt32();
+                        int? groupId = row[2].AsNullableInt32();
+                        int? groupListId = row[3].AsNullableInt32();
                         var startLocalTimestamp = row[4].AsDateTime();
-                        var startLocalOffset = row[5].AsDateTime();
-                        var startDateTimeOffset = DateTimeHelper.CreateDateTimeOffset(startLocalTimestamp, startLocalOffset);
+                        var startUtcTimestamp = row[5].AsDateTime();
+                        var startDateTimeOffset = DateTimeHelper.CreateDateTimeOffset(startLocalTimestamp, startUtcTimestamp);
                         var endLocalTimestamp = row[6].AsDateTime();
-                        var endLocalOffset = row[7].AsDateTime();
-                        var endDateTimeOffset = DateTimeHelper.CreateDateTimeOffset(endLocalTimestamp, endLocalOffset);
+                        var endUtcTimestamp = row[7].AsDateTime();
+                        var endDateTimeOffset = DateTimeHelper.CreateDateTimeOffset(endLocalTimestamp, endUtcTimestamp);
 
                         string description = row[8].AsString();
 
                         SourceActivity activity = new SourceActivity(
                             id,
                             text,
-                            activityId,
-                            iconId,
+                            groupId,
+                            groupListId,
                             startDateTimeOffset,
                             endDateTimeOffset,
                             description

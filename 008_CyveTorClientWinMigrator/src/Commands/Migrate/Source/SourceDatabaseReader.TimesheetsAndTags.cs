@@ -71,11 +71,11 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 
 				foreach (var documentValues in connection.EnumerateValues(enumerateQuery))
 				{
-					var activityDocument = JsonConvert.DeserializeObject<SourceTagSourceInstanceDocument>(documentValues[0].AsString(), JsonSettings.Default);
+					var sourceTagSource = JsonConvert.DeserializeObject<SourceTagSourceInstanceDocument>(documentValues[0].AsString(), JsonSettings.Default);
 					// Column 1 is the DocumentId, copied onto the object after deserializing so
 					// the JSON can't overwrite it.
-					activityDocument.DocumentId = documentValues[1].AsInt32();
-					yield return activityDocument;
+					sourceTagSource.DocumentId = documentValues[1].AsInt32();
+					yield return sourceTagSource;
 				}
 			}
 		}
@@ -94,8 +94,8 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
 
 				foreach (var documentValues in connection.EnumerateValues(enumerateQuery))
 				{
-					var activityDocument = JsonConvert.DeserializeObject<SourceTagShortcut>(documentValues[0].AsString(), JsonSettings.Default);
-					yield return activityDocument;
+					var sourceTagShortcut = JsonConvert.DeserializeObject<SourceTagShortcut>(documentValues[0].AsString(), JsonSettings.Default);
+					yield return sourceTagShortcut;
 				}
 			}
 		}
