@@ -105,14 +105,14 @@ namespace Encryption
             converted = null;
 
             // Local timeline.
-            var key = int.TryParse(source, out int timelineKey);
+            var parsed = int.TryParse(source, out int timelineId);
             // Ids that are not integers or not in the map yield false with converted left null.
-            if (!key || !info.SourceTimelineIdToTargetTimelineMap.ContainsKey(timelineKey))
+            if (!parsed || !info.SourceTimelineIdToTargetTimelineMap.ContainsKey(timelineId))
             {
                 return false;
             }
 
-            var targetTimeline = info.SourceTimelineIdToTargetTimelineMap[timelineKey];
+            var targetTimeline = info.SourceTimelineIdToTargetTimelineMap[timelineId];
 
             // Source type is compared without regard to case; anything not matching either
             // resource string is taken as a path.
