@@ -37,7 +37,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                     return null;
                 }
                 // The cap is scaled by this timeline's share of all entities; TotalItemCount must be
-                // non-zero here or the division throws. For example, a cap of 90 with ItemCount
+                // non-zero here. For example, a cap of 90 with ItemCount
                 // 3 and TotalItemCount 10 gives 27.
                 Action<long> ReportProgress = this.progressReport.GetReporter(ItemCount, ProgressCapPercent * ItemCount / TotalItemCount);
                 SqlChangeLog ChangeLogStore = await this.targetCoreDatabase.GetChangeLogAsync(Transaction, Timeline.PublicChangeLogKey, CancelToken).ConfigureAwait(false);
