@@ -71,7 +71,7 @@ namespace Backend.Tests.Storage
         }
 
         [Fact]
-        public async Task ScreenshotSequence_CountsOnWithoutTimestamp()
+        public async Task ScreenshotSequence_CountsOnAcrossUpdates()
         {
             using (var storage = await TestStorage.CreateAsync(register: b => b.RegisterModule<ScreenshotStorageModule>()))
             {
