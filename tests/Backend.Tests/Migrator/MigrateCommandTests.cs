@@ -58,7 +58,7 @@ namespace Backend.Tests.Migrator
             Assert.Equal(new[] { "Acme", "Website redesign", "Globex" }, Values(changes, "group", "name"));
             var redesign = changes.Single(c => c.EntityType == "group" && (string)c.NewValues["key"] == "Website redesign");
             Assert.True(redesign.NewValues.GetValue<bool>("skipColor"));
-            Assert.Equal(changes.Single(c => (string)c.NewValues.GetValueOrDefault<string>("key") == "Projects").EntityId, redesign.NewValues.GetValue<int>("folderId"));
+            Assert.Equal(changes.Single(c => c.NewValues.GetValueOrDefault<string>("key") == "Projects").EntityId, redesign.NewValues.GetValue<int>("folderId"));
             var groupLists = changes.Where(c => c.EntityType == "groupList").ToArray();
             Assert.Equal(new[] { "3,4", "8", "" }, groupLists.Select(c => string.Join(",", c.NewValues.GetValue<int[]>("groupIds"))));
             var activities = changes.Where(c => c.EntityType == "activity").ToArray();
