@@ -14,10 +14,10 @@ namespace Shared.Storage.Reporting.ReportQueries.UntaggedTime
         /// </summary>
         public static IntervalsByDate[] GetComputerUsageIntervalsByDate(this UntaggedTimeReportResult result, int shiftDayStart)
         {
-            var cumputerUsageTimelineKeys = GetTimelineKeys(result, ReportGroupType.ComputerUsage);
+            var computerUsageTimelineKeys = GetTimelineKeys(result, ReportGroupType.ComputerUsage);
 
             var hourIntervals = result.IntervalsByTimelineKey
-                .Where(t => cumputerUsageTimelineKeys.Contains(t.Key))
+                .Where(t => computerUsageTimelineKeys.Contains(t.Key))
                 .SelectMany(v => GetIntervalsByDate(v.Value, shiftDayStart, result.FromDate, result.ToDate))
                 .ToArray();
             var intervalsByDate = hourIntervals
