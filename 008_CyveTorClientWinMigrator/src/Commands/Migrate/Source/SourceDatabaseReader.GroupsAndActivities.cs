@@ -121,7 +121,7 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
                         id,
                         text,
                         groupId,
-                        groupLinkValues.ContainsKey(row[0].AsInt32()) ? groupLinkValues[row[0].AsInt32()] : new int[0]
+                        groupLinkValues.GetValueOrDefault(id) ?? new int[0]
                     );
 
                     yield return groupList;
