@@ -7,6 +7,7 @@ using CyveTor.Client.Screenshots.Storage;
 using CyveTor.Client.ServerCommunication;
 using CyveTor.Client.Storage;
 using CyveTor.Client.Synchronization;
+using CyveTor.Client.TagCombinations;
 using CyveTor.Storage;
 using Oblatix.CyveTor.Common.IoC;
 using Oblatix.CyveTor.Shared;
@@ -97,6 +98,20 @@ namespace Backend.Tests.Client
                 await SetServerAsync(storage.AppSettings, null);
                 await WaitUntilAsync(async () => (await service.GetTimelineAsync(Key, Ct)).PrivateChangeLog == null);
                 await controller.StopAllServicesAsync(TimeSpan.FromSeconds(10), Ct);
+            }
+        }
+
+        [Fact]
+        public async Task TagCombinationList_IsGoneAfterDelete()
+        {
+            using (var storage = await CreateStorageAsync())
+            {
+                var database = storage.Resolve<ITagCombinationListDatabase>();
+                await database.SaveTagCombinationListAsync(new TagCombinationList("1", new[] { "Project, Meeting" }, null), Ct);
+
+                await database.DeleteTagCombinationListAsync(Ct);
+
+                Assert.Null(await database.GetTagCombinationListAsync(Ct));
             }
         }
 

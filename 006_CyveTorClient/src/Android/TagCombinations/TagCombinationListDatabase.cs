@@ -104,7 +104,7 @@ namespace CyveTor.Client.TagCombinations
 
         public Task DeleteTagCombinationListAsync(CancellationToken cancellationToken)
         {
-            return Task.Factory.StartNew(() => GetTagCombinationListAsync(cancellationToken));
+            return _documentDatabase.DeleteAsync<TagCombinationListDto>(DocumentQuery.All, cancellationToken);
         }
     }
 
