@@ -120,7 +120,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
             // leaving later updates unapplied.
             foreach (var m in entitySourceUpdates)
             {
-                if (await _timelineDb.UpdateTimelineEntitySourceAsync(m, cancellationToken).ConfigureAwait(false) == 0)
+                if (await _timelineDb.UpdateTimelineEntitySourceAsync(m, transaction, cancellationToken).ConfigureAwait(false) == 0)
                     throw new Exception("Failed to update '" + nameof(_timelineDatabaseProvider.TimelineEntitySourceMap) + "'");
             }
         }
