@@ -108,6 +108,21 @@ namespace Backend.Tests.Migrator
             Assert.Equal(("Focus", "Break"), (pomodoro.WorkTag.Notes, pomodoro.BreakTag.Tags.Single()));
         }
 
+        [Fact]
+        public async Task MigrateWithNoServerOfTheStoragePasswordWritesNoPrimaryServer()
+        {
+            var dataDir = TestStorage.CreateDataDir();
+            CreateOldDatabase(Path.Combine(dataDir, "CyveTor.sdf"));
+
+            var (exitCode, _, error) = MigratorProgram.Run("Migrate", "-DataDir", dataDir, "-DataFileName", "CyveTor.sdf");
+
+            Assert.Equal((0, ""), (exitCode, error));
+            using var storage = await OpenMigratedStorageAsync(dataDir, null);
+            var settings = await storage.Resolve<SettingsDatabase>().GetAsync(None);
+            Assert.Null(settings.Get<JObject>("#StringResource1308"));
+            Assert.Equal("https://server.example.org", (string)settings.Get<JArray>("#StringResource1321").Single()["Url"]);
+        }
+
         private static string[] Values(Change[] changes, string entityType, string field)
         {
             return changes.Where(c => c.EntityType == entityType).Select(c => c.NewValues.GetValue<string>(field)).ToArray();

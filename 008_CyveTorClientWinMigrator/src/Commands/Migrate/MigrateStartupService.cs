@@ -167,10 +167,9 @@ namespace CyveTor.Client.Win.Migrator.Commands.Migrate
                 // The primary server id is recorded on the migration info before the settings are
                 // written, and this only happens when at least one server was found.
                 migrationInfo.SetPrimaryServer(serverId);
-                // The primary server is the first entry whose decrypted password equals the
-                // storage user password; First throws if no entry matches, which ends the whole
-                // step.
-                SettingsServerDto primaryServer = settingsServerDtos.First(item => passwordEncryptor.Decrypt(item.Password) == migrationInfo.StorageUserPassword);
+                // The primary server is the entry of the returned server id; with none, no primary
+                // server is written and every entry is another server.
+                SettingsServerDto primaryServer = serverId == null ? null : settingsServerDtos.First(item => item.Id == migrationInfo.SourceServerIdToTargetServerIdMap[serverId.Value]);
                 // Except drops the primary and also collapses any entries that compare equal, so
                 // the list of other servers may come out shorter than the source list.
                 SettingsServerDto[] otherServers = settingsServerDtos.Except(new[] { primaryServer }).ToArray();
